@@ -21,7 +21,7 @@ public static class MachineCode
         sha.TransformFinalBlock(data, 0, data.Length);
         // The first 12 hash bytes give 20 Base32 characters, which Group turns into five groups of
         // four, 24 characters in all.
-        var hex = global::Codecs.Base32Encoder.ToBase32(sha.Hash![..12]);
+        var hex = global::Codecs.Base32Encoder.ToBase32(sha.Hash!.AsSpan(0, 12).ToArray());
         return Group(hex);
     }
 

@@ -1,0 +1,122 @@
+// net48 compatibility: the .NET 5+ members and WinForms types that the code calls and that net48,
+// Polyfill and Microsoft.Bcl.Numerics lack. Compiled into DropFlip only; CalvaTo and Tests see it
+// through InternalsVisibleTo. Each member does what its .NET namesake does, in its plainest form.
+using System.ComponentModel;
+
+internal static class Net48Compat
+{
+    extension(float)
+    {
+        public static bool IsFinite(float f) => !float.IsNaN(f) && !float.IsInfinity(f);
+    }
+
+    extension(double)
+    {
+        public static bool IsFinite(double d) => !double.IsNaN(d) && !double.IsInfinity(d);
+    }
+
+    extension(Path)
+    {
+        public static bool IsPathFullyQualified(string path) =>
+            path.Length >= 3 && path[1] == ':' && (path[2] == '\\' || path[2] == '/')
+            || path.StartsWith(@"\\", StringComparison.Ordinal) || path.StartsWith("/", StringComparison.Ordinal);
+    }
+
+    extension(Application)
+    {
+        public static bool SetHighDpiMode(System.Windows.Forms.HighDpiMode mode) => true;
+    }
+}
+
+namespace System.Windows.Forms
+{
+    internal enum HighDpiMode { DpiUnaware, SystemAware, PerMonitor, PerMonitorV2, DpiUnawareGdiScaled }
+
+    internal enum TaskDialogStartupLocation { CenterScreen, CenterOwner }
+
+    internal sealed class TaskDialogIcon
+    {
+        public static readonly TaskDialogIcon Warning = new(SystemIcons.Warning);
+        public static readonly TaskDialogIcon ShieldBlueBar = new(SystemIcons.Shield);
+        internal TaskDialogIcon(Icon icon) => Icon = icon;
+        internal Icon Icon { get; }
+    }
+
+    internal sealed class TaskDialogButton
+    {
+        public static TaskDialogButton OK => new("OK", DialogResult.OK);
+        public static TaskDialogButton Yes => new("Yes", DialogResult.Yes);
+        public static TaskDialogButton No => new("No", DialogResult.No);
+
+        readonly DialogResult? standard;
+        TaskDialogButton(string text, DialogResult standard) { Text = text; this.standard = standard; }
+        public TaskDialogButton(string text, bool enabled = true, bool allowCloseDialog = true) { Text = text; Enabled = enabled; AllowCloseDialog = allowCloseDialog; }
+
+        public string Text { get; set; }
+        public bool Enabled { get; set; } = true;
+        public bool AllowCloseDialog { get; set; } = true;
+        public event EventHandler? Click;
+        internal void PerformClick() => Click?.Invoke(this, EventArgs.Empty);
+
+        // The standard buttons compare equal by their result, as WinForms' do.
+        public override bool Equals(object? obj) => obj is TaskDialogButton b && (standard is null ? ReferenceEquals(this, b) : standard == b.standard);
+        public override int GetHashCode() => standard?.GetHashCode() ?? base.GetHashCode();
+        public static bool operator ==(TaskDialogButton? a, TaskDialogButton? b) => a is null ? b is null : a.Equals(b);
+        public static bool operator !=(TaskDialogButton? a, TaskDialogButton? b) => !(a == b);
+    }
+
+    internal sealed class TaskDialogPage
+    {
+        public string? Caption { get; set; }
+        public string? Heading { get; set; }
+        public string? Text { get; set; }
+        public TaskDialogIcon? Icon { get; set; }
+        public Collection<TaskDialogButton> Buttons { get; } = new();
+        public TaskDialogButton? DefaultButton { get; set; }
+        public bool AllowCancel { get; set; }
+    }
+
+    internal sealed class Collection<T> : List<T> { }
+
+    internal static class TaskDialog
+    {
+        public static TaskDialogButton ShowDialog(TaskDialogPage page, TaskDialogStartupLocation startupLocation = TaskDialogStartupLocation.CenterOwner) =>
+            ShowDialog(null, page, startupLocation);
+
+        // A small modal form with the page's heading, text and buttons; returns the button clicked.
+        // Closing the form without a button gives a Cancel button, as WinForms does.
+        public static TaskDialogButton ShowDialog(IWin32Window? owner, TaskDialogPage page, TaskDialogStartupLocation startupLocation = TaskDialogStartupLocation.CenterOwner)
+        {
+            TaskDialogButton result = new("Cancel");
+            using var form = new Form
+            {
+                Text = page.Caption ?? "", FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false,
+                ShowInTaskbar = false, Width = 460, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
+                StartPosition = owner is null || startupLocation == TaskDialogStartupLocation.CenterScreen ? FormStartPosition.CenterScreen : FormStartPosition.CenterParent,
+            };
+            var layout = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Padding = new Padding(12), MaximumSize = new Size(460, 0) };
+            if (page.Icon is not null) layout.Controls.Add(new PictureBox { Image = page.Icon.Icon.ToBitmap(), SizeMode = PictureBoxSizeMode.AutoSize });
+            if (!string.IsNullOrEmpty(page.Heading)) layout.Controls.Add(new Label { Text = page.Heading, AutoSize = true, MaximumSize = new Size(430, 0), Font = new Font(Control.DefaultFont.FontFamily, 11f, FontStyle.Bold) });
+            if (!string.IsNullOrEmpty(page.Text)) layout.Controls.Add(new Label { Text = page.Text, AutoSize = true, MaximumSize = new Size(430, 0) });
+            var row = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, AutoSize = true };
+            foreach (var button in page.Buttons)
+            {
+                var control = new Button { Text = button.Text, Enabled = button.Enabled, AutoSize = true };
+                control.Click += (_, _) =>
+                {
+                    button.PerformClick();
+                    control.Text = button.Text;
+                    if (!button.AllowCloseDialog) return;
+                    result = button;
+                    form.DialogResult = DialogResult.OK;
+                };
+                row.Controls.Add(control);
+                if (button == page.DefaultButton) form.AcceptButton = control;
+            }
+            layout.Controls.Add(row);
+            form.Controls.Add(layout);
+            if (owner is null) form.ShowDialog(); else form.ShowDialog(owner);
+            return result;
+        }
+    }
+}
