@@ -120,3 +120,30 @@ namespace System.Windows.Forms
         }
     }
 }
+
+// [dropflip-core]: members DropFlip's services call.
+internal static class Net48CompatDropFlipCore
+{
+    extension(Environment)
+    {
+        public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
+    }
+
+    extension(ObjectDisposedException)
+    {
+        public static void ThrowIf(bool condition, object instance)
+        {
+            if (condition) throw new ObjectDisposedException(instance?.GetType().FullName);
+        }
+    }
+
+    extension(nint)
+    {
+        public static nint Zero => IntPtr.Zero;
+    }
+
+    extension(System.Security.Cryptography.IncrementalHash hash)
+    {
+        public void AppendData(ReadOnlySpan<byte> data) => hash.AppendData(data.ToArray());
+    }
+}

@@ -29,9 +29,13 @@ public sealed class PreviewPlayer : IDisposable
     private readonly PreviewSession? sharedSession;
     public int SampleRate => sampleRate;
     public bool ApplyProfileGain { get; set; } = true;
-    public PreviewPlayer(bool noSound = false, PreviewSession? sharedSession = null)
+    /// <summary>
+    /// headless is the same as noSound: silent NOSOUND output. requireOutput keeps the default
+    /// output device even when one of those is set.
+    /// </summary>
+    public PreviewPlayer(bool noSound = false, PreviewSession? sharedSession = null, bool headless = false, bool requireOutput = false)
     {
-        this.noSound = noSound;
+        this.noSound = (noSound || headless) && !requireOutput;
         this.sharedSession = sharedSession;
     }
 

@@ -96,7 +96,7 @@ public sealed class Session
     /// <summary>
     /// A recovery load gets no path, so it follows the unsaved scan flow and counts as dirty.
     /// </summary>
-    public void LoadProfile(string path, bool recovery = false) => Set(Profiles.Load(path), recovery ? null : path);
+    public void LoadProfile(string path, bool recovered = false) => Set(Profiles.Load(path), recovered ? null : path);
     public void Set(CarProfile p, string? path = null)
     {
         Profile = p; SavedPath = path; snapshot = path == null ? "" : Profiles.Serialize(p); Error = null;
@@ -158,7 +158,7 @@ public sealed class Session
     {
         if (Profile == null || !Profile.Events.Contains(e)) throw new InvalidOperationException("No current event.");
         if (role == SoundRole.AutomaticPositional && (!Profile.Geometry.Valid || e.AutomaticStrategy == "None")) throw new InvalidOperationException("No supported wheel strategy or geometry. Keep this event in the normal mix.");
-        if (role == SoundRole.MovingObject && !e.Resolved) throw new InvalidOperationException("Resolve the FMOD event before promoting it to a movable object.");
+        if (role == SoundRole.MovableSpatial && !e.Resolved) throw new InvalidOperationException("Resolve the FMOD event before promoting it to a movable object.");
         e.Role = role; e.UserOverride = true;
         Move(Profile.Events.Any(x => !x.Resolved || x is { Confidence: "Low", IsOverride: false }) ? WorkflowState.LowConfidence : WorkflowState.ProfileValid);
     }

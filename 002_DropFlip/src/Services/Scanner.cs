@@ -21,10 +21,10 @@ public sealed class Scanner
         finally { Gate.Release(); }
     }
 
-    public CarProfile Scan(string input, IProgress<string>? progress = null, CancellationToken cancel = default)
+    public CarProfile Scan(string input, IProgress<string>? progress = null, CancellationToken cancellationToken = default)
     {
         // Each stage checks for cancellation before reporting progress.
-        void Stage(string text) { cancel.ThrowIfCancellationRequested(); progress?.Report(text); Log.Write("scan.stage", text); }
+        void Stage(string text) { cancellationToken.ThrowIfCancellationRequested(); progress?.Report(text); Log.Write("scan.stage", text); }
         Stage("Locating car folder");
         var selected = Path.GetFullPath(input.Trim().Trim('"'));
         // Accepts a file inside the car folder, the car folder itself, or its sfx folder.
@@ -41,7 +41,7 @@ public sealed class Scanner
         var p = new CarProfile { Source = selected, Name = Path.GetFileName(selected), BankBytes = banks.Sum(x => new FileInfo(x).Length) };
         foreach (var bank in banks)
         {
-            cancel.ThrowIfCancellationRequested();
+            cancellationToken.ThrowIfCancellationRequested();
             using var stream = File.OpenRead(bank);
             p.BankFingerprints[Path.GetRelativePath(selected, bank)] = Convert.ToHexString(SHA256.HashData(stream));
         }
@@ -92,7 +92,7 @@ public sealed class Scanner
             var loadedFingerprints = new HashSet<string>(StringComparer.Ordinal);
             foreach (var bankPath in banks)
             {
-                cancel.ThrowIfCancellationRequested();
+                cancellationToken.ThrowIfCancellationRequested();
                 // Fingerprints are keyed by the path relative to the car folder, exactly as at the
                 // hashing step. A second bank with identical bytes is skipped before loading and
                 // only warned about.
@@ -108,7 +108,7 @@ public sealed class Scanner
                 Check(bank.getEventList(out var list), "Read event inventory");
                 foreach (var desc in list)
                 {
-                    cancel.ThrowIfCancellationRequested();
+                    cancellationToken.ThrowIfCancellationRequested();
                     Check(desc.getID(out var guid), "Read event identity");
                     var pathResult = desc.getPath(out var path);
                     // A manifest path overrides the path stored in the bank. The bank path is used
