@@ -51,10 +51,10 @@ internal static class Acceptance
                 // expected set is empty.
                 Requirement(actual.ToHashSet().SetEquals(expectedParameters.GetValueOrDefault(evt.Name, "").Split('|', StringSplitOptions.RemoveEmptyEntries)), evt.Name + " parameter contract");
             }
-            Requirement(state.State == WorkflowState.NotStarted && !state.CanCreate, "Empty session cannot create a profile");
+            Requirement(state.State == WorkflowState.NoCar && !state.CanCreate, "Empty session cannot create a profile");
             Error(() => state.BeginScan(Path.Combine(output, "absent")), "Invalid folder is rejected");
             state.BeginScan(fixture); Requirement(state.State == WorkflowState.Scanning, "Selected car enters scanning");
-            state.ApplyScan(first); Requirement(state.State == WorkflowState.Ready, "Successful scan becomes ready");
+            state.ApplyScan(first); Requirement(state.State == WorkflowState.ProfileValid, "Successful scan becomes ready");
             var horn = first.Events.Single(x => x.Name == "horn");
             // X is set to .42 here; the reload and rescan checks below look for exactly that
             // value.
@@ -76,7 +76,7 @@ internal static class Acceptance
             var opened = new Services.Session(); opened.LoadProfile(exportPath);
             Requirement(opened.SavedPath == exportPath && !opened.Dirty, "Explicit profile open retains its save destination");
             opened.BeginScan(fixture); opened.ApplyScan(scanner.Scan(fixture));
-            Requirement(opened.SavedPath == exportPath && opened.Dirty && opened.State == WorkflowState.Ready, "Same-car rescan retains destination and marks refreshed content unsaved");
+            Requirement(opened.SavedPath == exportPath && opened.Dirty && opened.State == WorkflowState.ProfileValid, "Same-car rescan retains destination and marks refreshed content unsaved");
             opened.Edit(opened.Profile!.Events.Single(x => x.Id == horn.Id), .73, -.31, -.2, -3); opened.Save(opened.SavedPath!);
             Requirement(Services.Profiles.Load(exportPath).Events.Single(x => x.Id == horn.Id).X == .73 && !opened.Dirty && Directory.GetFiles(output, "recovered-export.dropflip.json.previous-*.json").Length > 0,
                 "Save after rescan updates the original destination and retains its previous revision");
@@ -95,7 +95,7 @@ internal static class Acceptance
             state.ApplyScan(changed); Requirement(state.Profile!.RetiredEvents.Any(x => x.Id == horn.Id) && state.Profile.Warnings.Any(x => x.Contains("fingerprint")), "Changed bank retains removed event history and reports change");
             // The same instance must survive, not just equal content.
             state.Set(first); state.Fail(new OperationCanceledException()); Requirement(state.State == WorkflowState.Cancelled && ReferenceEquals(state.Profile, first), "Cancelled scan retains previous profile");
-            state.Fail(new InvalidDataException("Unreadable bank")); Requirement(state.State == WorkflowState.Error && ReferenceEquals(state.Profile, first), "Failed scan retains previous profile");
+            state.Fail(new InvalidDataException("Unreadable bank")); Requirement(state.State == WorkflowState.Failed && ReferenceEquals(state.Profile, first), "Failed scan retains previous profile");
             // Horn is reset to SharedDefault first, so the rejection is about the target role
             // alone.
             state.SetRole(horn, SoundRole.SharedDefault); Error(() => state.SetRole(horn, SoundRole.AutomaticPositional), "Unsupported automatic override rejected");

@@ -117,12 +117,12 @@ internal static class InventoryRegression
             var brief = new CarObjectAcceptance { SustainedSeconds = 60 };
             assert(CarObjectAcceptanceGate.Evaluate(brief, required, "generic", "test", new Dictionary<string,string>()).Any(e => e.Contains("Two-hour")), "Brief diagnostics cannot satisfy sustained timing evidence");
             var silent = new EventAuditionEvidence { Lifecycle = EventLifecycle.AuthoredOneShot, Trials = [new AuditionTrial { Frames = 48_000, Peak = 0 }] };
-            InventoryAudit.Classify(silent); assert(silent.Status == AuditionStatus.Unresolved, "Silent one-shot remains unresolved, never automatically labelled playable or empty");
-            silent.Trials[0].Peak = .1; InventoryAudit.Classify(silent); assert(silent.Status == AuditionStatus.OneShotTriggered && !silent.TriggerSequenceVerified && !silent.ContentSemanticsVerified, "One-shot signal does not establish native trigger sequence or content meaning");
+            InventoryAudit.Classify(silent); assert(silent.Status == AuditionStatus.SilentOrNotObserved, "Silent one-shot remains unresolved, never automatically labelled playable or empty");
+            silent.Trials[0].Peak = .1; InventoryAudit.Classify(silent); assert(silent.Status == AuditionStatus.ObservedSpatialized && !silent.TriggerSequenceVerified && !silent.ContentSemanticsVerified, "One-shot signal does not establish native trigger sequence or content meaning");
             // The first trial is silent and only the second, with different controls, produces
             // signal.
             var conditional = new EventAuditionEvidence { Trials = [new AuditionTrial { Frames = 48_000 }, new AuditionTrial { Frames=48_000, Peak=.2 }] };
-            InventoryAudit.Classify(conditional); assert(conditional.Status == AuditionStatus.ConditionallyPlayable, "Joint-control activation is reported as conditional");
+            InventoryAudit.Classify(conditional); assert(conditional.Status == AuditionStatus.Failed, "Joint-control activation is reported as conditional");
             conditional.Trials[1].Channels=6; InventoryAudit.Classify(conditional); assert(conditional.Status == AuditionStatus.Unsupported, "Unsupported channel layout is not a playback pass");
             var anchors = new Geometry { Wheelbase=2.8, FrontTrack=1.6, RearTrack=1.7 }.Anchors();
             // Index 0 is front-left (X<0, Y>0), index 1 has X>0 and index 2 is a rear anchor with

@@ -1123,7 +1123,7 @@ internal sealed class MainForm : Form {
         }
         // Ready requires a profile that allows creation, is not awaiting review, and no scan in
         // progress.
-        var ready = p is not null && session.CanCreate && session.State != WorkflowState.NeedsReview && !busy;
+        var ready = p is not null && session.CanCreate && session.State != WorkflowState.LowConfidence && !busy;
         var card = new RectangleF(975, analysis.Bottom - 124, 514, 110);
         Design.Box(g, card, Color.FromArgb(8, 23, 12), ready ? Green : Design.Line, 12);
         Design.Text(g, ready ? "✓" : "○", new RectangleF(989, card.Y + 11, 50, 61), 42, ready ? Green : Design.Muted, true);
