@@ -62,7 +62,7 @@ internal sealed class ActivationForm : Form
         {
             AutoSize = false, BackColor = Color.Transparent, ForeColor = Color.IndianRed, Font = Fs("Segoe UI", 12),
             TextAlign = ContentAlignment.MiddleLeft, Bounds = Rs(44, 250, 552, 18),
-            Text = initial.State == LicenseState.Active ? "" : initial.Summary,
+            Text = initial.State == LicenseState.Valid ? "" : initial.Summary,
         };
         // Machine code: bold yellow, read-only + Copy. Positions match the art:
         // value at x=44,y=290,w=196,h=24; Copy at x=246,y=290,w=64,h=24.

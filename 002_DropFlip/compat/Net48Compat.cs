@@ -26,6 +26,34 @@ internal static class Net48Compat
     {
         public static bool SetHighDpiMode(System.Windows.Forms.HighDpiMode mode) => true;
     }
+
+    // [licence] TextBox.PlaceholderText: grey cue text shown while the box is empty and unfocused,
+    // as .NET's TextBox draws it; here a label inside the box (EM_SETCUEBANNER is Windows-only).
+    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, Label> Placeholders = new();
+
+    extension(TextBox box)
+    {
+        public string PlaceholderText
+        {
+            get => Placeholders.TryGetValue(box, out var cue) ? cue.Text : "";
+            set
+            {
+                if (!Placeholders.TryGetValue(box, out var cue))
+                {
+                    cue = new Label { Dock = DockStyle.Fill, ForeColor = SystemColors.GrayText, TextAlign = ContentAlignment.MiddleLeft, Cursor = Cursors.IBeam };
+                    cue.Click += (_, _) => box.Focus();
+                    void Sync(object? s, EventArgs e) => cue.Visible = box.TextLength == 0 && !box.Focused;
+                    box.TextChanged += Sync;
+                    box.GotFocus += Sync;
+                    box.LostFocus += Sync;
+                    box.Controls.Add(cue);
+                    Placeholders.Add(box, cue);
+                }
+                cue.Text = value;
+                cue.Visible = box.TextLength == 0 && !box.Focused;
+            }
+        }
+    }
 }
 
 namespace System.Windows.Forms
