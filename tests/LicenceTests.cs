@@ -1,3 +1,4 @@
+using CalvaTo;
 using CalvaTo.Licensing;
 using CalvaTo.Licensing.Resources;
 
@@ -47,5 +48,57 @@ public class LicenceTests
         Assert.Null(UpdateManifest.Verify(Url(payload) + "." + Url(new byte[64]), out var reason));
         Assert.False(string.IsNullOrEmpty(reason));
         Assert.Null(UpdateManifest.Verify(null, out _));
+    }
+
+    static ActivationForm Dialog() => new(new LicenseStatus(LicenseState.Missing, null, null)) { SaveKey = false, ShowInTaskbar = false };
+
+    [Fact]
+    public void ActivationDialogRefusesAPastedNonKey()
+    {
+        using var f = Dialog();
+        f.TestActivate(f.MachineCodeText);
+        Assert.Contains(f.Controls.OfType<Label>(), l => l.Text.StartsWith("That is your machine code"));
+        f.TestActivate("not-a-key");
+        Assert.Contains(f.Controls.OfType<Label>(), l => l.Text == LicenseVerifier.Verify("not-a-key", f.MachineCodeText).Summary);
+        Assert.NotEqual(DialogResult.OK, f.DialogResult);
+        Assert.False(f.IsDisposed);
+    }
+
+    // The dialog's online path (name typed, key box empty) against CALVATO_API_BASE; returns the text it ends with.
+    static string Online(string apiBase)
+    {
+        var before = Environment.GetEnvironmentVariable("CALVATO_API_BASE");
+        Environment.SetEnvironmentVariable("CALVATO_API_BASE", apiBase);
+        try
+        {
+            string result = "(no answer)";
+            using var f = Dialog();
+            f.Shown += (_, _) => f.TestOnline("Tester", "", r => { result = r; f.Close(); });
+            Application.Run(f);
+            return result;
+        }
+        finally { Environment.SetEnvironmentVariable("CALVATO_API_BASE", before); }
+    }
+
+    static int FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    [Fact]
+    public void OnlineActivationShowsTheServersRefusal()
+    {
+        using var server = new ActivationServer.Server(FreePort());
+        Assert.Equal("Activation refused for machine " + MachineCode.Current() + ": this server issues no licence keys.", Online(server.BaseUrl + "/"));
+    }
+
+    [Fact]
+    public void OnlineActivationWithNothingListeningSaysUnreachable()
+    {
+        Assert.Equal("Could not reach vendor.example. Check your internet and press Activate again.", Online($"http://127.0.0.1:{FreePort()}"));
     }
 }
