@@ -101,4 +101,24 @@ public class LicenceTests
     {
         Assert.Equal("Could not reach vendor.example. Check your internet and press Activate again.", Online($"http://127.0.0.1:{FreePort()}"));
     }
+
+    [Fact]
+    public void TermsRecordLetsTheNextStartSkipTheDialogUntilTheVersionChanges()
+    {
+        var before = File.Exists(TermsGate.RecordPath) ? File.ReadAllText(TermsGate.RecordPath) : null;
+        try
+        {
+            if (before != null) File.Delete(TermsGate.RecordPath);
+            Assert.False(TermsGate.AgreedForThisVersion());
+            TermsGate.Record("app");
+            Assert.True(TermsGate.Ensure());   // agreed: returns without showing the dialog
+            File.WriteAllText(TermsGate.RecordPath, File.ReadAllText(TermsGate.RecordPath).Replace("8.6.2", "8.6.1"));
+            Assert.False(TermsGate.AgreedForThisVersion());
+        }
+        finally
+        {
+            if (before != null) File.WriteAllText(TermsGate.RecordPath, before);
+            else if (File.Exists(TermsGate.RecordPath)) File.Delete(TermsGate.RecordPath);
+        }
+    }
 }
