@@ -121,4 +121,25 @@ public class LicenceTests
             else if (File.Exists(TermsGate.RecordPath)) File.Delete(TermsGate.RecordPath);
         }
     }
+
+    [Fact]
+    public void LicenceGateWithNoKeyShowsTheDialogAndQuitRefuses()
+    {
+        var before = File.Exists(LicenseStore.Path) ? File.ReadAllText(LicenseStore.Path) : null;
+        using var quit = new System.Windows.Forms.Timer { Interval = 200 };
+        bool shown = false;
+        quit.Tick += (_, _) =>
+        {
+            foreach (var f in Application.OpenForms.OfType<ActivationForm>().ToList()) { shown = true; f.DialogResult = DialogResult.Cancel; f.Close(); }
+        };
+        try
+        {
+            if (before != null) File.Delete(LicenseStore.Path);
+            quit.Start();
+            Assert.False(LicenseGate.Ensure());
+            Assert.True(shown);
+            Assert.False(LicenseGate.JustActivated);
+        }
+        finally { if (before != null) File.WriteAllText(LicenseStore.Path, before); }
+    }
 }
