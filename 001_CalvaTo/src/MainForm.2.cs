@@ -344,13 +344,13 @@ sealed partial class MainForm : Form
             {
                 if (o.IsSource) return;                 // carries its own level and delay
                 o.DelayMs = (int)frontDelay.Value;
-                if (o.Location == SpeakerLocation.None) return;
+                if (o.Location == SpeakerLocation.Original) return;
                 o.DefaultMix = SpeakerLocations.Mix(o.Location);
                 o.GainPercent = RowGain(o.Id, o.Location, o.GainPercent, 100);
             }
             void Pair(PhysicalOutputSetting o, int ownLevel)
             {
-                if (o.Location == SpeakerLocation.None) return;
+                if (o.Location == SpeakerLocation.Original) return;
                 o.DefaultMix = SpeakerLocations.Mix(o.Location);
                 o.GainPercent = RowGain(o.Id, o.Location, o.GainPercent, ownLevel);
             }
@@ -363,7 +363,7 @@ sealed partial class MainForm : Form
         {
             // Routing adjustments go to a copy so additionalOutputs keeps the user's values.
             var copy = x.Copy();
-            if (forRouting && copy.Location != SpeakerLocation.None)
+            if (forRouting && copy.Location != SpeakerLocation.Original)
             {
                 copy.DefaultMix = SpeakerLocations.Mix(copy.Location);
                 copy.GainPercent = RowGain(copy.Id, copy.Location, copy.GainPercent, copy.OwnLevel);

@@ -64,7 +64,7 @@ internal sealed partial class MainForm : Form {
             if (captured.UseTap) {
                 try {
                     router.Start(inputSource.Device, targets, (int)latencyBox.Value,
-                        usePatchedMonitor: true);
+                        sourceDelayTap: true);
                     // A successful tap clears the failure count, so the next failure waits 30 s
                     // again.
                     tapFailures = 0;
@@ -79,11 +79,11 @@ internal sealed partial class MainForm : Form {
                     // that.
                     tapRetryAfter = Environment.TickCount64 + (30_000L << Math.Min(tapFailures - 1, 4));
                     sourceDelayNote = SourceDelayPatch.StatusNote(SourceDelayPatch.ActiveMs(source.Device.ID, false), endpoint.Reason);
-                    router.Start(inputSource.Device, targets, (int)latencyBox.Value, usePatchedMonitor: false);
+                    router.Start(inputSource.Device, targets, (int)latencyBox.Value, sourceDelayTap: false);
                 }
             } else {
                 router.Start(inputSource.Device, targets, (int)latencyBox.Value,
-                    usePatchedMonitor: false);
+                    sourceDelayTap: false);
             }
             RuntimeObservation.State("LiteLifecycle", new { action = "start", running = router.IsRunning });
             SetRunning(true);
@@ -382,7 +382,7 @@ internal sealed partial class MainForm : Form {
         }
     }
 
-    private readonly record struct FifthCalibration(string EndpointId, int GainPercent, int DelayMs, bool Muted, bool Enabled, DefaultMixRoute Mix) {
+    private readonly partial record struct FifthCalibration(string EndpointId, int GainPercent, int DelayMs, bool Muted, bool Enabled, DefaultMixRoute Mix) {
         // A disabled fifth output that still has its default gain, no delay and
         // no mute carries no calibration.
         internal static FifthCalibration? From(PhysicalOutputSetting? item, string? device = null, int? delay = null) {

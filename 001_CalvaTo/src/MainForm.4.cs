@@ -6,43 +6,6 @@ namespace CalvaTo;
 
 internal sealed partial class MainForm : Form
 {
-    public MainForm(string? startupProfilePath)
-    {
-        RegisterActionRows();
-        InitializeComponent();
-        Load += (_, _) =>
-        {
-            PerformLayout();
-            ArrangeWindow();
-            RefreshDevices();
-            RestoreAtStart();
-            if (SettingsStore.ReadOnlyRecovery) SetStatus("Settings are unreadable/newer • read-only recovery mode", false);
-            // BeginInvoke queues the mixer to open after this Load handler returns, so it runs
-            // once the remaining startup steps have finished.
-            if (startupProfilePath is not null)
-                BeginInvoke(() => OpenSpatialMixer(startupProfilePath));
-            UpdateSpatialOwnership();
-            spatialOwnershipTimer.Start();
-            sourceDelayTimer.Start();
-        };
-        Resize += (_, _) =>
-        {
-            // While DeferLayoutWhileSizing is on, a drag does not re-arrange on each Resize. The
-            // only exception is a window that has never been arranged; ResizeEnd does the layout
-            // instead.
-            if (!DeferLayoutWhileSizing || (!sizing && !arrangedOnce))
-                ArrangeWindow();
-        };
-        ResizeBegin += (_, _) => { sizing = true; };
-        ResizeEnd += (_, _) =>
-        {
-            sizing = false;
-            if (!DeferLayoutWhileSizing || !arrangedOnce)
-                ArrangeWindow();
-            SizingEnded?.Invoke();
-        };
-    }
-
     private void OnRouterStatus(string status)
     {
         // BeginInvoke throws without a window handle, and router callbacks arrive off the UI

@@ -299,29 +299,29 @@ internal sealed partial class MainForm : Form
 
         Controls.Add(shell);
         Controls.Add(footerPanel);
-        refreshButton.Click += (_, _) => { response.ReadPrimary(); RefreshAll(); };
+        refreshButton.Click += (_, _) => RefreshDevices();
         startButton.Click += (_, _) => ToggleRouter();
-        sourceDelayTimer.Tick += (_, _) => ApplySourceDelayToRouter();
-        // The timer stops itself first so it fires only once per Start. The click test restarts
-        // only if the router is still running and the test is still active when the tick arrives.
-        clickRestart.Tick += (_, _) => { clickRestart.Stop(); if (router.IsRunning && router.ClickTestActive) StartClickTest(); };
+        sourceDelayTimer.Tick += (_, _) => SourceDelayTick();
+        // The timer stops itself first so it fires only once per Start. The click path restarts
+        // only if the router is still running when the tick arrives (it checks the click is on).
+        clickRestart.Tick += (_, _) => { clickRestart.Stop(); if (router.IsRunning) RestartClickPath(); };
         // This is the same one-shot pattern: the tick restarts lite capture only if integrated
         // capture is still usable at that moment.
         liteRestart.Tick += (_, _) => { liteRestart.Stop(); if (IntegratedCaptureUsable) StartIntegratedLite(); };
-        spatialButton.Click += (_, _) => OpenSpatialEngineProof();
+        spatialButton.Click += (_, _) => OpenEngineProof();
         // Handlers are attached only after every saved value above has been loaded into its
         // control, so loading does not fire UpdateLevels once per control; it runs once near the
         // end of the constructor instead.
         fifthLevelSlider.ValueChanged += (_, _) => UpdateLevels();
         fifthMute.CheckedChanged += (_, _) => UpdateLevels();
-        toneButton.Click += (_, _) => TestOutputs();
-        clickButton.Click += (_, _) => ToggleClickTest();
+        toneButton.Click += (_, _) => ToggleDiagnostic(DiagnosticMode.Tone);
+        clickButton.Click += (_, _) => ToggleDiagnostic(DiagnosticMode.Click);
         // The solo contract (founder 2026-10-04): whichever SOLO is checked
         // becomes the only one.
         foreach (var box in new[] { frontSolo, rearLeftSolo, rearRightSolo, verticalSolo, additionalSolo })
             box.CheckedChanged += SoloChanged;
         saveCalibrationButton.Click += (_, _) => SaveCalibration();
-        loadCalibrationButton.Click += (_, _) => RestoreLastCalibration();
+        loadCalibrationButton.Click += (_, _) => LoadCalibration();
         greenThemeBox.CheckedChanged += (_, _) => ApplyTheme();
         yellowThemeBox.CheckedChanged += (_, _) => ApplyTheme();
         uiScaleBox.SelectedIndexChanged += (_, _) => ApplyUiScale();
@@ -333,48 +333,67 @@ internal sealed partial class MainForm : Form
         foreach (var box in new[] { frontLocationBox, rearLeftLocationBox, rearRightLocationBox, underLocationBox, fifthLocationBox })
             box.SelectedIndexChanged += (_, _) => ApplyLocationPolicy();
         frontDelay.ValueChanged += (_, _) => UpdateLevels();
-        sourceBox.SelectedIndexChanged += (_, _) => UpdateFrontRowAvailability();
+        sourceBox.SelectedIndexChanged += (_, _) => { UpdateFrontRowAvailability(); UpdateLevels(); };
         leftBox.SelectedIndexChanged += (_, _) => UpdateLevels();
         rightBox.SelectedIndexChanged += (_, _) => UpdateLevels();
         underseatBox.SelectedIndexChanged += (_, _) => UpdateLevels();
         additionalBox.SelectedIndexChanged += (_, _) => UpdateLevels();
-        // A latency change is pushed to the router immediately, not just recorded in the levels.
-        latencyBox.ValueChanged += (_, _) => { UpdateLevels(); router.SetBufferMilliseconds((int)latencyBox.Value); KeepSession.NoteBuildChoice(); };
+        // A latency change rebuilds a running route at once, not just recorded in the levels.
+        latencyBox.ValueChanged += (_, _) => { UpdateLevels(); LiveRouteChanged(); };
         rearLeftDelay.ValueChanged += (_, _) => UpdateLevels();
         rearRightDelay.ValueChanged += (_, _) => UpdateLevels();
         verticalDelay.ValueChanged += (_, _) => UpdateLevels();
         additionalDelay.ValueChanged += (_, _) => UpdateLevels();
-        spatialOwnershipTimer.Tick += (_, _) => RefreshSpatialOwnership();
-        router.StatusChanged += status => { routerStatus = status; ShowRouterStatus(); };
-        router.Failed += error => { routerStatus = "Stopped: " + error.Message; ShowRouterStatus(); };
-        // Losing an output does more than a plain failure does: it also marks the panel stopped
-        // and shuts the spatial mixer.
-        router.OutputLost += (_, error) =>
-        {
-            routerStatus = "Stopped: " + error.Message;
-            ShowRouterStatus();
-            SetRunning(false);
-            StopSpatialMixer();
-        };
+        spatialOwnershipTimer.Tick += (_, _) => UpdateSpatialOwnership();
+        // The router reports from its capture thread, so these hop to the UI thread.
+        router.StatusChanged += OnRouterStatus;
+        router.Failed += OnRouterFailure;
+        // Losing one output leaves the other speakers playing; the status names the lost one.
+        router.OutputLost += (name, _) => ShowSideStopped(name);
         FormClosing += (_, _) =>
         {
             // The closed state is written before the mixer stops, and the router is disposed last.
             spatialControl.Write(new CalvaTo.Live.SpatialControlState { Closed = true });
             StopSpatialMixer();
-            response.Stop();
             keepAwake?.Dispose();
+            dial?.Dispose();
             router.Dispose();
             (systemMaster as V7SystemMaster)?.Dispose();
         };
         // Devices are listed before the calibration is restored, and the theme and layout are
         // applied after it.
-        Load += (_, _) => { RefreshDevices(); RestoreAtStart(); ApplyTheme(); ArrangeWindow(); RequestPrimaryLayout(); };
+        Load += (_, _) =>
+        {
+            PerformLayout();
+            RefreshDevices();
+            RestoreAtStart();
+            ApplyTheme();
+            ArrangeWindow();
+            RequestPrimaryLayout();
+            // BeginInvoke queues the mixer to open after this Load handler returns, so it runs
+            // once the remaining startup steps have finished.
+            if (startupProfilePath is not null)
+                BeginInvoke(() => OpenSpatialMixer(startupProfilePath));
+            UpdateSpatialOwnership();
+            spatialOwnershipTimer.Start();
+            sourceDelayTimer.Start();
+            if (SettingsStore.ReadOnlyRecovery) SetStatus("Settings are unreadable/newer • read-only recovery mode", false);
+        };
+        // While DeferLayoutWhileSizing is on, a drag does not re-arrange on each size step (see
+        // RequestPrimaryLayout); a window never arranged yet still is.
         SizeChanged += (_, _) => RequestPrimaryLayout();
-        ResizeBegin += (_, _) => sizing = true;
-        // The window is arranged only when the drag ends, not on every SizeChanged during the
-        // drag.
-        ResizeEnd += (_, _) => { sizing = false; ArrangeWindow(); RequestPrimaryLayout(); };
-        Shown += (_, _) => RequestPrimaryLayout();
+        ResizeBegin += (_, _) => { sizing = true; SizingBegin?.Invoke(this, EventArgs.Empty); };
+        // The window is arranged when the drag ends.
+        ResizeEnd += (_, _) =>
+        {
+            sizing = false;
+            if (!DeferLayoutWhileSizing || !arrangedOnce)
+                ArrangeWindow();
+            RequestPrimaryLayout();
+            SizingEnded?.Invoke();
+        };
+        // Start-up is over once the window shows: the safe-speaker arm starts counting from here.
+        Shown += (_, _) => { RequestPrimaryLayout(); SizingBegin?.Invoke(this, EventArgs.Empty); };
 
         ApplyTheme();
         UpdateLevels();
@@ -435,12 +454,12 @@ internal sealed partial class MainForm : Form
         var native = CaptureSourceSetting() is not null;
         return
         [
-            new SpatialRowAssignment(0, locations[0].ToString(), SelectedDeviceId(sourceBox), native ? (int)frontDelay.Value : 0, 1f),
-            new SpatialRowAssignment(1, locations[1].ToString(), SelectedDeviceId(leftBox), 0, 1f),
-            new SpatialRowAssignment(2, locations[2].ToString(), SelectedDeviceId(rightBox), 0, 1f),
-            new SpatialRowAssignment(3, locations[3].ToString(), SelectedDeviceId(underseatBox), 0, 1f),
+            new SpatialRowAssignment(0, locations[0].ToString(), SelectedEndpointId(sourceBox), native ? (int)frontDelay.Value : 0, 1f),
+            new SpatialRowAssignment(1, locations[1].ToString(), SelectedEndpointId(leftBox), 0, 1f),
+            new SpatialRowAssignment(2, locations[2].ToString(), SelectedEndpointId(rightBox), 0, 1f),
+            new SpatialRowAssignment(3, locations[3].ToString(), SelectedEndpointId(underseatBox), 0, 1f),
             new SpatialRowAssignment(4, locations[4].ToString(),
-                fifthMute.Checked ? null : SelectedDeviceId(additionalBox),
+                fifthMute.Checked ? null : SelectedEndpointId(additionalBox),
                 (int)additionalDelay.Value, fifthLevelSlider.Value / 100f)
         ];
     }

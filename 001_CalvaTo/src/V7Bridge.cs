@@ -166,6 +166,55 @@ internal sealed partial class V7Bridge
     private static extern int GetClassName(nint h, StringBuilder s, int n);
 
     /// <summary>
+    /// Puts the page over the form: every control the page mirrors is watched, the cover hides the
+    /// classic screen until the page says it is shown, and the WebView starts. If it cannot start,
+    /// StartAsync falls back to the classic screen.
+    /// </summary>
+    internal V7Bridge(MainForm form, string userDataFolder)
+    {
+        this.form = form;
+        this.userDataFolder = userDataFolder;
+        Web = new WebView2 { Dock = DockStyle.Fill };
+        rowLabels = Field<Label[]>(form, "rowLabels");
+        statusDot = Field<Label>(form, "statusDot");
+        MiniOpacity = 1;
+        tallMiniK = 460 / 660.0;
+        foreach (var name in ControlFields)
+        {
+            controls[name] = Field<Control>(form, name);
+            Watch(controls[name]);
+        }
+        foreach (var name in LabelFields)
+        {
+            labels[name] = Field<Label>(form, name);
+            Watch(labels[name]);
+        }
+        coalesce.Tick += (_, _) => { coalesce.Stop(); Push(false); };
+        poll.Tick += (_, _) => Push(false);
+        coverLimit.Tick += (_, _) => RemoveCover();
+        autoMiniCheck = new System.Windows.Forms.Timer { Interval = 1000 };
+        autoMiniCheck.Tick += (_, _) => CheckAutoMini();
+        autoMiniCheck.Start();
+        hook = new WindowHook { Bridge = this };
+        if (form.IsHandleCreated) hook.AssignHandle(form.Handle);
+        else form.HandleCreated += (_, _) => hook.AssignHandle(form.Handle);
+        cover = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(3, 3, 3) };
+        form.Controls.Add(Web);
+        form.Controls.Add(cover);
+        KeepOnTop();
+        coverLimit.Start();
+        form.ResizeBegin += (_, _) => _ = BeginDragShot();
+        form.Resize += (_, _) => MaybeEnterDragShot();
+        form.SizingEnded += EndDragShot;
+        form.DeferLayoutWhileSizing = true;
+        FitWindow();
+        _ = StartAsync();
+    }
+
+    /// <summary>SetMini keeps the full-size bounds exactly while the mini player is on.</summary>
+    internal bool MiniOn => fullBounds.HasValue;
+
+    /// <summary>
     /// Throws MissingFieldException when the field is missing, null or of another type. FieldValue
     /// returns null instead.
     /// </summary>

@@ -1,7 +1,5 @@
-using CalvaTo.Components;
 using CalvaTo.Live;
 using CalvaTo.Spatial;
-using CalvaTo.UI;
 using NAudio.CoreAudioApi;
 using System.Text.Json;
 
@@ -135,7 +133,7 @@ internal sealed partial class MainForm : Form
     {
         SpatialRoute[]? resolvedRoutes = null;
         MMDevice?[]? routeDevices = null;
-        if (CurrentLocations().Any(x => x != SpeakerLocation.Unassigned))
+        if (CurrentLocations().Any(x => x != SpeakerLocation.Original))
         {
             try
             {
@@ -261,71 +259,27 @@ internal sealed partial class MainForm : Form
         var left = balanceSlider.Value > 0 ? (100 - balanceSlider.Value) / 100f : 1f;
         var right = balanceSlider.Value < 0 ? (100 + balanceSlider.Value) / 100f : 1f;
         var vertical = verticalVolumeSlider.Value / 100f;
-        var locations = CurrentLocations();
         bool frontRouted = CaptureSourceSetting() is not null;
-        var knob = routed * ShakerKnob() / 100f;
-        // Shaker and monitor IDs, and assigned locations that do not use the stereo base row, keep
-        // the given gain. All others take the level DefaultRouteMixer computes for their location.
-        float IfAudible(string id, SpeakerLocation loc, DefaultMixRoute fb, float gain) =>
-            id is "shaker" or "monitor" or "chair-monitor"
-            || (loc != SpeakerLocation.Unassigned && !UsesStereoBaseRow(loc))
-                ? gain : DefaultRouteMixer.Compute(fb with { Profile = loc }, rearScale, knob).OutputLevel;
-        float frontGain = IfAudible("front-stereo", frontRouted ? locations[0] : 0, DefaultMixRoute.Stereo,
-            frontRouted && locations[0] != SpeakerLocation.Unassigned
-                          ? routed * RowGain("front-stereo", locations[0], 100, 100) / 100f
-                          : frontRouted ? routed : MasterSourceGain());
-        // The front delay applies only when a capture source routes the front; otherwise it is 0
-        // ms.
-        int frontDelayMs = frontRouted ? (int)frontDelay.Value : 0;
-        float leftGain = IfAudible("rear-left", locations[1], DefaultMixRoute.Left,
-            locations[1] == SpeakerLocation.Unassigned
-                ? routed * rearScale * left
-                : routed * RowGain("rear-left", locations[1], 0, 100) / 100f);
-        float rightGain = IfAudible("rear-right", locations[2], DefaultMixRoute.Right,
-            locations[2] == SpeakerLocation.Unassigned
-                ? routed * rearScale * right
-                : routed * RowGain("rear-right", locations[2], 0, 100) / 100f);
-        float underGain = IfAudible("under", locations[3], DefaultMixRoute.Mono,
-            locations[3] == SpeakerLocation.Unassigned
-                ? routed * vertical
-                : routed * RowGain("under", locations[3], 0, 100) / 100f);
-        var simple = SimpleMixOption is { } simpleOption
-            ? new DiagnosticTarget(simpleOption.Device, DiagnosticSide.Both,
-                routed * Math.Clamp(simpleMixSlider.Value, 0, 100) / 100f)
-            : null;
-        // A simple mix option replaces every other target, at the routed gain times the slider
-        // clamped to 0–100.
-        if (simple is not null)
-            return [simple];
-        // Empty boxes give null entries, which are removed when the result is built.
-        DiagnosticTarget?[] core =
-        [
-            sourceBox.SelectedItem is AudioEndpoint front
-                ? PerSide(new(front.Device, DiagnosticSide.Both, frontGain, frontDelayMs),
-                          frontRouted ? locations[0] : SpeakerLocation.Unassigned)
-                : null,
-            leftBox.SelectedItem is AudioEndpoint la
-                ? PerSide(new(la.Device, DiagnosticSide.Both, leftGain, (int)rearLeftDelay.Value), locations[1])
-                : null,
-            rightBox.SelectedItem is AudioEndpoint rb
-                ? PerSide(new(rb.Device, DiagnosticSide.Both, rightGain, (int)rearRightDelay.Value), locations[2])
-                : null,
-            underseatBox.SelectedItem is AudioEndpoint ub
-                ? PerSide(new(ub.Device, DiagnosticSide.Both, underGain, (int)verticalDelay.Value), locations[3])
-                : null
-        ];
-        DiagnosticTarget? DiagForRoute(PhysicalOutputSetting x)
+        // The routing layout already holds each row's location law, own level and shaker
+        // treatment. The Source plays at the master source gain; a row left at its own place
+        // keeps V6's rear, balance and vertical law.
+        var targets = new List<DiagnosticTarget>();
+        foreach (var x in CurrentSpeakerLayout(forRouting: true))
         {
-            // Outputs with no resolved destination are dropped. Their gain uses the rear volume.
-            var dest = SpatialOutputCore.Resolve(x.Id, UsesStereoBaseRow, out var fb);
-            if (dest is null) return null;
-            float gain = DefaultRouteMixer.Compute(
-                fb with { Profile = dest.Value }, rearVolumeSlider.Value / 100f).OutputLevel;
-            return new(x.Device!, DiagnosticSide.Both, gain, x.DelayMs);
+            // Disabled or muted outputs (a muted shaker among them) get no tone.
+            if (!x.Enabled || x.Muted || FindEndpoint(x) is not { } endpoint) continue;
+            float gain = x.IsSource ? MasterSourceGain()
+                : x.Location != SpeakerLocation.Original || ShakerRule.Treated(x, frontRouted) ? routed * x.GainPercent / 100f
+                : x.Id switch
+                {
+                    "rear-left" => routed * rearScale * left,
+                    "rear-right" => routed * rearScale * right,
+                    "under" => routed * vertical,
+                    _ => routed * x.GainPercent / 100f
+                };
+            targets.Add(PerSide(new DiagnosticTarget(endpoint.Device, DiagnosticSide.Both, gain, x.DelayMs), x.Location));
         }
-        // Disabled or muted additional outputs get no tone.
-        var extras = additionalOutputs.Where(x => x.Enabled && !x.Muted).Select(DiagForRoute).Where(x => x is not null);
-        return [.. core.Where(t => t is not null), .. extras.Cast<DiagnosticTarget>()];
+        return [.. targets];
     }
 
     private DiagnosticTarget PerSide(DiagnosticTarget target, SpeakerLocation location)
@@ -452,7 +406,7 @@ internal sealed partial class MainForm : Form
                         {
                             try
                             {
-                                router.Start(input.Device, targets, (int)latencyBox.Value, synchronizedSlave: true);
+                                router.Start(input.Device, targets, (int)latencyBox.Value, sourceDelayTap: true);
                                 tapStarted = true;
                             }
                             catch (Exception tapEx)
@@ -474,7 +428,7 @@ internal sealed partial class MainForm : Form
             }
             // Then the click itself, at the master source gain.
             diagnosticPlayer = new OutputDiagnosticPlayer(
-                [new(input.Device, DiagnosticSide.Both, MasterSourceGain())],
+                [new DiagnosticTarget(input.Device, DiagnosticSide.Both, MasterSourceGain())],
                 DiagnosticMode.Click, (int)latencyBox.Value);
             diagnosticPlayer.Start();
             clickButton.Text = "STOP CLICK";
@@ -508,7 +462,7 @@ internal sealed partial class MainForm : Form
             // The text after "solo:" is the role. An unknown role clears the current solo, so the
             // click covers all outputs.
             case var s when s.StartsWith("solo:"):
-                var box = CheckBoxForRole(s[5..]);
+                var box = SoloFor(s[5..]);
                 if (box is null) // no matching role: all outputs
                 {
                     if (selectedSolo is not null)
