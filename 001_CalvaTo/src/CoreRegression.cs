@@ -93,11 +93,11 @@ internal static class CoreRegression
                 Check(liveControl.IsActive, "Core detects actual Spatial output ownership", lines);
                 Check(liveControl.TryPublish(calibration) && ownership.TryRead(out var propagatedCalibration) && propagatedCalibration == calibration, "Core calibration and individual delays propagate through the live session channel", lines);
                 var active = coreMain.VerifySpatialOwnershipForTest();
-                Check(active.Active && !active.Enabled && active.Action == "SPATIAL AUDIO ACTIVE" && active.ToolTip.Contains("SPATIAL AUDIO ACTIVE"), "Core disables wired stereo and visibly reports Spatial ownership", lines);
+                Check(active.Active && !active.Enabled && active.Button == "SPATIAL AUDIO ACTIVE" && active.Status.Contains("SPATIAL AUDIO ACTIVE"), "Core disables wired stereo and visibly reports Spatial ownership", lines);
             }
             Check(!liveControl.IsActive, "standalone wired stereo becomes available when Spatial releases outputs", lines);
             var restored = coreMain.VerifySpatialOwnershipForTest();
-            Check(!restored.Active && restored.Enabled && restored.Action == "START WIRED STEREO", "Core automatically restores the standalone stereo control after Spatial releases outputs", lines);
+            Check(!restored.Active && restored.Enabled && restored.Button == "START WIRED STEREO", "Core automatically restores the standalone stereo control after Spatial releases outputs", lines);
 
             string assettoIni = Path.Combine(directory, "assetto-audio.ini");
             // MASTER=0 is the muted case: the session must leave it alone and write no backup.
@@ -143,7 +143,7 @@ internal static class CoreRegression
             Check(fullyMuted.CoexistenceInvariant && fullyMuted.CalvaToOwned.Length == 5 && fullyMuted.AssettoOwned.Length == 4 && fullyMuted.AssettoOwned.Contains("wheel") && fullyMuted.AssettoOwned.Contains("bodywork"), "muting every Movable object leaves Automatic-without-playback and Shared/Default ownership with Assetto", lines);
 
             // A null device is passed; only the gain and delay carried by the target are checked.
-            var addedTarget = new DiagnosticTarget(null!, DiagnosticSide.AdditionalRear, 0.61f, 77);
+            var addedTarget = new DiagnosticTarget(null!, DiagnosticSide.Both, 0.61f, 77);
             Check(addedTarget.Gain == 0.61f && addedTarget.DelayMs == 77, "added output tone/click contract carries independent calibration", lines);
             using (var manager = new OutputLayoutForm(reloaded, [], 20, true))
             {

@@ -293,9 +293,9 @@ namespace CalvaTo
             // zip in memory.
             using var r = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
             r.EnsureSuccessStatusCode();
-            await using var src = await r.Content.ReadAsStreamAsync(ct);
+            using var src = await r.Content.ReadAsStreamAsync(ct);
             // File.Create truncates a .part left by an earlier interrupted download.
-            await using var dst = File.Create(path);
+            using var dst = File.Create(path);
             await src.CopyToAsync(dst, ct);
         }
 

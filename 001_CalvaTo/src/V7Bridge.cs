@@ -133,7 +133,7 @@ internal sealed partial class V7Bridge
     private (string Device, bool Muted) sdFor;
 
     [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")]
-    private static extern nint GetWindowLongPtr(nint h, int i);
+    private static extern IntPtr GetWindowLongPtr(nint h, int i);
 
     [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
     private static extern nint SetWindowLongPtr(nint h, int i, nint v);
@@ -1778,7 +1778,7 @@ internal sealed partial class V7Bridge
                     // reshaped. A result of 1 tells Windows the rectangle was changed.
                     base.WndProc(ref m);
                     bridge.KeepMiniShape(m.LParam, m.WParam.ToInt32());
-                    m.Result = 1;
+                    m.Result = (nint)1;
                     return;
                 }
             }
@@ -1789,7 +1789,7 @@ internal sealed partial class V7Bridge
                 {
                     // 3 is MA_NOACTIVATE: the click still reaches the window but does not activate
                     // it.
-                    m.Result = 3;
+                    m.Result = (nint)3;
                     return;
                 }
                 // WM_WINDOWPOSCHANGING: add SWP_NOACTIVATE to WINDOWPOS.flags.

@@ -289,7 +289,7 @@ internal static class V81EngineTest
             // After the first application the knob follows Windows' level (90). The safe cap is
             // not applied again in this form.
             Check("...only once: a later rebind (another source) is left at Windows' level", F<TrackBar>(form, "masterVolumeSlider").Value == 90 && Math.Abs(windows90.Scalar - 0.90f) < 1e-6, $"knob {F<TrackBar>(form, "masterVolumeSlider").Value}");
-            manager.Bind(null);
+            manager.Bind((IEndpointVolume?)null);
         }
 
         // - A Windows volume already lower than 50 is kept; the knob follows it.
@@ -302,7 +302,7 @@ internal static class V81EngineTest
             Call(form, "ApplySafeStartMaster");
             Check("first run with a quiet Windows volume (30 %): never raised",
                 F<TrackBar>(form, "masterVolumeSlider").Value == 30 && Math.Abs(windows30.Scalar - 0.30f) < 1e-6, $"knob {F<TrackBar>(form, "masterVolumeSlider").Value}");
-            form.SystemMasterForTest!.Bind(null);
+            form.SystemMasterForTest!.Bind((IEndpointVolume?)null);
         }
 
         // - Saved settings still load exactly as saved (no safe cap), and Windows' volume is left alone.
@@ -325,7 +325,7 @@ internal static class V81EngineTest
             Call(form, "ApplySafeStartMaster");
             Check("saved settings with the system master: Windows' 85 % is left alone (no cap after the first run)",
                 F<TrackBar>(form, "masterVolumeSlider").Value == 85 && Math.Abs(windows85.Scalar - 0.85f) < 1e-6, "");
-            form.SystemMasterForTest!.Bind(null);
+            form.SystemMasterForTest!.Bind((IEndpointVolume?)null);
         }
     }
 

@@ -109,7 +109,7 @@ internal static class V851Test
                     Assert("the Master knob can be turned while the link is dead (no error)", thrown == null, thrown?.Message ?? "");
 
                     // Release the handle before the settings window is disposed.
-                    settings.SystemMasterForTest.Bind(null);
+                    settings.SystemMasterForTest.Bind((IEndpointVolume?)null);
                 }
             }
 
@@ -288,7 +288,7 @@ internal static class V851Test
                 using var capture = new SourceDelayTapCapture(source.Name);
 
                 source.WriteRamp(2400);
-                if (mode == "relock") source.Relock(48_000);
+                if (mode == "relock") source.Relock(48_000, 2);
                 if (mode == "format") source.Relock(44_100, 2);
 
                 var got = new List<float>();
@@ -589,7 +589,7 @@ internal static class V851Test
                             $"knob {slider}, Windows {late.Scalar:0.00}");
 
                     // Release the handle before the form is disposed.
-                    form.SystemMasterForTest.Bind(null);
+                    form.SystemMasterForTest.Bind((IEndpointVolume?)null);
                 }
             }
 

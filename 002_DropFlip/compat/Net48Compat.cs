@@ -26,6 +26,26 @@ internal static class Net48Compat
     {
         public static bool SetHighDpiMode(System.Windows.Forms.HighDpiMode mode) => true;
     }
+
+    // [mainform] Environment.TickCount64: milliseconds since start-up as a long, from the
+    // monotonic Stopwatch clock.
+    extension(Environment)
+    {
+        public static long TickCount64 => (long)(System.Diagnostics.Stopwatch.GetTimestamp() * 1000.0 / System.Diagnostics.Stopwatch.Frequency);
+    }
+
+    // [mainform] IncrementalHash.GetCurrentHash: net48 cannot read the running digest without
+    // ending it, so the digest is taken and fed back in as the start of the next one; each later
+    // digest still covers every byte appended so far.
+    extension(System.Security.Cryptography.IncrementalHash hash)
+    {
+        public byte[] GetCurrentHash()
+        {
+            var digest = hash.GetHashAndReset();
+            hash.AppendData(digest);
+            return digest;
+        }
+    }
 }
 
 namespace System.Windows.Forms
