@@ -108,7 +108,7 @@ internal sealed class AudioRouter : IDisposable
             foreach (var output in outputs)
             {
                 output.Setting.Balance = (int)balanceBias;
-                if (output.Setting.Location != OutputLocation.NotInMusicLayout)
+                if (output.Setting.Location != SpeakerLocation.Original)
                     // Location identity stays visible even when the user has moved the
                     // output to Mono or a different endpoint: it still follows its row.
                     output.Setting.GainPercent = SpeakerLocations.RowGainPercent(
@@ -142,7 +142,7 @@ internal sealed class AudioRouter : IDisposable
                 setting.OwnLevel = Math.Clamp(levelPercent, 0, 100);
                 // Outputs outside the music layout use their own level directly; the others
                 // combine it with the current rear, balance and vertical levels.
-                setting.GainPercent = setting.Location == OutputLocation.NotInMusicLayout
+                setting.GainPercent = setting.Location == SpeakerLocation.Original
                     ? setting.OwnLevel
                     : SpeakerLocations.RowGainPercent(setting.Id, setting.Location,
                         rearLevel, (int)balanceBias, verticalLevel, setting.OwnLevel);

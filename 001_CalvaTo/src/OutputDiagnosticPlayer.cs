@@ -162,7 +162,7 @@ internal sealed class OutputDiagnosticPlayer : IDisposable
                 if (remainingDelayFrames-- <= 0)
                 {
                     var within = frame % sampleRate;
-                    var value = mode == DiagnosticMode.Sine
+                    var value = mode == DiagnosticMode.Tone
                         ? (float)(Math.Sin(2 * Math.PI * 440 * frame / sampleRate) * 0.12)
                         : within < sampleRate * ClickSeconds ? ClickSample(within, sampleRate) : 0;
                     if (side is DiagnosticSide.Left or DiagnosticSide.Both) buffer[offset + i * channels] = value * left;

@@ -50,7 +50,7 @@ sealed partial class ProcessLoopbackCapture : IWaveIn
             {
                 // COM is initialized on the worker thread itself, because Activate and the capture
                 // calls run there.
-                Marshal.ThrowExceptionForHR(CoInitializeEx(0, 0));
+                Marshal.ThrowExceptionForHR(CoInitializeEx(IntPtr.Zero, 0));
                 using var client = Activate(processId).GetAwaiter().GetResult();
                 client.Initialize(CoreAudio.AudioClientShareMode.Shared, CoreAudio.AudioClientStreamFlags.AutoConvertPcm | CoreAudio.AudioClientStreamFlags.Loopback | CoreAudio.AudioClientStreamFlags.EventCallback, 0, 0, WaveFormat, Guid.Empty);
                 using var evt = new AutoResetEvent(false);

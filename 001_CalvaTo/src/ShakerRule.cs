@@ -41,9 +41,9 @@ internal static class ShakerRule
 	/// lower position while the Source is muted.</summary>
 	internal static bool IsShaker(PhysicalOutputSetting s, bool mutedSource)
 		=> s.Id == FifthId
-			? s.Location == SpeakerLocation.Underseat || (!mutedSource && s.Location == SpeakerLocation.Lower)
+			? s.Location == SpeakerLocation.Original || (!mutedSource && s.Location == SpeakerLocation.Lower)
 			: mutedSource && s.Id == UnderId
-				&& (s.Location == SpeakerLocation.Underseat || s.Location == SpeakerLocation.Lower);
+				&& (s.Location == SpeakerLocation.Original || s.Location == SpeakerLocation.Lower);
 
 	/// <summary>Would the engine actually treat output <paramref name="s"/> as
 	/// the bass shaker? Only when it is the shaker and the legacy shaker path

@@ -65,7 +65,7 @@ internal sealed class SpeakerKeepAwake : IDisposable
     /// Marks players already released, so Release runs once even when Stop inside it raises
     /// PlaybackStopped again.
     /// </summary>
-    private readonly System.Runtime.CompilerServices.ConditionalWeakTable<IWavePlayer, object> released = [];
+    private readonly System.Runtime.CompilerServices.ConditionalWeakTable<IWavePlayer, object> released = new();
     private static readonly object Marker = new();
     internal Action<string>? Log;
 

@@ -81,7 +81,7 @@ internal static class SpeakerLocations
         var result = new SpeakerLocation[count];
         // Missing or invalid entries keep default(SpeakerLocation), and entries beyond count are
         // ignored.
-        var values = (text ?? "").Split(',', StringSplitOptions.TrimEntries);
+        var values = (text ?? "").Split(',').Select(v => v.Trim()).ToArray();
         for (int i = 0; i < count && i < values.Length; i++)
             if (Enum.TryParse(values[i], out SpeakerLocation value) && Enum.IsDefined(value)) result[i] = value;
         return result;

@@ -192,8 +192,8 @@ internal sealed class SurroundChannelInspector : IDisposable
         // output.
         sample = Math.Clamp(sample, -1f, 1f);
         int bits = BitConverter.SingleToInt32Bits(sample);
-        bool includeLeft = side is AuditionSide.LeftOnly or AuditionSide.Both;
-        bool includeRight = side is AuditionSide.RightOnly or AuditionSide.Both;
+        bool includeLeft = side is AuditionSide.Left or AuditionSide.Both;
+        bool includeRight = side is AuditionSide.Right or AuditionSide.Both;
         if (includeLeft)
             BinaryPrimitives.WriteInt32LittleEndian(target.AsSpan(offset, 4), bits);
         if (includeRight)

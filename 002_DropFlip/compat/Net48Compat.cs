@@ -140,3 +140,17 @@ namespace System.Windows.Forms
         }
     }
 }
+
+// [devices] Volatile.Read(in int): net48 has only the ref overload.
+internal static class Net48CompatDevices
+{
+    extension(System.Threading.Volatile)
+    {
+        public static int Read(in int location)
+        {
+            var value = location;
+            System.Threading.Interlocked.MemoryBarrier();
+            return value;
+        }
+    }
+}
