@@ -38,6 +38,7 @@ internal sealed class AudioRouter : IDisposable
     internal static int EndpointVolumeAccesses;
     internal Action<long, long, byte[], int, WaveFormat>? TimingProbe;
     internal static bool LegacyDriftTrim;
+    internal const string Version = V7Shell.AppVersion;
 
     private const double HoldSettleMs = 500d;
     private const double HoldSmoothingMs = 500d;

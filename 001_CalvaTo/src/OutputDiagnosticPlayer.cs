@@ -3,7 +3,8 @@ using NAudio.Wave;
 
 namespace CalvaTo;
 
-internal sealed record DiagnosticTarget(MMDevice Device, DiagnosticSide Side, float Gain = 1, int DelayMs = 0, float? RightGain = null);
+internal sealed record DiagnosticTarget(MMDevice Device, DiagnosticSide Side, float Gain = 1, int DelayMs = 0, float? RightGain = null,
+    SpeakerLocation Location = SpeakerLocation.Original);
 
 internal sealed class OutputDiagnosticPlayer : IDisposable
 {
@@ -97,6 +98,16 @@ internal sealed class OutputDiagnosticPlayer : IDisposable
 
     internal int ReadForTest(int index, float[] buffer)
         => signals[index].Read(buffer, 0, buffer.Length);
+
+    /// <summary>The first signal's left channel for the next <paramref name="frames"/> frames.</summary>
+    internal float[] ReadForTest(int frames)
+    {
+        var audio = new float[frames * 2];
+        signals[0].Read(audio, 0, audio.Length);
+        return audio.Where((_, i) => i % 2 == 0).ToArray();
+    }
+
+    internal bool Playing => outputs.Count > 0 && outputs.All(o => o.PlaybackState == PlaybackState.Playing);
 
     public void Dispose()
     {

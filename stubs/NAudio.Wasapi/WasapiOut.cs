@@ -102,14 +102,16 @@ namespace NAudio.Wave
                 int rate = endpoint.Rate;
                 int period = Math.Max(1, Math.Min(rate / 100, rate * latencyMilliseconds / 2000));
                 long ahead = (long)rate * latencyMilliseconds / 1000;
-                long position = endpoint.Now + ahead;
+                // Writes fall on the endpoint's period grid, as a device asks for one period at a time.
+                long Start(long now) => (now + ahead + period - 1) / period * period;
+                long position = Start(endpoint.Now);
                 var reader = new Reader(src, format, rate);
                 while (state != PlaybackState.Stopped)
                 {
                     long now = endpoint.Now;
-                    if (state == PlaybackState.Paused) { position = now + ahead; Thread.Sleep(2); continue; }
+                    if (state == PlaybackState.Paused) { position = Start(now); Thread.Sleep(2); continue; }
                     // A thread held up past its deadline loses that audio rather than writing into the past.
-                    if (position < now) position = now + ahead;
+                    if (position < now) position = Start(now);
                     long free = now + ahead - position;
                     if (free < period) { Thread.Sleep(1); continue; }
                     int frames = (int)(free / period * period);
