@@ -26,7 +26,7 @@ public static class SourcePathGuard {
 	/// Every file under root, recursively: path relative to root → SHA-256.
 	/// </summary>
 	public static Dictionary<string, string> Snapshot(string root) =>
-		Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories).ToDictionary(f => Path.GetRelativePath(root, f), Hash, StringComparer.OrdinalIgnoreCase);
+		Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories).ToDictionary(f => Path.GetRelativePath(root, f), Hash);
 
 	/// <summary>
 	/// Added, removed and changed entries as sorted lines; empty when nothing changed.
