@@ -13,7 +13,8 @@
 // GUID and whose pitch and level follow its game-controlled parameters; one-shots decay over their
 // length and then stop) and passes it through its channel group's DSP chain, tail to head, where
 // DSP read callbacks see it. The fader at the head applies the instance volume. NOSOUND output
-// mixes the same way; no output device is opened either way.
+// mixes the same way; no output device is opened either way. 3D attributes are kept but not
+// rendered: there is no panning or distance attenuation.
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text.Json;
