@@ -27,13 +27,6 @@ internal static class Net48Compat
         public static bool SetHighDpiMode(System.Windows.Forms.HighDpiMode mode) => true;
     }
 
-    // [mainform] Environment.TickCount64: milliseconds since start-up as a long, from the
-    // monotonic Stopwatch clock.
-    extension(Environment)
-    {
-        public static long TickCount64 => (long)(System.Diagnostics.Stopwatch.GetTimestamp() * 1000.0 / System.Diagnostics.Stopwatch.Frequency);
-    }
-
     // [mainform] IncrementalHash.GetCurrentHash: net48 cannot read the running digest without
     // ending it, so the digest is taken and fed back in as the start of the next one; each later
     // digest still covers every byte appended so far.
@@ -44,6 +37,34 @@ internal static class Net48Compat
             var digest = hash.GetHashAndReset();
             hash.AppendData(digest);
             return digest;
+        }
+    }
+
+    // [licence] TextBox.PlaceholderText: grey cue text shown while the box is empty and unfocused,
+    // as .NET's TextBox draws it; here a label inside the box (EM_SETCUEBANNER is Windows-only).
+    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, Label> Placeholders = new();
+
+    extension(TextBox box)
+    {
+        public string PlaceholderText
+        {
+            get => Placeholders.TryGetValue(box, out var cue) ? cue.Text : "";
+            set
+            {
+                if (!Placeholders.TryGetValue(box, out var cue))
+                {
+                    cue = new Label { Dock = DockStyle.Fill, ForeColor = SystemColors.GrayText, TextAlign = ContentAlignment.MiddleLeft, Cursor = Cursors.IBeam };
+                    cue.Click += (_, _) => box.Focus();
+                    void Sync(object? s, EventArgs e) => cue.Visible = box.TextLength == 0 && !box.Focused;
+                    box.TextChanged += Sync;
+                    box.GotFocus += Sync;
+                    box.LostFocus += Sync;
+                    box.Controls.Add(cue);
+                    Placeholders.Add(box, cue);
+                }
+                cue.Text = value;
+                cue.Visible = box.TextLength == 0 && !box.Focused;
+            }
         }
     }
 }
@@ -152,5 +173,32 @@ internal static class Net48CompatDevices
             System.Threading.Interlocked.MemoryBarrier();
             return value;
         }
+    }
+}
+
+// [dropflip-core]: members DropFlip's services call.
+internal static class Net48CompatDropFlipCore
+{
+    extension(Environment)
+    {
+        public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
+    }
+
+    extension(ObjectDisposedException)
+    {
+        public static void ThrowIf(bool condition, object instance)
+        {
+            if (condition) throw new ObjectDisposedException(instance?.GetType().FullName);
+        }
+    }
+
+    extension(nint)
+    {
+        public static nint Zero => IntPtr.Zero;
+    }
+
+    extension(System.Security.Cryptography.IncrementalHash hash)
+    {
+        public void AppendData(ReadOnlySpan<byte> data) => hash.AppendData(data.ToArray());
     }
 }
