@@ -73,11 +73,22 @@ public class LicenceTests
         {
             string result = "(no answer)";
             using var f = Dialog();
-            f.Shown += (_, _) => f.TestOnline("Tester", "", r => { result = r; f.Close(); });
+            f.Shown += (_, _) =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new DialogContext(f));
+                f.TestOnline("Tester", "", r => { result = r; f.Close(); });
+            };
             Application.Run(f);
             return result;
         }
         finally { Environment.SetEnvironmentVariable("CALVATO_API_BASE", before); }
+    }
+
+    // Mono's WindowsFormsSynchronizationContext posts every continuation to the first thread in the process that
+    // used WinForms (maybe another test's); this one posts to the dialog's own thread, as the program's one UI thread.
+    sealed class DialogContext(Control dialog) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => dialog.BeginInvoke(d, state);
     }
 
     static int FreePort()
