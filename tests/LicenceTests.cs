@@ -4,7 +4,12 @@ using CalvaTo.Licensing.Resources;
 
 namespace Tests;
 
+// Mono's text layout (pango) crashes when two threads lay out WinForms text at once, so the dialogs run alone.
+[CollectionDefinition("Licence dialogs", DisableParallelization = true)]
+public class LicenceDialogs { }
+
 // The licence check that the normal start rests on, and the signed update notice.
+[Collection("Licence dialogs")]
 public class LicenceTests
 {
     static string Url(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
