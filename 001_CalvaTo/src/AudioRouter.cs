@@ -81,6 +81,7 @@ internal sealed class AudioRouter : IDisposable
             }
         }
     }
+    internal const string Version = V7Shell.AppVersion;
     internal int StartCount { get; private set; }
 
     /// <summary>Applies control/output gains live: master and rear on the private stream

@@ -2,6 +2,8 @@ namespace CalvaTo;
 
 static class Program
 {
+    internal const string AppVersion = V7Shell.AppVersion;
+
     /// <summary>
     /// Windows Forms and the COM components it hosts need a single-threaded apartment on the main
     /// thread.
@@ -444,7 +446,7 @@ static class Program
         // A true result ends the process with 0 before the terms, licence or any form, so the
         // swapped-in build starts on the next launch. The version string must match the one given
         // to UpdateService below.
-        if (updateOn && UpdateService.TryApplyStaged("8.6.2")) return 0;
+        if (updateOn && UpdateService.TryApplyStaged(AppVersion)) return 0;
         // The terms gate runs first; declining exits cleanly without offering a trial.
         if (!args.Any(x => x.Equals("--no-license", StringComparison.OrdinalIgnoreCase))
             && !TermsGate.Ensure())
@@ -464,7 +466,7 @@ static class Program
         {
             // ExitApp closes the window through BeginInvoke, so it can be called from any thread.
             // Closing the window ends Application.Run and reaches the cleanup below.
-            UpdateService.Current = new UpdateService("8.6.2") { ExitApp = () => mainForm.BeginInvoke(new Action(mainForm.Close)) };
+            UpdateService.Current = new UpdateService(AppVersion) { ExitApp = () => mainForm.BeginInvoke(new Action(mainForm.Close)) };
             UpdateService.Current.Start();
         }
         // --classic skips the shell and everything it enables, including keep-awake, which has no

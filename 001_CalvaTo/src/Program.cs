@@ -131,7 +131,7 @@ static class CoexistenceAcceptance
         var layout = SpeakerLayouts.FromSettings(settings);
         // Non-front rows get the mix and gain computed from their location and the saved levels,
         // so the test does not use the values stored in the rows.
-        foreach (var row in layout.Where(x => x.Location != SpeakerLocation.Front))
+        foreach (var row in layout.Where(x => x.Location != SpeakerLocation.Original))
         {
             row.DefaultMix = SpeakerLocations.Mix(row.Location);
             row.GainPercent = SpeakerLocations.GainPercent(row.Location, settings.RearLevel, settings.RearBalance,
@@ -377,7 +377,7 @@ static class CoexistenceAcceptance
         var settings = SettingsStore.LoadFrom(settingsPath);
         using var devices = new MMDeviceEnumerator();
         var layout = SpeakerLayouts.FromSettings(settings);
-        foreach (var row in layout.Where(x => x.Location != SpeakerLocation.Front))
+        foreach (var row in layout.Where(x => x.Location != SpeakerLocation.Original))
         {
             row.DefaultMix = SpeakerLocations.Mix(row.Location);
             row.GainPercent = SpeakerLocations.GainPercent(row.Location, settings.RearLevel, settings.RearBalance,
@@ -761,7 +761,7 @@ static class CoexistenceAcceptance
         var settings = SettingsStore.LoadFrom(settingsPath);
         using var devices = new MMDeviceEnumerator();
         var layout = SpeakerLayouts.FromSettings(settings);
-        foreach (var row in layout.Where(x => x.Location != SpeakerLocation.Front))
+        foreach (var row in layout.Where(x => x.Location != SpeakerLocation.Original))
         {
             row.DefaultMix = SpeakerLocations.Mix(row.Location);
             row.GainPercent = SpeakerLocations.GainPercent(row.Location, settings.RearLevel, settings.RearBalance,
@@ -1247,7 +1247,7 @@ static class CoexistenceAcceptance
         var settings = SettingsStore.LoadFrom(settingsPath);
         using var devices = new MMDeviceEnumerator();
         var layout = SpeakerLayouts.FromSettings(settings);
-        foreach (var row in layout.Where(x => x.Location != SpeakerLocation.Front))
+        foreach (var row in layout.Where(x => x.Location != SpeakerLocation.Original))
         {
             row.DefaultMix = SpeakerLocations.Mix(row.Location);
             row.GainPercent = SpeakerLocations.GainPercent(row.Location, settings.RearLevel, settings.RearBalance,
@@ -1540,7 +1540,7 @@ static class CoexistenceAcceptance
         var settings = SettingsStore.LoadFrom(settingsPath);
         using var devices = new MMDeviceEnumerator();
         var layout = SpeakerLayouts.FromSettings(settings);
-        foreach (var row in layout.Where(x => x.Location != SpeakerLocation.Front))
+        foreach (var row in layout.Where(x => x.Location != SpeakerLocation.Original))
         {
             row.DefaultMix = SpeakerLocations.Mix(row.Location);
             row.GainPercent = SpeakerLocations.GainPercent(row.Location, settings.RearLevel, settings.RearBalance,
@@ -1752,7 +1752,7 @@ static class CoexistenceAcceptance
         var settings = SettingsStore.LoadFrom(settingsPath);
         using var devices = new MMDeviceEnumerator();
         var layout = SpeakerLayouts.FromSettings(settings);
-        foreach (var row in layout.Where(x => x.Location != SpeakerLocation.Front))
+        foreach (var row in layout.Where(x => x.Location != SpeakerLocation.Original))
         {
             row.DefaultMix = SpeakerLocations.Mix(row.Location);
             row.GainPercent = SpeakerLocations.GainPercent(row.Location, settings.RearLevel, settings.RearBalance,

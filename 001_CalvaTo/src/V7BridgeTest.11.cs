@@ -15,11 +15,7 @@ namespace CalvaTo;
 internal sealed partial class V7BridgeTest {
     private async Task Live() {
         Section("Live levels: a level change never stops or restarts anything (V6's real code on silent stand-in devices)");
-        AudioRouter.CaptureFactory = (device, rate) => {
-            var silent = new SilentCapture(device.FriendlyName, rate);
-            captures.Add(silent);
-            return silent;
-        };
+        AudioRouter.CaptureFactory = NewSilentCapture;
         AudioRouter.OutputFactory = (_, _) => new SilentOutput();
         OutputDiagnosticPlayer.OutputFactory = (_, _) => new SilentOutput();
         // Counts are taken here so the final check sees only opens made during this section.
@@ -47,15 +43,15 @@ internal sealed partial class V7BridgeTest {
             }
             else {
                 // This uses the FirstOrDefault overload with a default of -1, because index 0 is a
-                // valid match. The cast requires every capture item to be an AudioEndpoint.
-                int loop = Enumerable.Range(0, capture.Items.Count).FirstOrDefault(i => ((AudioEndpoint)capture.Items[i]!).Device.ID == BlockBridge.LoopbackId, -1);
+                // valid match. The loopback capture is the "NONE" item.
+                int loop = Enumerable.Range(0, capture.Items.Count).FirstOrDefault(i => capture.Items[i] is string s && s == "NONE", -1);
                 if (loop >= 0) {
                     capture.SelectedIndex = loop;
                 }
                 for (int i = 0; i < rows.Length; i++) {
                     ComboBox boxRef = F<ComboBox>(rows[i]);
-                    // Rows beyond the number of listed devices get Idx with null.
-                    boxRef.SelectedIndex = Idx(boxRef, i < endpoints.Count ? endpoints[i] : null);
+                    // Rows beyond the number of listed devices get IndexOf with null.
+                    boxRef.SelectedIndex = IndexOf(boxRef, i < endpoints.Count ? endpoints[i] : null);
                 }
                 location.SelectedIndex = 0;
                 fifthMute.Checked = false;
@@ -71,14 +67,14 @@ internal sealed partial class V7BridgeTest {
                 await PageClick("#start");
                 // The count must rise by exactly one, so a double start from one click fails.
                 bool started = await Until(() => Router.StartCount > starts, 3000) && Router.StartCount == starts + 1
-                    && await UntilAsync(async () => await PageEval("runningState.textContent") == "Running", 3000);
+                    && await UntilAsync(async () => await JsVal<string>("runningState.textContent") == "Running", 3000);
                 Check("Wired stereo started by the page through V6's own handler (silent stand-ins)", started,
                     $"running {Router.IsRunning}");
 
                 SilentCapture? opened = captures.LastOrDefault();
                 int startCount = Router.StartCount;
                 opened?.Feed(0.5f, 0.25f, 4800);
-                string[] routed = Router.GainsForTest().Select(x => x.Output).ToArray();
+                string[] routed = Router.GainsForTest().Select(x => x.Id).ToArray();
                 Note("routed outputs: " + string.Join(", ", routed));
 
                 var changes = new[] { ("masterVolumeSlider", 37), ("rearVolumeSlider", 55), ("balanceSlider", -40), ("verticalVolumeSlider", 25), ("fifthLevelSlider", 30) };
@@ -88,7 +84,7 @@ internal sealed partial class V7BridgeTest {
                         var g = Router.GainsForTest();
                         // The center gain is compared only when a center output is routed.
                         // Otherwise only the meters appearing is required.
-                        return BoardMeters().Count > 0 && (!routed.Contains("center") || g.FirstOrDefault(x => x.Output == "center") is { Item2: var m } && m == V7.MasterGain(value));
+                        return g.Count > 0 && (!routed.Contains("center") || g.FirstOrDefault(x => x.Id == "center") is { Item2: var m } && m == value / 100f);
                     }, 3000);
                     bool levels = settled;
                     opened?.Feed(0.5f, 0.25f, 2400);
@@ -134,22 +130,22 @@ internal sealed partial class V7BridgeTest {
                 // outside Minimum..Maximum.
                 int target = (int)Math.Min(savedDelay.Maximum, savedDelayValue + 7);
                 savedDelay.Value = target;
-                bool applied = await Until(() => Router.DelaysForTest().Any(d => d.Stage == "rear-left" && d.Ms == target), 3000);
+                bool applied = await Until(() => Router.DelaysForTest().Any(d => d.Id == "rear-left" && d.Milliseconds == target), 3000);
                 Check("Wired stereo: a delay change applies live (rear-left delay stage = new value), router NOT restarted", applied && Router.StartCount == startCount && Router.IsRunning && captures.LastOrDefault() == opened,
-                    $"starts {Router.StartCount - startCount}, delays {string.Join(",", Router.DelaysForTest().Select(d => $"{d.Stage}={d.Ms}"))}");
+                    $"starts {Router.StartCount - startCount}, delays {string.Join(",", Router.DelaysForTest().Select(d => $"{d.Id}={d.Milliseconds}"))}");
 
                 // The delay is restored and confirmed while routing still runs, before the page
                 // stops it.
                 savedDelay.Value = savedDelayValue;
-                await Until(() => Router.DelaysForTest().Any(d => d.Stage == "rear-left" && d.Ms == (int)savedDelayValue), 3000);
+                await Until(() => Router.DelaysForTest().Any(d => d.Id == "rear-left" && d.Milliseconds == (int)savedDelayValue), 3000);
                 await PageClick("#start");
-                bool stopped = await Until(() => !Router.IsRunning, 3000) && await UntilAsync(async () => await PageEval("stateBadge.textContent") == "OFF", 3000);
+                bool stopped = await Until(() => !Router.IsRunning, 3000) && await UntilAsync(async () => await JsVal<string>("stateBadge.textContent") == "OFF", 3000);
                 Check("Wired stereo stopped by the page", stopped, "");
 
                 int sourceStarts = OutputDiagnosticPlayer.StartCount;
                 await PageClick("#tone");
                 bool toned = await Until(() => Diag is not null && Diag.Playing, 3000) && OutputDiagnosticPlayer.StartCount == sourceStarts + 1
-                    && await UntilAsync(async () => await PageEval("toneButton.textContent") == "STOP TONE", 3000);
+                    && await UntilAsync(async () => await JsVal<string>("toneButton.textContent") == "STOP TONE", 3000);
                 Check("tone started by the page through V6's own handler (silent stand-ins)", toned, "");
 
                 OutputDiagnosticPlayer? toneBefore = Diag;
@@ -160,7 +156,7 @@ internal sealed partial class V7BridgeTest {
                         var g = Diag?.GainsForTest();
                         // The expected source level is built from the form's current slider
                         // values, so it settles only once the page value has reached the form.
-                        return g is { Count: > 0 } && g[0] is var c && Math.Abs(c.Source - V7.DiagnosticSourceLevel * V7.MasterGain(F<TrackBar>("masterVolumeSlider").Value) * F<TrackBar>("verticalVolumeSlider").Value / 100f) < 0.0001f;
+                        return g is { Count: > 0 } && g[0] is var c && Math.Abs(c.LeftTarget - F<TrackBar>("masterVolumeSlider").Value / 100f) < 0.0001f;
                     }, 3000);
                     Check($"tone: {field} -> {value}: tone keeps playing, NOT stopped or restarted (same player, no new start)",
                         settled && Diag == toneBefore && OutputDiagnosticPlayer.StartCount == sourceStarts + 1 && F<Button>("toneButton").Text == "STOP TONE",
@@ -190,7 +186,7 @@ internal sealed partial class V7BridgeTest {
                 int right = Array.IndexOf(SpeakerLocations.All, SpeakerLocation.RearStereoPair);
                 await PageClick("#tone");
                 await Until(() => Diag?.Playing == true, 3000);
-                F<ComboBox>("rightBox").SelectedIndex = Idx(F<ComboBox>("rightBox"), null);
+                F<ComboBox>("rightBox").SelectedIndex = IndexOf(F<ComboBox>("rightBox"), null);
                 location.SelectedIndex = right;
                 F<TrackBar>("balanceSlider").Value = -40;
                 await PageClick("#tone");
@@ -212,14 +208,14 @@ internal sealed partial class V7BridgeTest {
                     gains is not null && index >= 0 && Math.Abs(gains[index].Item1 - gains[index].Item2 * 0.5f) < 0.0001f && OutputDiagnosticPlayer.StartCount == tonesBefore + 3,
                     gains is null || index < 0 ? "?" : $"left {gains[index].Item1:0.000}, right {gains[index].Item2:0.000}");
                 await PageClick("#tone");
-                bool tonesStopped = await Until(() => Diag is null && !Router.IsRunning, 3000) && await UntilAsync(async () => await PageEval("stateBadge.textContent") == "OFF", 3000);
+                bool tonesStopped = await Until(() => Diag is null && !Router.IsRunning, 3000) && await UntilAsync(async () => await JsVal<string>("stateBadge.textContent") == "OFF", 3000);
                 Check("tone stopped by the page", tonesStopped, "");
 
                 location.SelectedIndex = 0;
                 F<TrackBar>("balanceSlider").Value = 0;
                 // The right row goes back to the third device when one exists, as set at the
                 // start.
-                F<ComboBox>("rightBox").SelectedIndex = Idx(F<ComboBox>("rightBox"), endpoints.Count > 2 ? endpoints[2] : null);
+                F<ComboBox>("rightBox").SelectedIndex = IndexOf(F<ComboBox>("rightBox"), endpoints.Count > 2 ? endpoints[2] : null);
                 await Task.Delay(200);
 
                 int clickPlayers = OutputDiagnosticPlayer.StartCount;
@@ -242,7 +238,7 @@ internal sealed partial class V7BridgeTest {
 
                 // The click delay fast path: 8 steps of 1 ms from the page must reach the
                 // running Lite path without restarting the click or the Lite path.
-                if (Router.DelaysForTest().Any(d => d.Stage == "rear-left")) {
+                if (Router.DelaysForTest().Any(d => d.Id == "rear-left")) {
                     int d0 = (int)savedDelay.Value;
                     var fast = Stopwatch.StartNew();
                     for (int step = 1; step <= 8; step++) {
@@ -251,7 +247,7 @@ internal sealed partial class V7BridgeTest {
                         // which makes queued restarts visible.
                         await Task.Delay(40);
                     }
-                    bool all = await Until(() => Router.DelaysForTest().Any(d => d.Stage == "rear-left" && d.Ms == d0 + 8), 3000);
+                    bool all = await Until(() => Router.DelaysForTest().Any(d => d.Id == "rear-left" && d.Milliseconds == d0 + 8), 3000);
                     Check($"click: 8 fast delay steps from the page reach the running Lite path (rear left {d0} -> {d0 + 8} ms in {fast.ElapsedMilliseconds} ms); click and Lite NOT restarted",
                         all && (int)savedDelay.Value == d0 + 8 && Diag == click && OutputDiagnosticPlayer.StartCount == clickPlayers + 1 && Router.StartCount == clickRouterStarts && Router.IsRunning,
                         $"V6 {savedDelay.Value}, click starts {OutputDiagnosticPlayer.StartCount - clickPlayers}, Lite starts {Router.StartCount - clickRouterStarts}");

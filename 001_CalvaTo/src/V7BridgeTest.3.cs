@@ -26,7 +26,7 @@ sealed partial class V7BridgeTest
         Check("founder marks present (Megapony, The Shush, The Quiet Line); no skin radios", marksOk, "");
 
         await PageClick(".etchmark .mk.sh");
-        bool shush = await anu("sh", "blackchrome", true, "torrinor-crest-gold.png");
+        bool shush = await FounderShown("sh", "blackchrome", true, "torrinor-crest-gold.png");
         // The paint check runs only if anu passed, so the first failure is the one reported.
         if (shush) shush = await JsVal<int>("document.querySelectorAll('canvas.pnt').length") > 0;
         Check("The Shush: black chrome, paint on, gold TORRINOR shield, only The Shush lit", shush, "");
@@ -38,7 +38,7 @@ sealed partial class V7BridgeTest
         Check("The Shush saved in page local storage (fw7.founder)", await JsVal<string?>("localStorage.getItem('fw7.founder')") == "sh", "");
 
         await PageClick(".etchmark .mk.ql");
-        bool quiet = await anu("ql", "gold", false, "torrinor-mono-black.png");
+        bool quiet = await FounderShown("ql", "gold", false, "torrinor-mono-black.png");
         if (quiet) quiet = await JsVal<bool>("[...document.querySelectorAll('style')].some(s=>s.textContent.includes('frame-gold.png'))");
         Check("The Quiet Line: gold skin, no paint, TORRINOR monogram, only The Quiet Line lit", quiet, "");
         Check("The Quiet Line saved in page local storage (fw7.founder)", await JsVal<string?>("localStorage.getItem('fw7.founder')") == "ql", "");
@@ -51,13 +51,13 @@ sealed partial class V7BridgeTest
         // The wait keeps the poll from reading the document that is being replaced.
         await Task.Delay(800);
         Check("after reload: page re-renders from V6", await UntilAsync(async () => await JsVal<int>("document.querySelectorAll('#row0 .dd.dev option').length") > 0, 8000), "");
-        Check("after reload: The Quiet Line remembered (gold, no paint, mark lit)", await anu("ql", "gold", false, "torrinor-mono-black.png"), "");
+        Check("after reload: The Quiet Line remembered (gold, no paint, mark lit)", await FounderShown("ql", "gold", false, "torrinor-mono-black.png"), "");
         Check("after reload: V6 values still shown (master)", await UntilAsync(async () => await DomText("#masterV") == F<Label>("masterVolumeValue").Text, 3000), "");
         Check("after reload: Positional switch off and its card hidden (page-only state, not remembered)",
             !await DomHas("#spatial", "on") && await JsVal<bool>("document.getElementById('spCard').hidden"), "");
         await PageClick(".etchmark .mk.mp");
         Check("Megapony (default) restored: black chrome, no paint, TORRINOR monogram, saved",
-            await anu("mp", "blackchrome", false, "torrinor-mono-black.png") && await JsVal<string?>("localStorage.getItem('fw7.founder')") == "mp", "");
+            await FounderShown("mp", "blackchrome", false, "torrinor-mono-black.png") && await JsVal<string?>("localStorage.getItem('fw7.founder')") == "mp", "");
         // Index 1 is treated as the V6 default scale.
         Check("V6 theme radios and UI scale untouched by V7 (V6 defaults kept)", F<ComboBox>("uiScaleBox").SelectedIndex == 1, "");
 
@@ -232,7 +232,7 @@ sealed partial class V7BridgeTest
 
     // Checks that the given page parts lie inside the panel without overlapping each other,
     // and that the panel fits in the window.
-    async Task<(bool Ok, string Msg)> LayoutSound(string[] parts)
+    async Task<(bool Ok, string Msg)> LayoutSound(params string[] parts)
     {
         // Selectors go in as JSON literals, so quotes in them still give valid script.
         string js = "(()=>{const P=" + JsonSerializer.Serialize(parts) + ",win=document.getElementById('win').getBoundingClientRect(),out=[];" +

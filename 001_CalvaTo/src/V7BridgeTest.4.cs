@@ -37,7 +37,7 @@ internal sealed partial class V7BridgeTest
             await SetClient((int)(1350 * k), (int)(1265 * k));
             var tall = await LayoutSound(PanelParts);
             Check("tall layout (1350 x 1265 window): tall layout kept, no overlaps, nothing clipped",
-                  !await Layout("wide") && tall.ok, tall.detail);
+                  !await Layout("wide") && tall.Ok, tall.Msg);
             await Shot("v7-tall-1350x1265.png");
 
             // ---------- widescreen, picked WITHOUT JS from real ClientSizes ----------
@@ -50,7 +50,7 @@ internal sealed partial class V7BridgeTest
                 // the panel counts as too small.
                 double scale = await JsVal<double>("new DOMMatrix(getComputedStyle(document.getElementById('win')).transform).a");
                 Check($"{w} x {h - 48} window: widescreen layout, no overlaps, nothing clipped, scale {scale:0.00}",
-                      await Layout("wide") && wide.ok && scale > 0.3, wide.detail);
+                      await Layout("wide") && wide.Ok && scale > 0.3, wide.Msg);
                 await Shot($"v7-wide-{w}x{h - 48}.png");
             }
 
@@ -126,7 +126,7 @@ internal sealed partial class V7BridgeTest
                 "['.rows','.etchmark','.advgrp','.meterrow','.leftcol'].every(s=>{const e=document.querySelector(s);"
               + "return getComputedStyle(e).display==='none'||e.getBoundingClientRect().width===0})");
             Check("mini player shows only the knobs, MUTE, the two sliders, Wired stereo and the status lamp; no overlaps, nothing clipped",
-                  mini.ok && miniNice, mini.detail);
+                  mini.Ok && miniNice, mini.Msg);
             await Shot("v7-mini.png");
 
             master.Value = 50;
@@ -184,7 +184,7 @@ internal sealed partial class V7BridgeTest
 
             var wMini = await LayoutSound(".head", ".dc.lg", ".grp:has(#under)", ".grp:has(#fr)", ".wsgrp", ".foot");
             Check("8.1 mini 16:9: Master, Wired stereo (bottom left), both sliders with meters, header and footer: no overlaps, nothing clipped",
-                  wMini.ok, wMini.detail);
+                  wMini.Ok, wMini.Msg);
             await Shot("v81-mini-16x9.png");
 
             // On the 16:9 bar the folded drawer must shorten the WINDOW.  The button still toggles.
@@ -195,7 +195,7 @@ internal sealed partial class V7BridgeTest
             await Task.Delay(400);
             var bar = await LayoutSound(".minibtn", "#fwdraw", "#fwop", ".hmaster", ".word");
             Check("8.1 mini 16:9: drawer folds to the strip; strip controls all inside it",
-                  fold16 && bar.ok, $"{form.ClientSize.Width}x{form.ClientSize.Height}; {bar.detail}");
+                  fold16 && bar.Ok, $"{form.ClientSize.Width}x{form.ClientSize.Height}; {bar.Msg}");
             await PageClick("#fwdraw");
             // The window must come back within 0.03 of 16:9 (1.778), not just grow taller.
             bool unfold16 = await Until(() => Math.Abs(form.ClientSize.Width / (double)form.ClientSize.Height - 16.0 / 9.0) < 0.03);
@@ -238,7 +238,7 @@ internal sealed partial class V7BridgeTest
             // The strip is TEXT, not canvas: it must carry Master's live level beside the VOL legend.
             var sLay = await LayoutSound(".minibtn", "#fwdraw", "#fwop", ".hmaster", ".word");
             Check("8.1 mini 4:3: folded strip controls all inside it (nothing clipped)",
-                  sLay.ok, sLay.detail);
+                  sLay.Ok, sLay.Msg);
             Check("8.1 mini: folded strip shows VOL beside Master's level",
                   strip.Contains("VOL") && strip.Contains(master.Value + "%"), strip.Replace("\n", " "));
             await Shot("v81-mini-drawer.png");

@@ -12,27 +12,27 @@ internal sealed partial class V7BridgeTest
     {
         internal async Task<bool> SpatialOffAndCardHidden()
         {
-            if (await dmu.DomHas("#spatial", "on")) return false;
-            if (!await dmu.JsVal<bool>("document.getElementById('spCard').hidden")) return false;
+            if (await owner.DomHas("#spatial", "on")) return false;
+            if (!await owner.JsVal<bool>("document.getElementById('spCard').hidden")) return false;
             return true;
         }
 
         internal async Task<bool> StartOn()
         {
-            if (!await dmu.DomHas("#start", "on")) return false;
+            if (!await owner.DomHas("#start", "on")) return false;
             return true;
         }
 
         internal async Task<bool> StoppedAndNotLive()
         {
-            if (await dmu.DomHas("#start", "on")) return false;
+            if (await owner.DomHas("#start", "on")) return false;
             // Any status text other than exactly "Stopped" fails.
-            if (await dmu.DomText("#statusText") == "Stopped") return !await dmu.DomHas("#status", "live");
+            if (await owner.DomText("#statusText") == "Stopped") return !await owner.DomHas("#status", "live");
             return false;
         }
 
         internal bool HandlerChanged((string, string) b) =>
-            !Equals(Events(dmu.F<Button>(b.Item2))[ClickKey], originals[b.Item2]);
+            !Equals(Events(owner.F<Button>(b.Item2))[ClickKey], originals[b.Item2]);
     }
 
     private sealed class ClickRecorder
@@ -53,15 +53,23 @@ internal sealed partial class V7BridgeTest
 
         internal async Task<bool> IsOn()
         {
-            if (!await scope.dmu.DomHas(dom, "on")) return false;
+            if (!await scope.owner.DomHas(dom, "on")) return false;
             return true;
         }
 
         internal async Task<bool> IsOff()
         {
-            if (await scope.dmu.DomHas(dom, "on")) return false;
+            if (await scope.owner.DomHas(dom, "on")) return false;
             return true;
         }
+    }
+
+    // Drives the V6 file dialog titled title: types path into its file-name box and confirms it.
+    // The dialog is expected while this runs, so the watchdog does not report it.
+    Task<string> DriveFileDialog(string title, string path)
+    {
+        expectedDialogs = [title];
+        return new FileDialogDriver { title = title, path = path, test = this }.RunAsync();
     }
 
     private sealed class FileDialogDriver
@@ -69,7 +77,7 @@ internal sealed partial class V7BridgeTest
         public string title;
         public string path;
         public V7BridgeTest test;
-        public Func<(nint w, string title, string cls), bool> isDialog;
+        public Func<(nint H, string Title, string Cls), bool> isDialog;
 
         internal async Task<string> RunAsync()
         {
@@ -89,8 +97,8 @@ internal sealed partial class V7BridgeTest
                     var own = OwnWindows();
                     // The default matcher is stored into isDialog on first use, so later
                     // iterations reuse it; "#32770" is the standard Windows dialog class.
-                    var dlg = own.FirstOrDefault(isDialog ??= w => w.title == title && w.cls == "#32770");
-                    if (dlg.w != IntPtr.Zero)
+                    var dlg = own.FirstOrDefault(isDialog ??= w => w.Title == title && w.Cls == "#32770");
+                    if (dlg.H != IntPtr.Zero)
                     {
                         // Building the OpenFileDialog's nested file-name box can
                         // beat the window match by a frame: bail early and the
@@ -100,13 +108,13 @@ internal sealed partial class V7BridgeTest
                         while (edit == IntPtr.Zero && Environment.TickCount64 < findEnd)
                         {
                             await Task.Delay(250);
-                            edit = FileNameBox(dlg.w);
+                            edit = FileNameBox(dlg.H);
                         }
                         if (edit == IntPtr.Zero)
                         {
                             // Captured before WM_CLOSE, while the dialog's controls still exist.
-                            var tree = Tree(dlg.w);
-                            PostMessage(dlg.w, WM_CLOSE, default, default);
+                            var tree = Tree(dlg.H);
+                            PostMessage(dlg.H, WM_CLOSE, default, default);
                             return "file-name box not found; dialog closed. Controls: " + tree;
                         }
                         // SendMessage clears the box synchronously, so the posted characters that
@@ -120,8 +128,8 @@ internal sealed partial class V7BridgeTest
                         // stops at the first one that does.
                         Action[] confirms =
                         [
-                            () => PostMessage(GetDlgItem(dlg.w, 1), BM_CLICK, default, default),
-                            () => PostMessage(dlg.w, WM_COMMAND, 1, default),
+                            () => PostMessage(GetDlgItem(dlg.H, 1), BM_CLICK, default, default),
+                            () => PostMessage(dlg.H, WM_COMMAND, 1, default),
                             // Real Enter straight to the edit control.
                             () => { PostMessage(edit, WM_KEYDOWN, 13, default); PostMessage(edit, WM_KEYUP, 13, default); },
                         ];
@@ -129,10 +137,10 @@ internal sealed partial class V7BridgeTest
                         {
                             act();
                             var gone = Environment.TickCount64 + 1500;
-                            while (Environment.TickCount64 < gone && OwnWindows().Any(w => w.w == dlg.w)) await Task.Delay(100);
-                            if (!OwnWindows().Any(w => w.w == dlg.w)) break;
+                            while (Environment.TickCount64 < gone && OwnWindows().Any(w => w.H == dlg.H)) await Task.Delay(100);
+                            if (!OwnWindows().Any(w => w.H == dlg.H)) break;
                         }
-                        return OwnWindows().Any(w => w.w == dlg.w) ? "dialog did not close" : "ok";
+                        return OwnWindows().Any(w => w.H == dlg.H) ? "dialog did not close" : "ok";
                     }
                     await Task.Delay(100);
                 }

@@ -188,9 +188,9 @@ sealed partial class V7BridgeTest
             await SaveLoadRefresh();
             await RearStereo();
             await MutedSource();
-            await AudioWiring();
+            await Wiring();
             LevelRampMaths();
-            await LiveLevels();
+            await Live();
             await ReleasedValueWins();
 
             // ----- SPATIAL + WINDOWS -----

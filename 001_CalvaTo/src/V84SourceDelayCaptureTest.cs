@@ -96,7 +96,7 @@ static class V84SourceDelayCaptureTest
 
         // Observe returns true only after a differing capture has held for settleMs since it was
         // first seen. For example, 30000 plus 1500 fires at 31500 but not at 31000.
-        var w = new SourceDelayChangeWatch(settleMs: 1500);
+        var w = new SourceDelayChangeWatch(debounceMs: 1500);
         // baseline = what the stream is built with; nothing applied yet = no restart asked even far in the future
         Ok("nothing applied (Wired Stereo off): never asks for a restart", !w.Observe(tapA, 0) && !w.Observe(tapA, 5000));
         w.Apply(endpointA);
@@ -177,7 +177,7 @@ static class V84SourceDelayCaptureTest
                 // JsonDocument is disposable. The using releases its pooled buffers when the block
                 // ends.
                 using var doc = JsonDocument.Parse("{\"op\":\"sourceDelay\",\"value\":0}");
-                var r = V7Bridge.HandleSourceDelay(doc.RootElement, Dev, false, window: null);
+                var r = V7Bridge.HandleSourceDelay(doc.RootElement, Dev, false, owner: null);
                 Ok("V8.5 delay 0, no patch: entering 0 is Off and writes nothing",
                     r == V7Bridge.SourceDelayResult.Off);
                 Ok($"V8.5 delay 0: the patch's registry key is never written (writes: {writes}; no 12 ms default)", writes == 0);
@@ -197,22 +197,22 @@ static class V84SourceDelayCaptureTest
             // argument.
             SourceDelayCapture.ReadPatch = _ => patch;
             SourceDelayCapture.ReadTap = () => { tapLooks++; return tapNow; };
-            Ok("Current: Muted Source -> Endpoint, no text", SourceDelayCapture.Current("tv", muted: true) == new SourceDelaySelection(SourceDelayCaptureKind.Endpoint, ""));
-            Ok("Current: patch not on this Source -> Endpoint, no text", SourceDelayCapture.Current("tv", muted: false) == new SourceDelaySelection(SourceDelayCaptureKind.Endpoint, ""));
+            Ok("Current: Muted Source -> Endpoint, no text", SourceDelayCapture.Current("tv", mutedSourceOn: true) == new SourceDelaySelection(SourceDelayCaptureKind.Endpoint, ""));
+            Ok("Current: patch not on this Source -> Endpoint, no text", SourceDelayCapture.Current("tv", mutedSourceOn: false) == new SourceDelaySelection(SourceDelayCaptureKind.Endpoint, ""));
             patch = (true, 0);
-            Ok("Current: patch on Source at 0 ms -> Endpoint, no text", SourceDelayCapture.Current("tv", muted: false) == new SourceDelaySelection(SourceDelayCaptureKind.Endpoint, ""));
+            Ok("Current: patch on Source at 0 ms -> Endpoint, no text", SourceDelayCapture.Current("tv", mutedSourceOn: false) == new SourceDelaySelection(SourceDelayCaptureKind.Endpoint, ""));
             // ReadTap is not called while the delay is off. The checks at the muted, not-on-Source
             // and 0 ms steps all leave the counter at 0.
             Ok($"Current: with the delay off the tap is not even looked at (looks: {tapLooks})", tapLooks == 0);
             patch = (true, 25);
-            var live = SourceDelayCapture.Current("tv", muted: false);
+            var live = SourceDelayCapture.Current("tv", mutedSourceOn: false);
             Ok("Current: 25 ms, tap alive -> Tap with the tap's format", live.Kind == SourceDelayCaptureKind.Tap && live.TapRate == 48000 && live.TapChannels == 2);
             tapNow = (SourceDelayTapState.Missing, 0, 0);
             Ok("Current: 25 ms, no tap -> Endpoint + needs updating",
-                SourceDelayCapture.Current("tv", muted: false) == new SourceDelaySelection(SourceDelayCaptureKind.Endpoint, "Source Delay: the patch needs updating, so the extra speakers are late with the TV"));
+                SourceDelayCapture.Current("tv", mutedSourceOn: false) == new SourceDelaySelection(SourceDelayCaptureKind.Endpoint, "Source Delay: the patch needs updating, so the extra speakers are late with the TV"));
             tapNow = (SourceDelayTapState.Stopped, 48000, 2);
             Ok("Current: 25 ms, tap stopped -> Endpoint + not running",
-                SourceDelayCapture.Current("tv", muted: false) == new SourceDelaySelection(SourceDelayCaptureKind.Endpoint, "Source Delay: the patch is not running, so the extra speakers are late with the TV"));
+                SourceDelayCapture.Current("tv", mutedSourceOn: false) == new SourceDelaySelection(SourceDelayCaptureKind.Endpoint, "Source Delay: the patch is not running, so the extra speakers are late with the TV"));
             // the live tap read (the seam the restarting watch calls): a name that does not exist reads Missing
             SourceDelayCapture.ResetSeams(); SourceDelayTap.Name = $@"Local\CalvaToSdCaptureTest-{Environment.ProcessId}-none";
             // The name just set carries this process id and a "-none" suffix, so nothing should

@@ -197,7 +197,7 @@ internal static class V85SourceDelayTapTest
         }
 
         // ----- Reader: index wrap
-        using (var wr = new FakeSourceDelayTapWriter(TestName("wrap"), 48000, 2, ringFrames: 4096))
+        using (var wr = new FakeSourceDelayTapWriter(TestName("wrap"), 48000, 2, capacity: 4096))
         {
             long t0 = Stopwatch.GetTimestamp();
             wr.Alive(t0);
@@ -224,7 +224,7 @@ internal static class V85SourceDelayTapTest
         }
 
         // ----- Reader: more than 100 ms behind -> drop to newest 10 ms
-        using (var wr = new FakeSourceDelayTapWriter(TestName("behind"), 48000, 2, ringFrames: 65536))
+        using (var wr = new FakeSourceDelayTapWriter(TestName("behind"), 48000, 2, capacity: 65536))
         {
             long t0 = Stopwatch.GetTimestamp();
             wr.Alive(t0);
@@ -470,7 +470,7 @@ internal static class V85SourceDelayTapTest
         { Id = "rear-left", Name = "Rear Left", EndpointId = list[1].ID, DefaultMix = DefaultMixRoute.Left, GainPercent = 100 }, list[1]);
         using var r = new AudioRouter();
         r.SetLevels(100, 100, 0, 100);
-        r.Start(src, new[] { outTarget }, captureDelayMs: 10, sourceDelayTap: true);
+        r.Start(src, new[] { outTarget }, outputLatencyMs: 10, sourceDelayTap: true);
         Check("router: sourceDelayTap -> the tap capture is used (not endpoint loopback)",
             w.tapCap is not null && w.endpointMade == 0 && r.UsingSourceDelayTap && r.NativeProcessId is null, "");
         var sw = Stopwatch.StartNew();             // feed through the handoff
@@ -483,7 +483,7 @@ internal static class V85SourceDelayTapTest
             n > 8 * 480 && Floats(buf.AsSpan(0, n).ToArray()).Any(x => x != 0f), $"{n / 8} frames queued");
         r.Stop();
         Check("router: stop clears UsingSourceDelayTap", !r.UsingSourceDelayTap, "");
-        r.Start(src, new[] { outTarget }, captureDelayMs: 10, sourceDelayTap: false);
+        r.Start(src, new[] { outTarget }, outputLatencyMs: 10, sourceDelayTap: false);
         Check("router: without sourceDelayTap -> endpoint capture exactly as before", w.endpointMade == 1 && !r.UsingSourceDelayTap, "");
         r.Stop();
         Check("router: no real Windows audio device opened", AudioRouter.RealDeviceOpens == opens0, $"{AudioRouter.RealDeviceOpens - opens0}");

@@ -43,7 +43,7 @@ internal static class V8DialTest
         foreach (var vk in vks) seq.Add(new INPUT { type = 1, ki = new KEYBDINPUT { wVk = vk, dwFlags = Ext(vk) } });
         // Flag 2 is KEYEVENTF_KEYUP. Keys are released in reverse order, so modifiers pressed
         // first come up last, as in a real chord.
-        foreach (var vk in vks.Reverse()) seq.Add(new INPUT { type = 1, ki = new KEYBDINPUT { wVk = vk, dwFlags = Ext(vk) | 2u } });
+        foreach (var vk in Enumerable.Reverse(vks)) seq.Add(new INPUT { type = 1, ki = new KEYBDINPUT { wVk = vk, dwFlags = Ext(vk) | 2u } });
         var sent = SendInput((uint)seq.Count, seq.ToArray(), Marshal.SizeOf<INPUT>());
         // A short count is recorded in the report header rather than failing the run. SetLastError
         // on the import makes the error code readable here.
@@ -85,7 +85,7 @@ internal static class V8DialTest
             lines.Add((ok ? "PASS" : "FAIL") + "  " + name + (detail == "" ? "" : "  (" + detail + ")"));
         }
         int pushes = 0;
-        using var form = new MainForm(null, hidden: true) { ShowInTaskbar = false };
+        using var form = new MainForm(null, suppressPersistence: true) { ShowInTaskbar = false };
         _ = form.Handle;
         pushes = 0;
         form.EnableDial(() => pushes++, register: true);
