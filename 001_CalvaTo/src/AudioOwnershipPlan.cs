@@ -23,7 +23,7 @@ sealed record AudioOwnershipPlan(
         {
             // Events without a name, or with a blank one, are skipped. Duplicates collapse
             // case-insensitively.
-            if (!element.TryGetProperty("name", out var nameElement)) continue;
+            if (!element.TryGetProperty("Name", out var nameElement)) continue;
             var name = nameElement.GetString();
             if (string.IsNullOrWhiteSpace(name)) continue;
             if (profile.AllowsExternalRuntime(name)) replacements.Add(name);

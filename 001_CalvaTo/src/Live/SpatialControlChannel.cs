@@ -52,6 +52,37 @@ internal sealed class SpatialControlChannel
         }
     }
 
+    /// <summary>
+    /// Publishes a state notice at offset 36, under the same writer mutex as TryPublish. With no
+    /// owner there is nobody to tell, and nothing is written.
+    /// </summary>
+    public void Write(SpatialControlState state)
+    {
+        var hasMutex = false;
+        Mutex? mutex = null;
+        try
+        {
+            mutex = new Mutex(false, name + ".Writer");
+            try { hasMutex = mutex.WaitOne(100); }
+            catch (AbandonedMutexException) { hasMutex = true; }
+            if (!hasMutex) return;
+            using var file = MemoryMappedFile.OpenExisting(name, MemoryMappedFileRights.ReadWrite);
+            using var view = file.CreateViewAccessor(0, Capacity, MemoryMappedFileAccess.ReadWrite);
+            if (view.ReadInt32(0) != Magic) return;
+            view.Write(ClosedOffset, state.Closed ? 1 : 0);
+            view.Flush();
+        }
+        catch (FileNotFoundException) { }
+        catch (IOException) { }
+        finally
+        {
+            if (hasMutex) { try { mutex?.ReleaseMutex(); } catch { } }
+            mutex?.Dispose();
+        }
+    }
+
+    internal const int ClosedOffset = 36;
+
     internal static void Write(MemoryMappedViewAccessor view, SpatialControlSnapshot value)
     {
         // The sequence at offset 4 is odd while a write is under way. An odd value left by an
@@ -113,6 +144,8 @@ internal sealed class SpatialControlOwner : IDisposable
         view.Write(0, magic); SpatialControlChannel.Write(view, initial);
     }
 
+    /// <summary>True once Core has written a closed notice into the channel.</summary>
+    public bool CoreClosed => view.ReadInt32(SpatialControlChannel.ClosedOffset) != 0;
     public bool TryRead(out SpatialControlSnapshot snapshot) =>
         SpatialControlChannel.TryRead(view, ref sequence, out snapshot);
     public void Dispose() { if (!disposed) { disposed = true; view.Dispose(); mapping.Dispose(); } }
