@@ -54,7 +54,7 @@ internal static class AudioMappingRegression
                 using var exported = System.Text.Json.JsonDocument.Parse(File.ReadAllText(handoff.SpatialProfilePath));
                 foreach (var e in reloaded.Events.Where(e => e.Role != SoundRole.SharedDefault))
                 {
-                    var stem = exported.RootElement.GetProperty("Stems").GetProperty(e.Name);
+                    var stem = exported.RootElement.GetProperty("Stems").GetProperty(e.Id.ToString("D"));
                     // Automatic positional stems always get Z = -0.35/3 ≈ -0.1167. Other stems
                     // divide negative Z by 3 and positive Z by 5, so Z = -0.6 gives -0.2 and Z =
                     // 1.0 gives 0.2.

@@ -111,7 +111,7 @@ internal static class InventoryRegression
             required[1] = required[1] with { Name = required[0].Name };
             assert(miss().Count == 0, "Distinct GUIDs with the same display name remain separate acceptance objects");
             // This drops the third required object from the evidence.
-            evidence.Objects = evidence.Objects[..2];
+            evidence.Objects = evidence.Objects.AsSpan(0, 2).ToArray();
             assert(miss().Count != 0, "Omitting any discovered GUID fails full-inventory acceptance");
             // 60 seconds falls short of the 7200 seconds used in the passing evidence.
             var brief = new CarObjectAcceptance { SustainedSeconds = 60 };

@@ -62,8 +62,8 @@ namespace DropFlip.Tests
                     JsonElement[] contracts = rootElement.GetProperty("EventContracts").EnumerateArray().ToArray();
                     // Every contract, including events recommended as Automatic, is expected to
                     // carry SharedDefault playback.
-                    Pass(contracts.All(x => x.GetProperty("playback").GetString() == "SharedDefault"), "Discovered metadata does not guess native activation");
-                    Pass(contracts.Where(x => new[] { "skid_ext", "skid_int", "wheel" }.Contains(x.GetProperty("name").GetString())).All(x => x.GetProperty("playback").GetString() == "SharedDefault"), "Automatic recommendations without independent control retain safe Shared/Default playback");
+                    Pass(contracts.All(x => x.GetProperty("Playback").GetString() == "SharedDefault"), "Discovered metadata does not guess native activation");
+                    Pass(contracts.Where(x => new[] { "skid_ext", "skid_int", "wheel" }.Contains(x.GetProperty("Name").GetString())).All(x => x.GetProperty("Playback").GetString() == "SharedDefault"), "Automatic recommendations without independent control retain safe Shared/Default playback");
                     Pass(Math.Abs(rootElement.GetProperty("Geometry").GetProperty("Wheelbase").GetDouble() - 2.765) < .001, "Spatial handoff retains car geometry");
                 }
                 Pass(Profiles.Load(handoff.DropFlipProfilePath).Events.Count == 19, "Handoff retains the complete DropFlip profile");

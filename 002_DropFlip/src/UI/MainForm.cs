@@ -118,7 +118,7 @@ internal sealed class MainForm : Form {
         status = "Loaded Spatial session · FMOD identification and compatibility evidence";
     }
 
-    public MainForm(string? initial) {
+    public MainForm(string? initial = null) {
         Text = "DropFlip • Assetto Corsa";
         BackColor = Design.Ink; ForeColor = Design.White;
         FormBorderStyle = FormBorderStyle.None;
@@ -250,7 +250,7 @@ internal sealed class MainForm : Form {
             Design.Text(g, "FMOD identification\nEvents and GUIDs\nParameters\nClassifications\nConfidence\nDependencies\nCompatibility evidence", new RectangleF(22, 163, 185, 340), 18, Design.White);
             return;
         }
-        using (var b = new LinearGradientBrush(new RectangleF(0, 64, 222, H - 64), Design.Yellow, Color.FromArgb(223, 221, 19), 0)) g.FillRectangle(b, 0, 64, 222, H - 64);
+        using (var b = new LinearGradientBrush(new RectangleF(0, 64, 222, H - 64), Design.Yellow, Color.FromArgb(223, 221, 19), 0f)) g.FillRectangle(b, 0, 64, 222, H - 64);
         var steps = new[] { "Select Car", "Scan & Analyse", "Configure for Spatial", "Create Profile", "Open in Spatial" };
         var descriptions = new[] { "Choose a car folder\nor installed car.", "Inspect FMOD events\nand AC data.", "Assign how each\nsound is handled.", "Review the prepared\ncar profile.", "Hand the prepared car\nto Spatial." };
         var icons = new[] { "car", "search", "sliders", "profile", "export" };
@@ -1075,7 +1075,7 @@ internal sealed class MainForm : Form {
         if (approvedArtwork is not null) {
             // A 760 × 245 px region of the artwork is stretched into a 916 × 300 model area.
             g.DrawImage(approvedArtwork, new RectangleF(620, 58, 916, 300), new RectangleF(650, 58, 760, 245), GraphicsUnit.Pixel);
-            using var fade = new LinearGradientBrush(new RectangleF(619, 58, 580, 300), Design.Ink, Color.Transparent, 0);
+            using var fade = new LinearGradientBrush(new RectangleF(619, 58, 580, 300), Design.Ink, Color.Transparent, 0f);
             g.FillRectangle(fade, 619, 58, 580, 300);
         }
         Design.Text(g, "Drop in a car", new RectangleF(306, 105, 640, 86), 64, Design.White, true);
