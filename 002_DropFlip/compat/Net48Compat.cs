@@ -54,6 +54,26 @@ internal static class Net48Compat
             }
         }
     }
+
+    // [mainform] Environment.TickCount64: milliseconds since start-up as a long, from the
+    // monotonic Stopwatch clock.
+    extension(Environment)
+    {
+        public static long TickCount64 => (long)(System.Diagnostics.Stopwatch.GetTimestamp() * 1000.0 / System.Diagnostics.Stopwatch.Frequency);
+    }
+
+    // [mainform] IncrementalHash.GetCurrentHash: net48 cannot read the running digest without
+    // ending it, so the digest is taken and fed back in as the start of the next one; each later
+    // digest still covers every byte appended so far.
+    extension(System.Security.Cryptography.IncrementalHash hash)
+    {
+        public byte[] GetCurrentHash()
+        {
+            var digest = hash.GetHashAndReset();
+            hash.AppendData(digest);
+            return digest;
+        }
+    }
 }
 
 namespace System.Windows.Forms
@@ -145,6 +165,20 @@ namespace System.Windows.Forms
             form.Controls.Add(layout);
             if (owner is null) form.ShowDialog(); else form.ShowDialog(owner);
             return result;
+        }
+    }
+}
+
+// [devices] Volatile.Read(in int): net48 has only the ref overload.
+internal static class Net48CompatDevices
+{
+    extension(System.Threading.Volatile)
+    {
+        public static int Read(in int location)
+        {
+            var value = location;
+            System.Threading.Interlocked.MemoryBarrier();
+            return value;
         }
     }
 }
