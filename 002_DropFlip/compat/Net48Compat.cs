@@ -182,3 +182,26 @@ internal static class Net48CompatDevices
         }
     }
 }
+
+// [dropflip-core]: members DropFlip's services call.
+internal static class Net48CompatDropFlipCore
+{
+    // Environment.TickCount64: see the [mainform] block in Net48Compat.
+    extension(ObjectDisposedException)
+    {
+        public static void ThrowIf(bool condition, object instance)
+        {
+            if (condition) throw new ObjectDisposedException(instance?.GetType().FullName);
+        }
+    }
+
+    extension(nint)
+    {
+        public static nint Zero => IntPtr.Zero;
+    }
+
+    extension(System.Security.Cryptography.IncrementalHash hash)
+    {
+        public void AppendData(ReadOnlySpan<byte> data) => hash.AppendData(data.ToArray());
+    }
+}
