@@ -103,7 +103,7 @@ sealed class GroupAuditionPlayer : IDisposable
     /// BoundedMix takes the voice count at call time, so this must run after every voice has been
     /// added.
     /// </summary>
-    internal ISampleProvider MixedOutput(int route)=>new ObservedMix(new BoundedMix(mixers[route],voices.Count),route,this);
+    internal ISampleProvider MixedOutput(int route=0)=>new ObservedMix(new BoundedMix(mixers[route],voices.Count),route,this);
     private sealed class ObservedMix(ISampleProvider source,int route,GroupAuditionPlayer parent):ISampleProvider
     { public WaveFormat WaveFormat=>source.WaveFormat; public int Read(float[] buffer,int offset,int count){int n=source.Read(buffer,offset,count);parent.OutputObserved?.Invoke(route,buffer,offset,n);return n;}}
     internal sealed class BoundedMix(ISampleProvider source,int count):ISampleProvider

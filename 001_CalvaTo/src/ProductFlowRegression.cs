@@ -24,7 +24,7 @@ internal static class ProductFlowRegression {
 		var checks = new List<string>();
 		int result = 0;
 		using var runningWorkspace = new SpatialWorkspaceForm(Color.Yellow, () => { },
-			sessionStore: Path.Combine(output, "sessions")) { ShowInTaskbar = false };
+			carSessionDirectory: Path.Combine(output, "sessions")) { ShowInTaskbar = false };
 		void Check(bool ok, string name) {
 			// Check throws on failure, so the first failing check ends the run and the later
 			// checks never execute. The FAIL entry carries the check name as the exception

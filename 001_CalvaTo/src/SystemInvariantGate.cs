@@ -114,7 +114,7 @@ internal static class SystemInvariantGate
         File.WriteAllText(path, "[LEVELS]\nMASTER=0.5\nENGINE=1\nTYRES=1\n[SETTINGS]\nDRIVER_NAME=Front HDMI\n");
         SpatialV5Profile profile = FixtureProfile();
         AudioOwnershipPlan plan = AudioOwnershipPlan.Create(profile, AssettoAudioCoexistence.Inspect(path));
-        string[] expected = profile.EventContracts.Select(x => x.GetProperty("name").GetString()!).ToArray();
+        string[] expected = profile.EventContracts.Select(x => x.GetProperty("Name").GetString()!).ToArray();
         string[] union = plan.CalvaToOwned.Union(plan.AssettoOwned, StringComparer.OrdinalIgnoreCase).ToArray();
         Require(plan.CoexistenceInvariant, "Ownership paths overlap or the native path is inactive.");
         // A union as large as the set of distinct event names means every event has at least one
@@ -144,7 +144,9 @@ internal static class SystemInvariantGate
         using (SpatialControlOwner owner = channel.Acquire(standalone))
         {
             Require(channel.IsActive, "Spatial ownership was not published.");
-            Require(channel.TryPublish(moved) && owner.TryRead(out SpatialControlSnapshot read) && read == moved,
+            bool published = channel.TryPublish(moved);
+            bool received = owner.TryRead(out SpatialControlSnapshot read);
+            Require(published && received && read == moved,
                 "Core controls did not propagate into the active Spatial session.");
             var owned = form.VerifySpatialOwnershipForTest();
             // These label strings must match the text shown by MainForm exactly.
@@ -221,11 +223,11 @@ internal static class SystemInvariantGate
         var profile = new SpatialV5Profile
         {
             DropFlipSchema = "dropflip.spatial-handoff/1",
-            EventContracts = JsonSerializer.Deserialize<JsonElement[]>("[{\"name\":\"engine_ext\",\"role\":\"MovableSpatial\",\"playback\":\"ExternalSpatial\"},{\"name\":\"engine_int\",\"role\":\"MovableSpatial\",\"playback\":\"ExternalSpatial\"},{\"name\":\"transmission\",\"role\":\"MovableSpatial\",\"playback\":\"ExternalSpatial\"},{\"name\":\"turbo\",\"role\":\"MovableSpatial\",\"playback\":\"ExternalSpatial\"},{\"name\":\"wind\",\"role\":\"MovableSpatial\",\"playback\":\"ExternalSpatial\"},{\"name\":\"wheel\",\"role\":\"AutomaticPositional\",\"playback\":\"SharedDefault\"},{\"name\":\"skid_ext\",\"role\":\"AutomaticPositional\",\"playback\":\"SharedDefault\"},{\"name\":\"skid_int\",\"role\":\"AutomaticPositional\",\"playback\":\"SharedDefault\"},{\"name\":\"bodywork\",\"role\":\"SharedDefault\",\"playback\":\"SharedDefault\"}]")!
+            EventContracts = JsonSerializer.Deserialize<JsonElement[]>("[{\"Name\":\"engine_ext\",\"Role\":\"MovableSpatial\",\"Playback\":\"ExternalSpatial\"},{\"Name\":\"engine_int\",\"Role\":\"MovableSpatial\",\"Playback\":\"ExternalSpatial\"},{\"Name\":\"transmission\",\"Role\":\"MovableSpatial\",\"Playback\":\"ExternalSpatial\"},{\"Name\":\"turbo\",\"Role\":\"MovableSpatial\",\"Playback\":\"ExternalSpatial\"},{\"Name\":\"wind\",\"Role\":\"MovableSpatial\",\"Playback\":\"ExternalSpatial\"},{\"Name\":\"wheel\",\"Role\":\"AutomaticPositional\",\"Playback\":\"SharedDefault\"},{\"Name\":\"skid_ext\",\"Role\":\"AutomaticPositional\",\"Playback\":\"SharedDefault\"},{\"Name\":\"skid_int\",\"Role\":\"AutomaticPositional\",\"Playback\":\"SharedDefault\"},{\"Name\":\"bodywork\",\"Role\":\"SharedDefault\",\"Playback\":\"SharedDefault\"}]")!
         };
         foreach (JsonElement contract in profile.EventContracts)
         {
-            string name = contract.GetProperty("name").GetString()!;
+            string name = contract.GetProperty("Name").GetString()!;
             profile.Stems[name] = new SpatialV5Stem { EventName = name, Level = 100, Vertical = 100 };
         }
         return profile;

@@ -55,7 +55,7 @@ internal static class SpatialRoutes
     /// feeds both from the right of RearRight.
     /// </summary>
     public static SpatialRoute[] Legacy(
-        string front, string rearLeft, string rearRight, string underseat) =>
+        string front = "", string rearLeft = "", string rearRight = "", string underseat = "") =>
     [
         new("Front", front, SpatialBus.FrontLeft, false, SpatialBus.FrontRight, true,
             SpatialDelaySource.Fixed),
