@@ -95,7 +95,7 @@ internal static class AuditionAcceptance {
                     group.Play(profile, sound => Parameters(sound, 800, 0), snapshot);
                     State("WasapiOpened", new { cycle, group.Started, failures = group.Failures });
                     if (group.Failures.Count > 0) throw new Exception(string.Join(";", group.Failures));
-                    Exercise("group", (rpm, t) => { foreach (var sound in profile.Events.Where(s => s.Role == SoundRole.Native)) foreach (var kv in Parameters(sound, rpm, t)) group.Parameter(sound.Id, kv.Key, kv.Value); },
+                    Exercise("group", (rpm, t) => { foreach (var sound in profile.Events.Where(s => s.Role == SoundRole.MovableSpatial)) foreach (var kv in Parameters(sound, rpm, t)) group.Parameter(sound.Id, kv.Key, kv.Value); },
                         group.Update, () => group.Frames, () => group.IsPlaying, signal);
                     State("GroupSourceDiagnostics", group.SourceDiagnostics());
                     group.Stop();
@@ -109,7 +109,7 @@ internal static class AuditionAcceptance {
                 }
             }
             foreach (var sound in profile.Events.Where(s => s.Resolved
-                    && (includeShared || s.Role != SoundRole.Shared))) {
+                    && (includeShared || s.Role != SoundRole.SharedDefault))) {
                 using var player = new FmodAuditionPlayer(endpoints);
                 var signal = Enumerable.Range(0, 4).Select(_ => new Signal()).ToArray();
                 try {
@@ -129,7 +129,7 @@ internal static class AuditionAcceptance {
                     }
                     // An unsupported multichannel Shared sound is recorded as native-only, not as
                     // a failure. The finally block still disposes its counters after continue.
-                    if (player.State == "UNSUPPORTED MULTICHANNEL EVENT" && sound.Role == SoundRole.Shared) {
+                    if (player.State == "UNSUPPORTED MULTICHANNEL EVENT" && sound.Role == SoundRole.SharedDefault) {
                         State("NativeOnlyUnsupportedAudition", new {
                             sound.Name,
                             player.State,

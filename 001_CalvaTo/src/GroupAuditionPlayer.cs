@@ -48,7 +48,7 @@ sealed class GroupAuditionPlayer : IDisposable
             // no outputs leaves owner null and Update never reads calibration.
             if (HasOutputs) owner = new SpatialControlChannel().Acquire(calibration);
             session = new PreviewSession(true);
-            foreach (var sound in car.Events.Where(e => e.Resolved && e.Role == SoundRole.Movable))
+            foreach (var sound in car.Events.Where(e => e.Resolved && e.Role == SoundRole.MovableSpatial))
             {
                 var player = new FmodAuditionPlayer(session, routes);
                 BufferedWaveProvider[]? buffers = null;

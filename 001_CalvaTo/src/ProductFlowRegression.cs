@@ -201,7 +201,7 @@ internal static class ProductFlowRegression {
 								: p.Default);
 					group.Play(profile, Inputs, new SpatialControlSnapshot(100, 100, 0, 100, 0, 0, 0));
 					var expectedGroup = profile.Events
-						.Where(e => e.Resolved && e.Role == SoundRole.Movable)
+						.Where(e => e.Resolved && e.Role == SoundRole.MovableSpatial)
 						.Select(e => e.Id).ToHashSet();
 					// The start log is written before the check so it exists even when the check
 					// fails.

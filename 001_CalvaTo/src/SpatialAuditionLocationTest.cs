@@ -28,7 +28,7 @@ internal static class SpatialAuditionLocationTest
             {
                 await form.VerifyDropSurface(source);
                 var profile = form.LoadedProfile ?? throw new Exception("Car scan did not load a profile");
-                lines.Add($"Car: {Path.GetFileName(source)}; events {profile.Events.Count}; movable {profile.Events.Count(e => e.Resolved && e.Role == SoundRole.SfxMovable)}");
+                lines.Add($"Car: {Path.GetFileName(source)}; events {profile.Events.Count}; movable {profile.Events.Count(e => e.Resolved && e.Role == SoundRole.MovableSpatial)}");
                 // Energy and label indexes follow these row numbers: 3 is Lower, 4 is Rear Right.
                 var routes = SpatialRoutes.FromRows([new SpatialRowAssignment(0, "FrontLeft", "fl"), new SpatialRowAssignment(1, "FrontRight", "fr"), new SpatialRowAssignment(2, "RearLeft", "rl"), new SpatialRowAssignment(3, "Lower", "low"), new SpatialRowAssignment(4, "RearRight", "rr")]);
                 string[] labels = ["Front Left", "Front Right", "Rear Left", "Lower", "Rear Right"];

@@ -199,7 +199,7 @@ internal sealed class SpatialWorkspaceForm : Form
         await Ingest(Path.GetFileName(sfx).Equals("sfx", StringComparison.OrdinalIgnoreCase) ? Path.GetDirectoryName(sfx)! : sfx);
     }
 
-    private IEnumerable<SoundEvent> Movables() => LoadedProfile?.Events.Where(e => e.Resolved && e.Role == SoundRole.Movable) ?? [];
+    private IEnumerable<SoundEvent> Movables() => LoadedProfile?.Events.Where(e => e.Resolved && e.Role == SoundRole.MovableSpatial) ?? [];
 
     private void ShowInventory()
     {
