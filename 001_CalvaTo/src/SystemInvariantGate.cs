@@ -150,7 +150,7 @@ internal static class SystemInvariantGate
                 "Core controls did not propagate into the active Spatial session.");
             var owned = form.VerifySpatialOwnershipForTest();
             // These label strings must match the text shown by MainForm exactly.
-            Require(owned.CoreOpen && !owned.SpatialOpen && owned.Label == "SPATIAL AUDIO ACTIVE",
+            Require(owned.Active && !owned.Enabled && owned.Button == "SPATIAL AUDIO ACTIVE",
                 "Core stereo remained available while Spatial owned the endpoints.");
             SpatialOutputScales scales = read.Scales();
             Require(scales.FrontLeft > 0f && scales.RearLeft > 0f && scales.Underseat > 0f,
@@ -160,7 +160,7 @@ internal static class SystemInvariantGate
         // the form.
         Require(!channel.IsActive, "Spatial ownership did not release.");
         var restored = form.VerifySpatialOwnershipForTest();
-        Require(restored.SpatialOpen && restored.Label == "START WIRED STEREO",
+        Require(restored.Enabled && restored.Button == "START WIRED STEREO",
             "Standalone Core state was not restored.");
     }
 
