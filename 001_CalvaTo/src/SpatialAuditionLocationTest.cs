@@ -1,5 +1,4 @@
 using DropFlip.Domain;
-using CalvaTo.Decoding;
 using CalvaTo.Live;
 using CalvaTo.Spatial;
 using System.Diagnostics;
@@ -52,7 +51,7 @@ internal static class SpatialAuditionLocationTest
                 var controls = engine.Parameters.Where(p => p.Type == "GAME_CONTROLLED").ToDictionary(p => p.Name, p =>
                     p.Name == "rpms" ? Math.Clamp(4500f, p.Minimum, p.Maximum) :
                     p.Name == "throttle" ? Math.Clamp(0.8f, p.Minimum, p.Maximum) : p.Default);
-                var snapshot = new SpatialControlSnapshot(fl: 100, fr: 100, rl: 0, rr: 100, low: 0, trim: 0, bleed: 0);
+                var snapshot = new SpatialControlSnapshot(100, 100, 0, 100, 0, 0, 0);
                 player.Play(profile, engine, controls, snapshot);
 
                 async Task<double[]> Measure(double x, double y, double z, string place)

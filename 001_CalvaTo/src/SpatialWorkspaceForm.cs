@@ -173,8 +173,8 @@ internal sealed class SpatialWorkspaceForm : Form
             var fresh = await scanner.ScanAsync(source, progress, CancellationToken.None);
             IngestionCount++;
             var old = session.Profile;
-            if (old != null && SameCar(old.Source, fresh.Source)) SaveWorking();
-            else if (library.ResumePath(fresh.Source) is { } resume) session.LoadProfile(resume);
+            if (old != null) SaveWorking();
+            if ((old == null || !SameCar(old.Source, fresh.Source)) && library.ResumePath(fresh.Source) is { } resume) session.LoadProfile(resume);
             session.ApplyScan(fresh);
             SaveWorking();
             Stage = "Spatial authoring";
@@ -457,13 +457,14 @@ internal sealed class SpatialWorkspaceForm : Form
         var before = LoadedProfile!.Events.ToDictionary(e => e.Id, e => (e.X, e.Y, e.Z));
         var stem = map.Stems[0];
         map.SelectEvent(stem.EventName);
+        bool selected = ReferenceEquals(map.SelectedStem, stem);
         stem.X = Math.Clamp(stem.X + .1f, -1, 1) == stem.X ? stem.X - .1f : stem.X + .1f;
         OnStemMoved(stem);
         var target = Sound(stem)!;
         bool onlyTarget = LoadedProfile.Events.All(e => (e.Id == target.Id) != (before[e.Id] == (e.X, e.Y, e.Z)));
         (target.X, target.Y, target.Z) = before[target.Id];
         RefreshMap();
-        if (map.SelectedStem.EventName != map.Stems[0].EventName || !onlyTarget)
+        if (!selected || !onlyTarget)
             throw new InvalidOperationException("Dragging did not select and edit only its own GUID.");
         if (liveButton.BackColor != StateGo || liveButton.Text != LiveText)
             throw new InvalidOperationException("The launch button is not the green " + LiveText + ".");
