@@ -24,7 +24,7 @@ internal static class ProductFlowRegression {
 		var checks = new List<string>();
 		int result = 0;
 		using var runningWorkspace = new SpatialWorkspaceForm(Color.Yellow, () => { },
-			sessionStore: Path.Combine(output, "sessions")) { ShowInTaskbar = false };
+			carSessionDirectory: Path.Combine(output, "sessions")) { ShowInTaskbar = false };
 		void Check(bool ok, string name) {
 			// Check throws on failure, so the first failing check ends the run and the later
 			// checks never execute. The FAIL entry carries the check name as the exception
@@ -201,7 +201,7 @@ internal static class ProductFlowRegression {
 								: p.Default);
 					group.Play(profile, Inputs, new SpatialControlSnapshot(100, 100, 0, 100, 0, 0, 0));
 					var expectedGroup = profile.Events
-						.Where(e => e.Resolved && e.Role == SoundRole.Movable)
+						.Where(e => e.Resolved && e.Role == SoundRole.MovableSpatial)
 						.Select(e => e.Id).ToHashSet();
 					// The start log is written before the check so it exists even when the check
 					// fails.

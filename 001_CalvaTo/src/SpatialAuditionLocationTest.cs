@@ -1,5 +1,4 @@
 using DropFlip.Domain;
-using CalvaTo.Decoding;
 using CalvaTo.Live;
 using CalvaTo.Spatial;
 using System.Diagnostics;
@@ -28,7 +27,7 @@ internal static class SpatialAuditionLocationTest
             {
                 await form.VerifyDropSurface(source);
                 var profile = form.LoadedProfile ?? throw new Exception("Car scan did not load a profile");
-                lines.Add($"Car: {Path.GetFileName(source)}; events {profile.Events.Count}; movable {profile.Events.Count(e => e.Resolved && e.Role == SoundRole.SfxMovable)}");
+                lines.Add($"Car: {Path.GetFileName(source)}; events {profile.Events.Count}; movable {profile.Events.Count(e => e.Resolved && e.Role == SoundRole.MovableSpatial)}");
                 // Energy and label indexes follow these row numbers: 3 is Lower, 4 is Rear Right.
                 var routes = SpatialRoutes.FromRows([new SpatialRowAssignment(0, "FrontLeft", "fl"), new SpatialRowAssignment(1, "FrontRight", "fr"), new SpatialRowAssignment(2, "RearLeft", "rl"), new SpatialRowAssignment(3, "Lower", "low"), new SpatialRowAssignment(4, "RearRight", "rr")]);
                 string[] labels = ["Front Left", "Front Right", "Rear Left", "Lower", "Rear Right"];
@@ -52,7 +51,7 @@ internal static class SpatialAuditionLocationTest
                 var controls = engine.Parameters.Where(p => p.Type == "GAME_CONTROLLED").ToDictionary(p => p.Name, p =>
                     p.Name == "rpms" ? Math.Clamp(4500f, p.Minimum, p.Maximum) :
                     p.Name == "throttle" ? Math.Clamp(0.8f, p.Minimum, p.Maximum) : p.Default);
-                var snapshot = new SpatialControlSnapshot(fl: 100, fr: 100, rl: 0, rr: 100, low: 0, trim: 0, bleed: 0);
+                var snapshot = new SpatialControlSnapshot(100, 100, 0, 100, 0, 0, 0);
                 player.Play(profile, engine, controls, snapshot);
 
                 async Task<double[]> Measure(double x, double y, double z, string place)

@@ -27,13 +27,6 @@ internal static class Net48Compat
         public static bool SetHighDpiMode(System.Windows.Forms.HighDpiMode mode) => true;
     }
 
-    // [mainform] Environment.TickCount64: milliseconds since start-up as a long, from the
-    // monotonic Stopwatch clock.
-    extension(Environment)
-    {
-        public static long TickCount64 => (long)(System.Diagnostics.Stopwatch.GetTimestamp() * 1000.0 / System.Diagnostics.Stopwatch.Frequency);
-    }
-
     // [mainform] IncrementalHash.GetCurrentHash: net48 cannot read the running digest without
     // ending it, so the digest is taken and fed back in as the start of the next one; each later
     // digest still covers every byte appended so far.
@@ -152,5 +145,32 @@ internal static class Net48CompatDevices
             System.Threading.Interlocked.MemoryBarrier();
             return value;
         }
+    }
+}
+
+// [dropflip-core]: members DropFlip's services call.
+internal static class Net48CompatDropFlipCore
+{
+    extension(Environment)
+    {
+        public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
+    }
+
+    extension(ObjectDisposedException)
+    {
+        public static void ThrowIf(bool condition, object instance)
+        {
+            if (condition) throw new ObjectDisposedException(instance?.GetType().FullName);
+        }
+    }
+
+    extension(nint)
+    {
+        public static nint Zero => IntPtr.Zero;
+    }
+
+    extension(System.Security.Cryptography.IncrementalHash hash)
+    {
+        public void AppendData(ReadOnlySpan<byte> data) => hash.AppendData(data.ToArray());
     }
 }
