@@ -55,13 +55,6 @@ internal static class Net48Compat
         }
     }
 
-    // [mainform] Environment.TickCount64: milliseconds since start-up as a long, from the
-    // monotonic Stopwatch clock.
-    extension(Environment)
-    {
-        public static long TickCount64 => (long)(System.Diagnostics.Stopwatch.GetTimestamp() * 1000.0 / System.Diagnostics.Stopwatch.Frequency);
-    }
-
     // [mainform] IncrementalHash.GetCurrentHash: net48 cannot read the running digest without
     // ending it, so the digest is taken and fed back in as the start of the next one; each later
     // digest still covers every byte appended so far.
@@ -186,7 +179,11 @@ internal static class Net48CompatDevices
 // [dropflip-core]: members DropFlip's services call.
 internal static class Net48CompatDropFlipCore
 {
-    // Environment.TickCount64: see the [mainform] block in Net48Compat.
+    extension(Environment)
+    {
+        public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
+    }
+
     extension(ObjectDisposedException)
     {
         public static void ThrowIf(bool condition, object instance)
