@@ -124,7 +124,7 @@ static class Program
         if (args.FirstOrDefault() == "--activation-smoke")
         {
             string img = Path.GetFullPath(args[1]);
-            using var f = new ActivationForm(new CalvaTo.Licensing.LicenseStatus(CalvaTo.Licensing.LicenseState.Trial, null, null))
+            using var f = new ActivationForm(new CalvaTo.Licensing.LicenseStatus(CalvaTo.Licensing.LicenseState.Missing, null, null))
             { ShowInTaskbar = false, SaveKey = false };
             // mode is never null here. With no third argument it is empty, which takes the plain
             // snapshot branch.

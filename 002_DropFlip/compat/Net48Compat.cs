@@ -202,3 +202,13 @@ internal static class Net48CompatDropFlipCore
         public void AppendData(ReadOnlySpan<byte> data) => hash.AppendData(data.ToArray());
     }
 }
+
+// [start]: members the start-up path and its self-tests call.
+internal static class Net48CompatStart
+{
+    // Control.Invoke<T>(Func<T>): runs the function on the control's thread and returns its result.
+    extension(Control control)
+    {
+        public T Invoke<T>(Func<T> method) => (T)control.Invoke(method);
+    }
+}
