@@ -18,12 +18,12 @@ internal sealed partial class V7BridgeTest
     private static readonly string[] LocationIds = ["frontLocationBox", "rearLeftLocationBox", "rearRightLocationBox", "underLocationBox", "fifthLocationBox"];
     private static readonly string[] SoloIds = ["frontSolo", "rearLeftSolo", "rearRightSolo", "verticalSolo", "additionalSolo"];
     /// <summary>
-    /// Looks up the private static key that Control uses for its Click event. Either field name is
-    /// accepted, case-insensitively. First throws when neither field exists, so this fails at type
-    /// load rather than later.
+    /// Looks up the private static key that Control uses for its Click event. Any of its field names
+    /// (.NET, .NET Framework, Mono) is accepted, case-insensitively. First throws when no such field
+    /// exists, so this fails at type load rather than later.
     /// </summary>
     private static readonly object ClickKey = typeof(Control).GetFields(BindingFlags.Static | BindingFlags.NonPublic)
-        .First(f => f.Name.Equals("s_clickEvent", StringComparison.OrdinalIgnoreCase) || f.Name.Equals("EventClick", StringComparison.OrdinalIgnoreCase))
+        .First(f => f.Name.Equals("s_clickEvent", StringComparison.OrdinalIgnoreCase) || f.Name.Equals("EventClick", StringComparison.OrdinalIgnoreCase) || f.Name.Equals("ClickEvent", StringComparison.Ordinal))
         .GetValue(null)!;
     private static readonly string[] PanelParts =
         [".head", ".rows", ".advgrp", ".wsgrp", ".dials", ".appgrp", ".grp:has(#under)", ".grp:has(#fr)", ".meterrow", ".leftcol .btns", ".foot"];
