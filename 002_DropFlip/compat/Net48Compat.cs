@@ -26,6 +26,19 @@ internal static class Net48Compat
     {
         public static bool SetHighDpiMode(System.Windows.Forms.HighDpiMode mode) => true;
     }
+
+    // [mainform] IncrementalHash.GetCurrentHash: net48 cannot read the running digest without
+    // ending it, so the digest is taken and fed back in as the start of the next one; each later
+    // digest still covers every byte appended so far.
+    extension(System.Security.Cryptography.IncrementalHash hash)
+    {
+        public byte[] GetCurrentHash()
+        {
+            var digest = hash.GetHashAndReset();
+            hash.AppendData(digest);
+            return digest;
+        }
+    }
 }
 
 namespace System.Windows.Forms
@@ -117,6 +130,20 @@ namespace System.Windows.Forms
             form.Controls.Add(layout);
             if (owner is null) form.ShowDialog(); else form.ShowDialog(owner);
             return result;
+        }
+    }
+}
+
+// [devices] Volatile.Read(in int): net48 has only the ref overload.
+internal static class Net48CompatDevices
+{
+    extension(System.Threading.Volatile)
+    {
+        public static int Read(in int location)
+        {
+            var value = location;
+            System.Threading.Interlocked.MemoryBarrier();
+            return value;
         }
     }
 }
