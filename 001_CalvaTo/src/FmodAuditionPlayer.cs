@@ -5,6 +5,7 @@ using CalvaTo.Spatial;
 using NAudio.CoreAudioApi;
 using NAudio.Dsp;
 using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
 
 namespace CalvaTo;
 

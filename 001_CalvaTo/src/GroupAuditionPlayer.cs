@@ -77,7 +77,7 @@ sealed class GroupAuditionPlayer : IDisposable
                     // Each voice gets its own half-second buffer per route. Overflow discards
                     // samples instead of throwing, and ReadFully pads with silence so the mixer
                     // input never ends.
-                    buffers=[.. Enumerable.Range(0,routes.Length).Select(_=>new BufferedWaveProvider(mixers[0].WaveFormat,TimeSpan.FromSeconds(.5)){DiscardOnBufferOverflow=true,ReadFully=true})];
+                    buffers=[.. Enumerable.Range(0,routes.Length).Select(_=>new BufferedWaveProvider(mixers[0].WaveFormat){BufferDuration=TimeSpan.FromSeconds(.5),DiscardOnBufferOverflow=true,ReadFully=true})];
                     for(int i=0;i<routes.Length;i++) mixers[i].AddMixerInput(buffers[i].ToSampleProvider());
                     voices.Add(sound.Id, (sound, player));
                 }

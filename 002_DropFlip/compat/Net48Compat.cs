@@ -174,3 +174,12 @@ internal static class Net48CompatDropFlipCore
         public void AppendData(ReadOnlySpan<byte> data) => hash.AppendData(data.ToArray());
     }
 }
+
+// [spatial]: Array.Clear(array), which clears every element.
+internal static class Net48CompatSpatial
+{
+    extension(Array)
+    {
+        public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
+    }
+}
