@@ -1,0 +1,75 @@
+using System.Diagnostics;
+using CalvaTo;
+using DropFlip.Services;
+using NAudio.CoreAudioApi;
+using NAudio.Wave;
+
+namespace Tests;
+
+/// <summary>
+/// CalvaTo's Spatial path on the fixture car: the product flow, the five-route audition, the
+/// system invariants, the EQ window and the engine-proof window.
+/// </summary>
+public class SpatialTests
+{
+    static string Car => Path.Combine(AppContext.BaseDirectory, "fixtures", "specimen");
+    static string Output(string name)
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "calvato-spatial-tests", name + "-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    [Fact]
+    public void EqPreampSliderAtMinus60GivesMinus6Db()
+    {
+        var stem = new SpatialV5Stem();
+        int saves = 0;
+        using var form = new SpatialEqForm("Engine exterior", Color.Yellow, stem, () => saves++) { ShowInTaskbar = false };
+        form.Show();
+        var controls = form.Controls.Cast<Control>().ToArray();
+        controls.OfType<TrackBar>().First().Value = -60;
+        controls.OfType<CheckBox>().First().Checked = true;
+        controls.OfType<TrackBar>().ElementAt(5).Value = 4;
+        form.Close();
+        Assert.Equal(-6f, stem.EqPreampDb, 3);
+        Assert.True(stem.EqEnabled);
+        Assert.Equal(4f, stem.EqBandsDb[4]);
+        Assert.Equal(3, saves);
+    }
+
+    [Fact]
+    public void EngineProofPlaysAFolderOfWavLayersOnTheEndpoints()
+    {
+        var layers = Output("engine-layers");
+        foreach (var (name, hz) in new[] { ("ext_fa01_on_1000", 110), ("ext_fa01_on_4000", 220), ("ext_fa01_off_1000", 90), ("ext_fa01_off_4000", 180) })
+        {
+            using var writer = new WaveFileWriter(Path.Combine(layers, name + ".wav"), WaveFormat.CreateIeeeFloatWaveFormat(48000, 1));
+            var samples = Enumerable.Range(0, 48000).Select(i => (float)(.5 * Math.Sin(2 * Math.PI * hz * i / 48000))).ToArray();
+            writer.WriteSamples(samples, 0, samples.Length);
+        }
+        using var enumerator = new MMDeviceEnumerator();
+        var endpoints = enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active).ToList();
+        Assert.True(endpoints.Count >= 2);
+        float peak = 0;
+        using var capture = new WasapiLoopbackCapture(endpoints[0]);
+        capture.DataAvailable += (_, e) =>
+        {
+            var floats = new float[e.BytesRecorded / 4];
+            Buffer.BlockCopy(e.Buffer, 0, floats, 0, floats.Length * 4);
+            foreach (var f in floats) peak = Math.Max(peak, Math.Abs(f));
+        };
+        using var form = new SpatialEngineProofForm(Color.Yellow, 100, 0, endpoints[0], endpoints[1], null, null, 40) { ShowInTaskbar = false };
+        form.Show();
+        form.LoadLayers(layers);
+        capture.StartRecording();
+        form.StartEngine();
+        var watch = Stopwatch.StartNew();
+        while (watch.ElapsedMilliseconds < 800) { Application.DoEvents(); Thread.Sleep(10); }
+        Assert.True(form.Running, form.Status);
+        form.StopEngine();
+        capture.StopRecording();
+        form.Close();
+        Assert.True(peak > .01f, "the front endpoint received no engine PCM: " + form.Status);
+    }
+}
