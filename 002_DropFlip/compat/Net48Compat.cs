@@ -147,3 +147,44 @@ internal static class Net48CompatDropFlipCore
         public void AppendData(ReadOnlySpan<byte> data) => hash.AppendData(data.ToArray());
     }
 }
+
+// [dropflip-ui]: members DropFlip's editor calls.
+internal static class Net48CompatDropFlipUi
+{
+    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, string> placeholders = new();
+
+    [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    static extern IntPtr SendMessage(IntPtr window, int message, IntPtr wParam, string lParam);
+
+    extension(TextBox box)
+    {
+        /// <summary>
+        /// Shown by the Windows edit control itself as its cue banner (EM_SETCUEBANNER), now or
+        /// once the handle is created; elsewhere the text is only kept.
+        /// </summary>
+        public string PlaceholderText
+        {
+            get => placeholders.TryGetValue(box, out var text) ? text : "";
+            set
+            {
+                placeholders.Remove(box); placeholders.Add(box, value ?? "");
+                void Cue() { if (Environment.OSVersion.Platform == PlatformID.Win32NT) SendMessage(box.Handle, 0x1501, (IntPtr)1, value ?? ""); }
+                if (box.IsHandleCreated) Cue(); else box.HandleCreated += (_, _) => Cue();
+            }
+        }
+    }
+
+    extension(FolderBrowserDialog dialog)
+    {
+        /// <summary>
+        /// net48's folder dialog selects its SelectedPath when it opens, which is where it starts.
+        /// </summary>
+        public string? InitialDirectory { get => dialog.SelectedPath; set => dialog.SelectedPath = value ?? ""; }
+
+        /// <summary>
+        /// net48's folder dialog has no title of its own to put the description in; it shows the
+        /// description above the folder tree either way.
+        /// </summary>
+        public bool UseDescriptionForTitle { get => false; set { } }
+    }
+}
