@@ -39,6 +39,34 @@ internal static class Net48Compat
             return digest;
         }
     }
+
+    // [licence] TextBox.PlaceholderText: grey cue text shown while the box is empty and unfocused,
+    // as .NET's TextBox draws it; here a label inside the box (EM_SETCUEBANNER is Windows-only).
+    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, Label> Placeholders = new();
+
+    extension(TextBox box)
+    {
+        public string PlaceholderText
+        {
+            get => Placeholders.TryGetValue(box, out var cue) ? cue.Text : "";
+            set
+            {
+                if (!Placeholders.TryGetValue(box, out var cue))
+                {
+                    cue = new Label { Dock = DockStyle.Fill, ForeColor = SystemColors.GrayText, TextAlign = ContentAlignment.MiddleLeft, Cursor = Cursors.IBeam };
+                    cue.Click += (_, _) => box.Focus();
+                    void Sync(object? s, EventArgs e) => cue.Visible = box.TextLength == 0 && !box.Focused;
+                    box.TextChanged += Sync;
+                    box.GotFocus += Sync;
+                    box.LostFocus += Sync;
+                    box.Controls.Add(cue);
+                    Placeholders.Add(box, cue);
+                }
+                cue.Text = value;
+                cue.Visible = box.TextLength == 0 && !box.Focused;
+            }
+        }
+    }
 }
 
 namespace System.Windows.Forms
@@ -178,29 +206,6 @@ internal static class Net48CompatDropFlipCore
 // [dropflip-ui]: members DropFlip's editor calls.
 internal static class Net48CompatDropFlipUi
 {
-    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, string> placeholders = new();
-
-    [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
-    static extern IntPtr SendMessage(IntPtr window, int message, IntPtr wParam, string lParam);
-
-    extension(TextBox box)
-    {
-        /// <summary>
-        /// Shown by the Windows edit control itself as its cue banner (EM_SETCUEBANNER), now or
-        /// once the handle is created; elsewhere the text is only kept.
-        /// </summary>
-        public string PlaceholderText
-        {
-            get => placeholders.TryGetValue(box, out var text) ? text : "";
-            set
-            {
-                placeholders.Remove(box); placeholders.Add(box, value ?? "");
-                void Cue() { if (Environment.OSVersion.Platform == PlatformID.Win32NT) SendMessage(box.Handle, 0x1501, (IntPtr)1, value ?? ""); }
-                if (box.IsHandleCreated) Cue(); else box.HandleCreated += (_, _) => Cue();
-            }
-        }
-    }
-
     extension(FolderBrowserDialog dialog)
     {
         /// <summary>
