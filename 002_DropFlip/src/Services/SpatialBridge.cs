@@ -39,9 +39,9 @@ public static class SpatialBridge{
   foreach(var parent in new[]{Path.Combine(AppContext.BaseDirectory,"CalvaTo_Spatial_v5_SharedDefaultFix"),Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,"..","..","..","releases","CalvaTo_Spatial_v5_SharedDefaultFix")),Path.Combine(@"D:\DROPFLIP","releases","CalvaTo_Spatial_v5_SharedDefaultFix")}.Distinct(StringComparer.OrdinalIgnoreCase)){var marker=Path.Combine(parent,"CURRENT");if(File.Exists(marker)){var exe=Path.Combine(parent,File.ReadAllText(marker).Trim(),"CalvaTo.exe");if(Supports(exe))return exe;}}
   return null;}
  /// <summary>
- /// Runs the .dll next to the receiver through dotnet, from the receiver's own folder.
+ /// Runs the receiver's own executable from its own folder (Mono starts a managed .exe itself).
  /// </summary>
- public static Process Launch(SpatialHandoff handoff){var receiver=handoff.ReceiverPath??throw new FileNotFoundException("Compatible Spatial receiver not found.");var assembly=Path.ChangeExtension(receiver,".dll");if(!File.Exists(assembly))throw new FileNotFoundException("Compatible Spatial receiver assembly not found.",assembly);var process=Process.Start(new ProcessStartInfo("dotnet"){WorkingDirectory=Path.GetDirectoryName(receiver)!,UseShellExecute=false,ArgumentList={assembly,"--profile",Path.GetFullPath(handoff.SpatialProfilePath)}});return process??throw new InvalidOperationException("Spatial did not start.");}
+ public static Process Launch(SpatialHandoff handoff){var receiver=handoff.ReceiverPath??throw new FileNotFoundException("Compatible Spatial receiver not found.");var process=Process.Start(new ProcessStartInfo(receiver){WorkingDirectory=Path.GetDirectoryName(receiver)!,UseShellExecute=false,ArgumentList={"--profile",Path.GetFullPath(handoff.SpatialProfilePath)}});return process??throw new InvalidOperationException("Spatial did not start.");}
  private static bool Compatible(string path)=>File.Exists(path)&&File.Exists(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path))!,"DropFlipSpatialReceiver.v1"));
  /// <summary>
  /// Takes the last folder name, ignoring a trailing separator, in lowercase. For example,

@@ -116,14 +116,12 @@ namespace DropFlip.Tests
                 Pass(reloaded.Events.Single(e => e.Id == engine.Id).Parameters.Count == engine.Parameters.Count, "Parameter contract survives serialization");
                 string? receiver = SpatialBridge.FindReceiver();
                 Pass(receiver is not null, "Compatible explicit-path Spatial receiver is detected");
-                // The receiver's assembly is run through dotnet; exit code 0 means accepted and 2
-                // means rejected. If the process is still running after 15 seconds, reading
-                // ExitCode throws and the suite fails.
+                // The receiver's own executable is run; exit code 0 means accepted and 2 means
+                // rejected. If the process is still running after 15 seconds, reading ExitCode
+                // throws and the suite fails.
                 int Validate(string candidate)
                 {
-                    string assembly = Path.ChangeExtension(receiver!, ".dll");
-                    var startInfo = new ProcessStartInfo("dotnet") { UseShellExecute = false };
-                    startInfo.ArgumentList.Add(assembly);
+                    var startInfo = new ProcessStartInfo(receiver!) { UseShellExecute = false };
                     startInfo.ArgumentList.Add("--validate-profile");
                     startInfo.ArgumentList.Add(candidate);
                     using var validation = Process.Start(startInfo)!;
