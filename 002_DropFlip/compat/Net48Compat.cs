@@ -27,6 +27,19 @@ internal static class Net48Compat
         public static bool SetHighDpiMode(System.Windows.Forms.HighDpiMode mode) => true;
     }
 
+    // [mainform] IncrementalHash.GetCurrentHash: net48 cannot read the running digest without
+    // ending it, so the digest is taken and fed back in as the start of the next one; each later
+    // digest still covers every byte appended so far.
+    extension(System.Security.Cryptography.IncrementalHash hash)
+    {
+        public byte[] GetCurrentHash()
+        {
+            var digest = hash.GetHashAndReset();
+            hash.AppendData(digest);
+            return digest;
+        }
+    }
+
     // [licence] TextBox.PlaceholderText: grey cue text shown while the box is empty and unfocused,
     // as .NET's TextBox draws it; here a label inside the box (EM_SETCUEBANNER is Windows-only).
     static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, Label> Placeholders = new();
@@ -52,19 +65,6 @@ internal static class Net48Compat
                 cue.Text = value;
                 cue.Visible = box.TextLength == 0 && !box.Focused;
             }
-        }
-    }
-
-    // [mainform] IncrementalHash.GetCurrentHash: net48 cannot read the running digest without
-    // ending it, so the digest is taken and fed back in as the start of the next one; each later
-    // digest still covers every byte appended so far.
-    extension(System.Security.Cryptography.IncrementalHash hash)
-    {
-        public byte[] GetCurrentHash()
-        {
-            var digest = hash.GetHashAndReset();
-            hash.AppendData(digest);
-            return digest;
         }
     }
 }
@@ -200,6 +200,33 @@ internal static class Net48CompatDropFlipCore
     extension(System.Security.Cryptography.IncrementalHash hash)
     {
         public void AppendData(ReadOnlySpan<byte> data) => hash.AppendData(data.ToArray());
+    }
+}
+
+// [dropflip-ui]: members DropFlip's editor calls.
+internal static class Net48CompatDropFlipUi
+{
+    extension(FolderBrowserDialog dialog)
+    {
+        /// <summary>
+        /// net48's folder dialog selects its SelectedPath when it opens, which is where it starts.
+        /// </summary>
+        public string? InitialDirectory { get => dialog.SelectedPath; set => dialog.SelectedPath = value ?? ""; }
+
+        /// <summary>
+        /// net48's folder dialog has no title of its own to put the description in; it shows the
+        /// description above the folder tree either way.
+        /// </summary>
+        public bool UseDescriptionForTitle { get => false; set { } }
+    }
+}
+
+// [spatial]: Array.Clear(array), which clears every element.
+internal static class Net48CompatSpatial
+{
+    extension(Array)
+    {
+        public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
     }
 }
 
