@@ -187,4 +187,14 @@ internal static class Net48CompatDropFlipUi
         /// </summary>
         public bool UseDescriptionForTitle { get => false; set { } }
     }
+
+    extension(Control control)
+    {
+        /// <summary>
+        /// Control.DeviceDpi, which Mono's WinForms lacks (a call to it binds to the net48 member and
+        /// fails there at run time, so callers name this one). In the SystemAware mode the programs
+        /// set, a control's DPI is the screen's.
+        /// </summary>
+        public int ScreenDpi { get { using var graphics = Graphics.FromHwnd(IntPtr.Zero); return (int)graphics.DpiX; } }
+    }
 }

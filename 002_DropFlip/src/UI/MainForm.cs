@@ -122,7 +122,7 @@ internal sealed class MainForm : Form {
         Text = "DropFlip • Assetto Corsa";
         BackColor = Design.Ink; ForeColor = Design.White;
         FormBorderStyle = FormBorderStyle.None;
-        var dpi = DeviceDpi / 96f;
+        var dpi = this.ScreenDpi / 96f;
         StartPosition = FormStartPosition.CenterScreen;
         MinimumSize = new Size((int)(960 * dpi), (int)(640 * dpi));
         ClientSize = new Size((int)(1440 * dpi), (int)(960 * dpi));
@@ -1014,7 +1014,7 @@ internal sealed class MainForm : Form {
 
     private void ShowSemantics() {
         if (selected is null) return;
-        float dpi = DeviceDpi / 96f;
+        float dpi = this.ScreenDpi / 96f;
         using var form = new Form { Text = "DropFlip · " + selected.Name + " · parameter evidence", BackColor = Design.Ink, ForeColor = Design.White, StartPosition = FormStartPosition.CenterParent, Size = new Size((int)(1060 * dpi), (int)(740 * dpi)), MinimumSize = new Size((int)(760 * dpi), (int)(500 * dpi)) };
         var panel = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 3, ColumnCount = 1, Padding = new Padding(20) };
         panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 75 * dpi));
