@@ -3,7 +3,7 @@ namespace CalvaTo;
 /// <param name="Only">Output lanes (rear-left, rear-right, under) from `--only`; null when not given.</param>
 /// <param name="SettingsPath">Custom `settings.json` path from `--settings`; null when not given.</param>
 /// <param name="Seconds">Seconds from `--seconds` (clamped to 5-60).</param>
-internal sealed record SdClickArgs(string OutDir, int DelayMs, IReadOnlySet<string>? Only, string? SettingsPath, int Seconds)
+internal sealed record SdClickArgs(string OutDir, int DelayMs, ISet<string>? Only, string? SettingsPath, int Seconds)
 {
     internal static readonly string[] KnownOutputs = ["rear-left", "rear-right", "under"];
 
@@ -26,7 +26,7 @@ internal sealed record SdClickArgs(string OutDir, int DelayMs, IReadOnlySet<stri
             {
                 // Names are lowercased, so matching ignores case; a value of only commas gives an
                 // empty set rather than null.
-                only = args[++i].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                only = args[++i].Split(',').Select(x => x.Trim()).Where(x => x.Length > 0)
                     .Select(x => x.ToLowerInvariant()).ToHashSet();
                 var unknown = only.Where(x => !KnownOutputs.Contains(x)).ToArray();
                 if (unknown.Length > 0)
