@@ -179,29 +179,6 @@ internal static class Net48CompatDropFlipCore
 // [dropflip-ui]: members DropFlip's editor calls.
 internal static class Net48CompatDropFlipUi
 {
-    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, string> placeholders = new();
-
-    [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
-    static extern IntPtr SendMessage(IntPtr window, int message, IntPtr wParam, string lParam);
-
-    extension(TextBox box)
-    {
-        /// <summary>
-        /// Shown by the Windows edit control itself as its cue banner (EM_SETCUEBANNER), now or
-        /// once the handle is created; elsewhere the text is only kept.
-        /// </summary>
-        public string PlaceholderText
-        {
-            get => placeholders.TryGetValue(box, out var text) ? text : "";
-            set
-            {
-                placeholders.Remove(box); placeholders.Add(box, value ?? "");
-                void Cue() { if (Environment.OSVersion.Platform == PlatformID.Win32NT) SendMessage(box.Handle, 0x1501, (IntPtr)1, value ?? ""); }
-                if (box.IsHandleCreated) Cue(); else box.HandleCreated += (_, _) => Cue();
-            }
-        }
-    }
-
     extension(FolderBrowserDialog dialog)
     {
         /// <summary>
