@@ -3,7 +3,8 @@ using NAudio.Wave;
 
 namespace CalvaTo;
 
-internal sealed record DiagnosticTarget(MMDevice Device, DiagnosticSide Side, float Gain = 1, int DelayMs = 0, float? RightGain = null);
+internal sealed record DiagnosticTarget(MMDevice Device, DiagnosticSide Side, float Gain = 1, int DelayMs = 0, float? RightGain = null,
+    SpeakerLocation Location = SpeakerLocation.Original);
 
 internal sealed class OutputDiagnosticPlayer : IDisposable
 {
@@ -98,6 +99,16 @@ internal sealed class OutputDiagnosticPlayer : IDisposable
     internal int ReadForTest(int index, float[] buffer)
         => signals[index].Read(buffer, 0, buffer.Length);
 
+    /// <summary>The first signal's left channel for the next <paramref name="frames"/> frames.</summary>
+    internal float[] ReadForTest(int frames)
+    {
+        var audio = new float[frames * 2];
+        signals[0].Read(audio, 0, audio.Length);
+        return audio.Where((_, i) => i % 2 == 0).ToArray();
+    }
+
+    internal bool Playing => outputs.Count > 0 && outputs.All(o => o.PlaybackState == PlaybackState.Playing);
+
     public void Dispose()
     {
         foreach (var output in outputs)
@@ -162,7 +173,7 @@ internal sealed class OutputDiagnosticPlayer : IDisposable
                 if (remainingDelayFrames-- <= 0)
                 {
                     var within = frame % sampleRate;
-                    var value = mode == DiagnosticMode.Sine
+                    var value = mode == DiagnosticMode.Tone
                         ? (float)(Math.Sin(2 * Math.PI * 440 * frame / sampleRate) * 0.12)
                         : within < sampleRate * ClickSeconds ? ClickSample(within, sampleRate) : 0;
                     if (side is DiagnosticSide.Left or DiagnosticSide.Both) buffer[offset + i * channels] = value * left;

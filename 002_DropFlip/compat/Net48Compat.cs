@@ -27,6 +27,19 @@ internal static class Net48Compat
         public static bool SetHighDpiMode(System.Windows.Forms.HighDpiMode mode) => true;
     }
 
+    // [mainform] IncrementalHash.GetCurrentHash: net48 cannot read the running digest without
+    // ending it, so the digest is taken and fed back in as the start of the next one; each later
+    // digest still covers every byte appended so far.
+    extension(System.Security.Cryptography.IncrementalHash hash)
+    {
+        public byte[] GetCurrentHash()
+        {
+            var digest = hash.GetHashAndReset();
+            hash.AppendData(digest);
+            return digest;
+        }
+    }
+
     // [licence] TextBox.PlaceholderText: grey cue text shown while the box is empty and unfocused,
     // as .NET's TextBox draws it; here a label inside the box (EM_SETCUEBANNER is Windows-only).
     static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, Label> Placeholders = new();
@@ -145,6 +158,20 @@ namespace System.Windows.Forms
             form.Controls.Add(layout);
             if (owner is null) form.ShowDialog(); else form.ShowDialog(owner);
             return result;
+        }
+    }
+}
+
+// [devices] Volatile.Read(in int): net48 has only the ref overload.
+internal static class Net48CompatDevices
+{
+    extension(System.Threading.Volatile)
+    {
+        public static int Read(in int location)
+        {
+            var value = location;
+            System.Threading.Interlocked.MemoryBarrier();
+            return value;
         }
     }
 }
