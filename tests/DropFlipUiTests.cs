@@ -62,8 +62,17 @@ public class DropFlipUiTests
     [Fact]
     public void PrepareCarChecksPass() => Assert.Equal(0, DropFlip("--prepare-car-checks", Temp("prepare"), Car));
 
+    /// <summary>
+    /// Acceptance awaits the editor's own scan. Mono posts every WinForms continuation to the first
+    /// thread in the process that used WinForms, so this job runs as its own process.
+    /// </summary>
     [Fact]
-    public void AcceptancePasses() => Assert.Equal(0, DropFlip("--acceptance", Car, Temp("acceptance")));
+    public void AcceptancePasses()
+    {
+        using var run = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "DropFlip.exe")) { UseShellExecute = false, ArgumentList = { "--acceptance", Car, Temp("acceptance") } })!;
+        run.WaitForExit();
+        Assert.Equal(0, run.ExitCode);
+    }
 
     /// <summary>
     /// The receiver checks that follow need the Spatial receiver (CalvaTo.exe) beside its marker
