@@ -38,6 +38,7 @@ internal sealed class AudioRouter : IDisposable
     internal static int EndpointVolumeAccesses;
     internal Action<long, long, byte[], int, WaveFormat>? TimingProbe;
     internal static bool LegacyDriftTrim;
+    internal const string Version = V7Shell.AppVersion;
 
     private const double HoldSettleMs = 500d;
     private const double HoldSmoothingMs = 500d;
@@ -81,7 +82,6 @@ internal sealed class AudioRouter : IDisposable
             }
         }
     }
-    internal const string Version = V7Shell.AppVersion;
     internal int StartCount { get; private set; }
 
     /// <summary>Applies control/output gains live: master and rear on the private stream
