@@ -1,3 +1,4 @@
+using CalvaTo;
 using CalvaTo.Licensing;
 using CalvaTo.Licensing.Resources;
 
@@ -47,5 +48,98 @@ public class LicenceTests
         Assert.Null(UpdateManifest.Verify(Url(payload) + "." + Url(new byte[64]), out var reason));
         Assert.False(string.IsNullOrEmpty(reason));
         Assert.Null(UpdateManifest.Verify(null, out _));
+    }
+
+    static ActivationForm Dialog() => new(new LicenseStatus(LicenseState.Missing, null, null)) { SaveKey = false, ShowInTaskbar = false };
+
+    [Fact]
+    public void ActivationDialogRefusesAPastedNonKey()
+    {
+        using var f = Dialog();
+        f.TestActivate(f.MachineCodeText);
+        Assert.Contains(f.Controls.OfType<Label>(), l => l.Text.StartsWith("That is your machine code"));
+        f.TestActivate("not-a-key");
+        Assert.Contains(f.Controls.OfType<Label>(), l => l.Text == LicenseVerifier.Verify("not-a-key", f.MachineCodeText).Summary);
+        Assert.NotEqual(DialogResult.OK, f.DialogResult);
+        Assert.False(f.IsDisposed);
+    }
+
+    // The dialog's online path (name typed, key box empty) against CALVATO_API_BASE; returns the text it ends with.
+    static string Online(string apiBase)
+    {
+        var before = Environment.GetEnvironmentVariable("CALVATO_API_BASE");
+        Environment.SetEnvironmentVariable("CALVATO_API_BASE", apiBase);
+        try
+        {
+            string result = "(no answer)";
+            using var f = Dialog();
+            f.Shown += (_, _) => f.TestOnline("Tester", "", r => { result = r; f.Close(); });
+            Application.Run(f);
+            return result;
+        }
+        finally { Environment.SetEnvironmentVariable("CALVATO_API_BASE", before); }
+    }
+
+    static int FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    [Fact]
+    public void OnlineActivationShowsTheServersRefusal()
+    {
+        using var server = new ActivationServer.Server(FreePort());
+        Assert.Equal("Activation refused for machine " + MachineCode.Current() + ": this server issues no licence keys.", Online(server.BaseUrl + "/"));
+    }
+
+    [Fact]
+    public void OnlineActivationWithNothingListeningSaysUnreachable()
+    {
+        Assert.Equal("Could not reach vendor.example. Check your internet and press Activate again.", Online($"http://127.0.0.1:{FreePort()}"));
+    }
+
+    [Fact]
+    public void TermsRecordLetsTheNextStartSkipTheDialogUntilTheVersionChanges()
+    {
+        var before = File.Exists(TermsGate.RecordPath) ? File.ReadAllText(TermsGate.RecordPath) : null;
+        try
+        {
+            if (before != null) File.Delete(TermsGate.RecordPath);
+            Assert.False(TermsGate.AgreedForThisVersion());
+            TermsGate.Record("app");
+            Assert.True(TermsGate.Ensure());   // agreed: returns without showing the dialog
+            File.WriteAllText(TermsGate.RecordPath, File.ReadAllText(TermsGate.RecordPath).Replace("8.6.2", "8.6.1"));
+            Assert.False(TermsGate.AgreedForThisVersion());
+        }
+        finally
+        {
+            if (before != null) File.WriteAllText(TermsGate.RecordPath, before);
+            else if (File.Exists(TermsGate.RecordPath)) File.Delete(TermsGate.RecordPath);
+        }
+    }
+
+    [Fact]
+    public void LicenceGateWithNoKeyShowsTheDialogAndQuitRefuses()
+    {
+        var before = File.Exists(LicenseStore.Path) ? File.ReadAllText(LicenseStore.Path) : null;
+        using var quit = new System.Windows.Forms.Timer { Interval = 200 };
+        bool shown = false;
+        quit.Tick += (_, _) =>
+        {
+            foreach (var f in Application.OpenForms.OfType<ActivationForm>().ToList()) { shown = true; f.DialogResult = DialogResult.Cancel; f.Close(); }
+        };
+        try
+        {
+            if (before != null) File.Delete(LicenseStore.Path);
+            quit.Start();
+            Assert.False(LicenseGate.Ensure());
+            Assert.True(shown);
+            Assert.False(LicenseGate.JustActivated);
+        }
+        finally { if (before != null) File.WriteAllText(LicenseStore.Path, before); }
     }
 }
