@@ -202,3 +202,30 @@ internal static class Net48CompatDropFlipCore
         public void AppendData(ReadOnlySpan<byte> data) => hash.AppendData(data.ToArray());
     }
 }
+
+// [dropflip-ui]: members DropFlip's editor calls.
+internal static class Net48CompatDropFlipUi
+{
+    extension(FolderBrowserDialog dialog)
+    {
+        /// <summary>
+        /// net48's folder dialog selects its SelectedPath when it opens, which is where it starts.
+        /// </summary>
+        public string? InitialDirectory { get => dialog.SelectedPath; set => dialog.SelectedPath = value ?? ""; }
+
+        /// <summary>
+        /// net48's folder dialog has no title of its own to put the description in; it shows the
+        /// description above the folder tree either way.
+        /// </summary>
+        public bool UseDescriptionForTitle { get => false; set { } }
+    }
+}
+
+// [spatial]: Array.Clear(array), which clears every element.
+internal static class Net48CompatSpatial
+{
+    extension(Array)
+    {
+        public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
+    }
+}
