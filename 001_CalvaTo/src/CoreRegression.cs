@@ -119,19 +119,19 @@ internal static class CoreRegression
 
             var firstPartyContracts = JsonSerializer.Deserialize<JsonElement[]>("""
             [
-              {"name":"engine_ext","role":"MovableSpatial","playback":"ExternalSpatial"},
-              {"name":"engine_int","role":"MovableSpatial","playback":"ExternalSpatial"},
-              {"name":"transmission","role":"MovableSpatial","playback":"ExternalSpatial"},
-              {"name":"turbo","role":"MovableSpatial","playback":"ExternalSpatial"},
-              {"name":"wind","role":"MovableSpatial","playback":"ExternalSpatial"},
-              {"name":"wheel","role":"AutomaticPositional","playback":"SharedDefault"},
-              {"name":"skid_ext","role":"AutomaticPositional","playback":"SharedDefault"},
-              {"name":"skid_int","role":"AutomaticPositional","playback":"SharedDefault"},
-              {"name":"bodywork","role":"SharedDefault","playback":"SharedDefault"}
+              {"Name":"engine_ext","Role":"MovableSpatial","Playback":"ExternalSpatial"},
+              {"Name":"engine_int","Role":"MovableSpatial","Playback":"ExternalSpatial"},
+              {"Name":"transmission","Role":"MovableSpatial","Playback":"ExternalSpatial"},
+              {"Name":"turbo","Role":"MovableSpatial","Playback":"ExternalSpatial"},
+              {"Name":"wind","Role":"MovableSpatial","Playback":"ExternalSpatial"},
+              {"Name":"wheel","Role":"AutomaticPositional","Playback":"SharedDefault"},
+              {"Name":"skid_ext","Role":"AutomaticPositional","Playback":"SharedDefault"},
+              {"Name":"skid_int","Role":"AutomaticPositional","Playback":"SharedDefault"},
+              {"Name":"bodywork","Role":"SharedDefault","Playback":"SharedDefault"}
             ]
             """)!;
             var playbackProfile = new SpatialV5Profile { DropFlipSchema = "dropflip.spatial-handoff/1", EventContracts = firstPartyContracts };
-            foreach (var contract in firstPartyContracts) playbackProfile.Stems[contract.GetProperty("name").GetString()!] = new SpatialV5Stem();
+            foreach (var contract in firstPartyContracts) playbackProfile.Stems[contract.GetProperty("Name").GetString()!] = new SpatialV5Stem();
             // Five contracts are MovableSpatial; the Automatic and Shared ones must not be
             // counted.
             Check(playbackProfile.Stems.Keys.Count(playbackProfile.IsMovableSpatialObject) == 5 && !playbackProfile.IsMovableSpatialObject("wheel") && !playbackProfile.IsMovableSpatialObject("skid_ext") && !playbackProfile.IsMovableSpatialObject("skid_int"), "only continuous Movable Spatial contracts become draggable objects", lines);

@@ -309,7 +309,8 @@ namespace CalvaTo
 
         // -------- apply --------
 
-        private sealed record Staged(string Version, string Zip, string Sha256, int Attempts);
+        // In staged.json the zip path is stored as "File".
+        private sealed record Staged(string Version, [property: System.Text.Json.Serialization.JsonPropertyName("File")] string Zip, string Sha256, int Attempts);
 
         private static Staged? ReadStaged()
         {

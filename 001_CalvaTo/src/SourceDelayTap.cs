@@ -382,8 +382,10 @@ internal sealed class SourceDelayTapCapture : NAudio.Wave.IWaveIn
     private void Run()
     {
         Exception? done = null;
-        // A zero handle means no timer was created; Wait then sleeps 1 ms instead.
-        var timer = CreateWaitableTimerExW(IntPtr.Zero, null, 2, 0x001F0003);
+        // A zero handle means no timer was created (none at all without kernel32); Wait then
+        // sleeps 1 ms instead.
+        nint timer;
+        try { timer = CreateWaitableTimerExW(IntPtr.Zero, null, 2, 0x001F0003); } catch (DllNotFoundException) { timer = 0; }
         try
         {
             var gate = StartGateForTest;

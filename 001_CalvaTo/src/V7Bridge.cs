@@ -233,13 +233,20 @@ internal sealed partial class V7Bridge
     {
         var area = Screen.FromControl(form).WorkingArea;
         var frame = form.Size - form.ClientSize;
-        var scale = form.DeviceDpi / 96.0;
+        var scale = DisplayScale();
         form.ClientSize = StartClientSize(area.Size, frame, scale);
         // Math.Max keeps the top-left corner inside the working area when the window is larger
         // than it.
         form.Location = new Point(
             area.Left + Math.Max(0, (area.Width - form.Width) / 2),
             area.Top + Math.Max(0, (area.Height - form.Height) / 2));
+    }
+
+    // The display scale, from the screen DC's DPI: Form.DeviceDpi is missing from Mono's WinForms.
+    private static double DisplayScale()
+    {
+        using var screen = Graphics.FromHwnd(IntPtr.Zero);
+        return screen.DpiX / 96.0;
     }
 
     /// Starts at 1350x1265 scaled for the display, shrunk to fit the working
@@ -1165,7 +1172,7 @@ internal sealed partial class V7Bridge
     private Size MiniClientFor(int width)
     {
         // The standard size is 660x460 at 96 DPI, scaled for the display.
-        var standard = MiniClientSize(form.DeviceDpi / 96.0);
+        var standard = MiniClientSize(DisplayScale());
         // Under 200, including 0 when nothing was saved, the standard width is used.
         if (width < 200)
             width = standard.Width;
