@@ -308,7 +308,8 @@ internal sealed partial class MainForm : Form
         // This is the same one-shot pattern: the tick restarts lite capture only if integrated
         // capture is still usable at that moment.
         liteRestart.Tick += (_, _) => { liteRestart.Stop(); if (IntegratedCaptureUsable) StartIntegratedLite(); };
-        spatialButton.Click += (_, _) => OpenEngineProof();
+        // SPATIAL opens the Spatial workspace (the window V7's Positional switch must never open).
+        spatialButton.Click += (_, _) => OpenSpatialMixer();
         // Handlers are attached only after every saved value above has been loaded into its
         // control, so loading does not fire UpdateLevels once per control; it runs once near the
         // end of the constructor instead.
