@@ -4,6 +4,10 @@ using DropFlip.Services;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 
+// Windows Forms on Mono runs one message loop at a time: test classes that open windows on
+// parallel threads deadlock, so the assembly's tests run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests;
 
 /// <summary>
@@ -18,6 +22,18 @@ public class SpatialTests
         var dir = Path.Combine(Path.GetTempPath(), "calvato-spatial-tests", name + "-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         return dir;
+    }
+
+    [Fact]
+    public void ProductFlowPassesOnTheFixtureCar()
+    {
+        // The regression restores a starting profile from the program's Assets folder; the test
+        // makes it from the fixture car.
+        var starting = Path.Combine(AppContext.BaseDirectory, "Assets", "dodge-starting-profile.json");
+        if (!File.Exists(starting)) Profiles.Save(new Scanner().Scan(Car), starting);
+        var output = Output("product-flow");
+        int result = ProductFlowRegression.Run(Car, output);
+        Assert.True(result == 0, File.ReadAllText(Path.Combine(output, "product-flow-results.txt")));
     }
 
     [Fact]
