@@ -37,6 +37,19 @@ public class SpatialTests
     }
 
     [Fact]
+    public void CoreCloseNoticeReachesTheSpatialOwner()
+    {
+        var channel = new CalvaTo.Live.SpatialControlChannel(@"Local\CalvaToSpatialTest_" + Guid.NewGuid().ToString("N"));
+        // With no Spatial owner there is nobody to tell, and nothing is left behind.
+        channel.Write(new CalvaTo.Live.SpatialControlState { Closed = true });
+        Assert.False(channel.IsActive);
+        using var owner = channel.Acquire(new CalvaTo.Live.SpatialControlSnapshot(100, 100, 0, 100, 0, 0, 0));
+        Assert.False(owner.CoreClosed);
+        channel.Write(new CalvaTo.Live.SpatialControlState { Closed = true });
+        Assert.True(owner.CoreClosed);
+    }
+
+    [Fact]
     public void EqPreampSliderAtMinus60GivesMinus6Db()
     {
         var stem = new SpatialV5Stem();
