@@ -37,6 +37,20 @@ public class SpatialTests
     }
 
     [Fact]
+    public void DropFlipHandoffOfTheFixtureCarLoadsInCalvaTo()
+    {
+        var handoff = SpatialBridge.Prepare(new Scanner().Scan(Car), Output("handoff"));
+        var profile = SpatialV5Profiles.LoadFromPath(handoff.SpatialProfilePath);
+        Assert.Equal("specimen", profile.CarModel);
+        Assert.Equal(19, profile.Stems.Count);
+        // Stems are keyed by GUID and contracts carry the event name; both find the contract.
+        Assert.Equal(5, profile.Stems.Keys.Count(profile.IsMovableSpatialObject));
+        Assert.True(profile.IsMovableSpatialObject("engine_ext"));
+        Assert.False(profile.AllowsExternalRuntime("engine_ext"));
+        Assert.Equal(5, EventAudioOwnership.Candidates(profile).Count(c => c.Corner == ""));
+    }
+
+    [Fact]
     public void CoreCloseNoticeReachesTheSpatialOwner()
     {
         var channel = new CalvaTo.Live.SpatialControlChannel(@"Local\CalvaToSpatialTest_" + Guid.NewGuid().ToString("N"));
