@@ -37,6 +37,13 @@ public class SpatialTests
     }
 
     [Fact]
+    public void SystemInvariantGatePasses()
+    {
+        var output = Output("invariants");
+        Assert.True(SystemInvariantGate.Run(output) == 0, File.ReadAllText(Path.Combine(output, "SYSTEM-INVARIANTS.txt")));
+    }
+
+    [Fact]
     public void DropFlipHandoffOfTheFixtureCarLoadsInCalvaTo()
     {
         var handoff = SpatialBridge.Prepare(new Scanner().Scan(Car), Output("handoff"));
