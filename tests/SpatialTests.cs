@@ -4,6 +4,10 @@ using DropFlip.Services;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 
+// Windows Forms on Mono runs one message loop at a time: test classes that open windows on
+// parallel threads deadlock, so the assembly's tests run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests;
 
 /// <summary>
@@ -18,6 +22,52 @@ public class SpatialTests
         var dir = Path.Combine(Path.GetTempPath(), "calvato-spatial-tests", name + "-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         return dir;
+    }
+
+    [Fact]
+    public void ProductFlowPassesOnTheFixtureCar()
+    {
+        // The regression restores a starting profile from the program's Assets folder; the test
+        // makes it from the fixture car.
+        var starting = Path.Combine(AppContext.BaseDirectory, "Assets", "dodge-starting-profile.json");
+        if (!File.Exists(starting)) Profiles.Save(new Scanner().Scan(Car), starting);
+        var output = Output("product-flow");
+        int result = ProductFlowRegression.Run(Car, output);
+        Assert.True(result == 0, File.ReadAllText(Path.Combine(output, "product-flow-results.txt")));
+    }
+
+    [Fact]
+    public void SystemInvariantGatePasses()
+    {
+        var output = Output("invariants");
+        Assert.True(SystemInvariantGate.Run(output) == 0, File.ReadAllText(Path.Combine(output, "SYSTEM-INVARIANTS.txt")));
+    }
+
+    [Fact]
+    public void DropFlipHandoffOfTheFixtureCarLoadsInCalvaTo()
+    {
+        var handoff = SpatialBridge.Prepare(new Scanner().Scan(Car), Output("handoff"));
+        var profile = SpatialV5Profiles.LoadFromPath(handoff.SpatialProfilePath);
+        Assert.Equal("specimen", profile.CarModel);
+        Assert.Equal(19, profile.Stems.Count);
+        // Stems are keyed by GUID and contracts carry the event name; both find the contract.
+        Assert.Equal(5, profile.Stems.Keys.Count(profile.IsMovableSpatialObject));
+        Assert.True(profile.IsMovableSpatialObject("engine_ext"));
+        Assert.False(profile.AllowsExternalRuntime("engine_ext"));
+        Assert.Equal(5, EventAudioOwnership.Candidates(profile).Count(c => c.Corner == ""));
+    }
+
+    [Fact]
+    public void CoreCloseNoticeReachesTheSpatialOwner()
+    {
+        var channel = new CalvaTo.Live.SpatialControlChannel(@"Local\CalvaToSpatialTest_" + Guid.NewGuid().ToString("N"));
+        // With no Spatial owner there is nobody to tell, and nothing is left behind.
+        channel.Write(new CalvaTo.Live.SpatialControlState { Closed = true });
+        Assert.False(channel.IsActive);
+        using var owner = channel.Acquire(new CalvaTo.Live.SpatialControlSnapshot(100, 100, 0, 100, 0, 0, 0));
+        Assert.False(owner.CoreClosed);
+        channel.Write(new CalvaTo.Live.SpatialControlState { Closed = true });
+        Assert.True(owner.CoreClosed);
     }
 
     [Fact]
