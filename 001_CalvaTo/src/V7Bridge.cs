@@ -233,7 +233,7 @@ internal sealed partial class V7Bridge
     {
         var area = Screen.FromControl(form).WorkingArea;
         var frame = form.Size - form.ClientSize;
-        var scale = form.DeviceDpi / 96.0;
+        var scale = form.ScreenDpi / 96.0;
         form.ClientSize = StartClientSize(area.Size, frame, scale);
         // Math.Max keeps the top-left corner inside the working area when the window is larger
         // than it.
@@ -1165,7 +1165,7 @@ internal sealed partial class V7Bridge
     private Size MiniClientFor(int width)
     {
         // The standard size is 660x460 at 96 DPI, scaled for the display.
-        var standard = MiniClientSize(form.DeviceDpi / 96.0);
+        var standard = MiniClientSize(form.ScreenDpi / 96.0);
         // Under 200, including 0 when nothing was saved, the standard width is used.
         if (width < 200)
             width = standard.Width;
