@@ -25,15 +25,15 @@ internal static class V83UpdateTest
         // Each rejection gets its own reason variable, so the reason reported belongs to that
         // call.
         string? why = null, why2 = null, why3 = null, reason = null;
-        UpdateInfo? good = UpdateManifest.Verify(V("valid"), ref reason);
+        UpdateInfo? good = UpdateManifest.Verify(V("valid"), out reason);
         Check("genuine notice verifies",
             good != null && good.Version == "8.9" && good.Channel == "beta", good?.Version ?? "null");
-        Check("tampered notice rejected", UpdateManifest.Verify(V("badSignature"), ref why) == null && why == "bad signature", why!);
+        Check("tampered notice rejected", UpdateManifest.Verify(V("badSignature"), out why) == null && why == "bad signature", why!);
         Check("licence key is not an update notice",
-            UpdateManifest.Verify(V("licenceAsUpdate"), ref why2) == null && why2 == "not an update notice", why2!);
-        Check("http download address rejected", UpdateManifest.Verify(V("httpUrl"), ref why3) == null, why3!);
+            UpdateManifest.Verify(V("licenceAsUpdate"), out why2) == null && why2 == "not an update notice", why2!);
+        Check("http download address rejected", UpdateManifest.Verify(V("httpUrl"), out why3) == null, why3!);
         Check("junk / empty rejected",
-            UpdateManifest.Verify("junk", ref reason) == null && UpdateManifest.Verify("", ref reason) == null);
+            UpdateManifest.Verify("junk", out reason) == null && UpdateManifest.Verify("", out reason) == null);
 
         // ----- 2. newer / older / equal -----
         Check("8.10 newer than 8.9", UpdateManifest.IsNewer("8.10", "8.9"));
