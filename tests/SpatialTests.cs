@@ -37,6 +37,23 @@ public class SpatialTests
     }
 
     [Fact]
+    public void AuditionLocationTestRunsItsFiveRoutes()
+    {
+        // The test ends its process with Environment.Exit, so it runs in CalvaTo.exe as its
+        // command-line switch does.
+        var output = Output("location");
+        var start = new ProcessStartInfo("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "CalvaTo.exe")}\" --spatial-audition-location-test \"{Car}\" \"{output}\"")
+            { UseShellExecute = false, WorkingDirectory = AppContext.BaseDirectory };
+        start.EnvironmentVariables["MONO_IOMAP"] = "all";
+        using var process = Process.Start(start)!;
+        Assert.True(process.WaitForExit(120_000));
+        var lines = File.ReadAllLines(Path.Combine(output, "spatial-audition-location-results.txt"));
+        Assert.True(process.ExitCode == 0, string.Join("\n", lines));
+        Assert.Equal(4, lines.Count(l => l.StartsWith("engine_ext at ")));
+        Assert.All(lines.Where(l => l.StartsWith("engine_ext at ")), l => Assert.Equal(5, l.Split(new[] { "dBFS" }, StringSplitOptions.None).Length - 1));
+    }
+
+    [Fact]
     public void SystemInvariantGatePasses()
     {
         var output = Output("invariants");
