@@ -398,7 +398,7 @@ static class Program
                     .OrderBy(x => x, StringComparer.OrdinalIgnoreCase)
                     .ToArray();
                 int automaticContracts = profile.EventContracts.Count(contract =>
-                    contract.TryGetProperty("role", out var role)
+                    contract.TryGetProperty("Role", out var role)
                     && string.Equals(role.GetString(), "AutomaticPositional", StringComparison.OrdinalIgnoreCase));
                 Console.WriteLine($"PROFILE_VALID: {profile.CarModel}; draggable={draggable.Length} [{string.Join(", ", draggable)}]; automatic={automaticContracts}");
                 return 0;
