@@ -54,14 +54,14 @@ namespace NAudio.CoreAudioApi
         public void Start()
         {
             if (Format is null) throw new COMException("Not initialized.", unchecked((int)0x88890001));
-            if (!Started) Position = endpoint.Now;
+            if (!Started) Position = endpoint.Now - endpoint.Rate / 50;
             Started = true;
             if (eventHandle != IntPtr.Zero) new Thread(Signal) { IsBackground = true }.Start();
         }
 
         public void Stop() => Started = false;
 
-        public void Reset() => Position = endpoint.Now;
+        public void Reset() => Position = endpoint.Now - endpoint.Rate / 50;
 
         // The event handle is set once per device period while the client runs.
         void Signal()
@@ -87,14 +87,19 @@ namespace NAudio.CoreAudioApi
 
         int Period => client.Endpoint.Rate / 100;
 
-        /// <summary>Frames in the next packet: one device period (10 ms) once the endpoint's clock has passed it.</summary>
+        /// <summary>
+        /// Frames in the next packet: one device period (10 ms) once the endpoint has played it. The
+        /// mix is heard 20 ms behind the endpoint's clock, which leaves a player that woke late the
+        /// time to catch up.
+        /// </summary>
         public int GetNextPacketSize()
         {
             if (!client.Started) return 0;
             var ep = client.Endpoint;
+            long heard = ep.Now - ep.Rate / 50;
             // A reader more than 2 s behind skips ahead: that audio is gone.
-            if (ep.Now - client.Position > ep.Rate * 2) client.Position = ep.Now - Period;
-            return ep.Now - client.Position >= Period ? Period : 0;
+            if (heard - client.Position > ep.Rate * 2) client.Position = heard - Period;
+            return heard - client.Position >= Period ? Period : 0;
         }
 
         public IntPtr GetBuffer(out int numFramesToRead, out AudioClientBufferFlags bufferFlags) =>

@@ -63,14 +63,14 @@ namespace NAudio.Wasapi.StandIn
                 // Frames first reached are zeroed, so the ring never replays an older lap.
                 if (end > cleared)
                 {
-                    for (long f = Math.Max(cleared, end - ringFrames); f < end; f++)
+                    for (long f = Math.Max(Math.Max(cleared, end - ringFrames), 0); f < end; f++)
                         Array.Clear(ring, (int)(f % ringFrames) * Channels, Channels);
                     cleared = end;
                 }
                 for (int i = 0; i < frames; i++)
                 {
                     long f = at + i;
-                    if (f <= cleared - ringFrames) continue;
+                    if (f < 0 || f <= cleared - ringFrames) continue;
                     int o = (int)(f % ringFrames) * Channels;
                     for (int c = 0; c < Channels; c++) ring[o + c] += samples[i * Channels + c];
                 }
@@ -87,7 +87,7 @@ namespace NAudio.Wasapi.StandIn
                 {
                     long f = from + i;
                     int d = i * Channels;
-                    if (f >= cleared || f <= cleared - ringFrames)
+                    if (f < 0 || f >= cleared || f <= cleared - ringFrames)
                         Array.Clear(dest, d, Channels);
                     else
                     {

@@ -110,8 +110,9 @@ namespace NAudio.Wave
                 {
                     long now = endpoint.Now;
                     if (state == PlaybackState.Paused) { position = Start(now); Thread.Sleep(2); continue; }
-                    // A thread held up past its deadline loses that audio rather than writing into the past.
-                    if (position < now) position = Start(now);
+                    // A thread held up briefly catches up, as the endpoint's readers hear the mix a
+                    // little behind its clock (AudioClient.cs); held up longer, that audio is lost.
+                    if (position < now - endpoint.Rate / 20) position = Start(now);
                     long free = now + ahead - position;
                     if (free < period) { Thread.Sleep(1); continue; }
                     int frames = (int)(free / period * period);
