@@ -202,3 +202,50 @@ internal static class Net48CompatDropFlipCore
         public void AppendData(ReadOnlySpan<byte> data) => hash.AppendData(data.ToArray());
     }
 }
+
+// [dropflip-ui]: members DropFlip's editor calls.
+internal static class Net48CompatDropFlipUi
+{
+    extension(FolderBrowserDialog dialog)
+    {
+        /// <summary>
+        /// net48's folder dialog selects its SelectedPath when it opens, which is where it starts.
+        /// </summary>
+        public string? InitialDirectory { get => dialog.SelectedPath; set => dialog.SelectedPath = value ?? ""; }
+
+        /// <summary>
+        /// net48's folder dialog has no title of its own to put the description in; it shows the
+        /// description above the folder tree either way.
+        /// </summary>
+        public bool UseDescriptionForTitle { get => false; set { } }
+    }
+
+    extension(Control control)
+    {
+        /// <summary>
+        /// Control.DeviceDpi, which Mono's WinForms lacks (a call to it binds to the net48 member and
+        /// fails there at run time, so callers name this one). In the SystemAware mode the programs
+        /// set, a control's DPI is the screen's.
+        /// </summary>
+        public int ScreenDpi { get { using var graphics = Graphics.FromHwnd(IntPtr.Zero); return (int)graphics.DpiX; } }
+    }
+}
+
+// [spatial]: Array.Clear(array), which clears every element.
+internal static class Net48CompatSpatial
+{
+    extension(Array)
+    {
+        public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
+    }
+}
+
+// [start]: members the start-up path and its self-tests call.
+internal static class Net48CompatStart
+{
+    // Control.Invoke<T>(Func<T>): runs the function on the control's thread and returns its result.
+    extension(Control control)
+    {
+        public T Invoke<T>(Func<T> method) => (T)control.Invoke(method);
+    }
+}
