@@ -54,7 +54,8 @@ public class DevicesTests
         using var b = new Loopback(d[3]);
         using var router = new AudioRouter();
         router.Start(d[0], targets, 50);
-        // The "game", once the router's queues have settled: 1.5 s of silence, then a 1 kHz tone at 0.5 on the source endpoint.
+        // The "game", once the router's queues have settled: 1.5 s of silence, then a 1 kHz tone
+        // at 0.5 on the source endpoint.
         var tone = new SignalGenerator(48000, 2) { Type = SignalGeneratorType.Sin, Frequency = 1000, Gain = 0.5 }.Take(TimeSpan.FromSeconds(1));
         using (var game = new WasapiOut(d[0], AudioClientShareMode.Shared, true, 20))
         {

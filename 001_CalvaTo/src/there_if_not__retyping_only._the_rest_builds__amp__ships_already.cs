@@ -277,7 +277,7 @@ internal sealed partial class MainForm : Form
                     "under" => routed * vertical,
                     _ => routed * x.GainPercent / 100f
                 };
-            targets.Add(PerSide(new DiagnosticTarget(endpoint.Device, DiagnosticSide.Both, gain, x.DelayMs), x.Location));
+            targets.Add(PerSide(new DiagnosticTarget(endpoint.Device, DiagnosticSide.Both, gain, x.DelayMs, Location: x.Location), x.Location));
         }
         return [.. targets];
     }
