@@ -28,16 +28,28 @@ internal static class Net48Compat
     }
 
     // [mainform] IncrementalHash.GetCurrentHash: net48 cannot read the running digest without
-    // ending it, so the digest is taken and fed back in as the start of the next one; each later
-    // digest still covers every byte appended so far.
+    // ending it, so a copy of the running algorithm (its state arrays and inner algorithms copied
+    // too) is finished instead, and the running one carries on untouched.
     extension(System.Security.Cryptography.IncrementalHash hash)
     {
         public byte[] GetCurrentHash()
         {
-            var digest = hash.GetHashAndReset();
-            hash.AppendData(digest);
-            return digest;
+            var running = typeof(System.Security.Cryptography.IncrementalHash).GetField("_hash", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(hash);
+            var copy = (System.Security.Cryptography.HashAlgorithm)CopyState(running!);
+            copy.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
+            return copy.Hash!;
         }
+    }
+
+    static object CopyState(object state)
+    {
+        const System.Reflection.BindingFlags Fields = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly;
+        var copy = typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(state, null)!;
+        for (var type = state.GetType(); type != null; type = type.BaseType)
+            foreach (var field in type.GetFields(Fields))
+                if (field.GetValue(state) is Array array) field.SetValue(copy, array.Clone());
+                else if (field.GetValue(state) is System.Security.Cryptography.HashAlgorithm inner) field.SetValue(copy, CopyState(inner));
+        return copy;
     }
 
     // [licence] TextBox.PlaceholderText: grey cue text shown while the box is empty and unfocused,
