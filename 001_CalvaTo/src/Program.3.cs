@@ -2,6 +2,8 @@ namespace CalvaTo;
 
 static class Program
 {
+    internal const string AppVersion = V7Shell.AppVersion;
+
     /// <summary>
     /// Windows Forms and the COM components it hosts need a single-threaded apartment on the main
     /// thread.
@@ -122,7 +124,7 @@ static class Program
         if (args.FirstOrDefault() == "--activation-smoke")
         {
             string img = Path.GetFullPath(args[1]);
-            using var f = new ActivationForm(new CalvaTo.Licensing.LicenseStatus(CalvaTo.Licensing.LicenseState.Trial, null, null))
+            using var f = new ActivationForm(new CalvaTo.Licensing.LicenseStatus(CalvaTo.Licensing.LicenseState.Missing, null, null))
             { ShowInTaskbar = false, SaveKey = false };
             // mode is never null here. With no third argument it is empty, which takes the plain
             // snapshot branch.
@@ -396,7 +398,7 @@ static class Program
                     .OrderBy(x => x, StringComparer.OrdinalIgnoreCase)
                     .ToArray();
                 int automaticContracts = profile.EventContracts.Count(contract =>
-                    contract.TryGetProperty("role", out var role)
+                    contract.TryGetProperty("Role", out var role)
                     && string.Equals(role.GetString(), "AutomaticPositional", StringComparison.OrdinalIgnoreCase));
                 Console.WriteLine($"PROFILE_VALID: {profile.CarModel}; draggable={draggable.Length} [{string.Join(", ", draggable)}]; automatic={automaticContracts}");
                 return 0;
@@ -444,7 +446,7 @@ static class Program
         // A true result ends the process with 0 before the terms, licence or any form, so the
         // swapped-in build starts on the next launch. The version string must match the one given
         // to UpdateService below.
-        if (updateOn && UpdateService.TryApplyStaged("8.6.2")) return 0;
+        if (updateOn && UpdateService.TryApplyStaged(AppVersion)) return 0;
         // The terms gate runs first; declining exits cleanly without offering a trial.
         if (!args.Any(x => x.Equals("--no-license", StringComparison.OrdinalIgnoreCase))
             && !TermsGate.Ensure())
@@ -464,7 +466,7 @@ static class Program
         {
             // ExitApp closes the window through BeginInvoke, so it can be called from any thread.
             // Closing the window ends Application.Run and reaches the cleanup below.
-            UpdateService.Current = new UpdateService("8.6.2") { ExitApp = () => mainForm.BeginInvoke(new Action(mainForm.Close)) };
+            UpdateService.Current = new UpdateService(AppVersion) { ExitApp = () => mainForm.BeginInvoke(new Action(mainForm.Close)) };
             UpdateService.Current.Start();
         }
         // --classic skips the shell and everything it enables, including keep-awake, which has no

@@ -28,16 +28,28 @@ internal static class Net48Compat
     }
 
     // [mainform] IncrementalHash.GetCurrentHash: net48 cannot read the running digest without
-    // ending it, so the digest is taken and fed back in as the start of the next one; each later
-    // digest still covers every byte appended so far.
+    // ending it, so a copy of the running algorithm (its state arrays and inner algorithms copied
+    // too) is finished instead, and the running one carries on untouched.
     extension(System.Security.Cryptography.IncrementalHash hash)
     {
         public byte[] GetCurrentHash()
         {
-            var digest = hash.GetHashAndReset();
-            hash.AppendData(digest);
-            return digest;
+            var running = typeof(System.Security.Cryptography.IncrementalHash).GetField("_hash", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(hash);
+            var copy = (System.Security.Cryptography.HashAlgorithm)CopyState(running!);
+            copy.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
+            return copy.Hash!;
         }
+    }
+
+    static object CopyState(object state)
+    {
+        const System.Reflection.BindingFlags Fields = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly;
+        var copy = typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(state, null)!;
+        for (var type = state.GetType(); type != null; type = type.BaseType)
+            foreach (var field in type.GetFields(Fields))
+                if (field.GetValue(state) is Array array) field.SetValue(copy, array.Clone());
+                else if (field.GetValue(state) is System.Security.Cryptography.HashAlgorithm inner) field.SetValue(copy, CopyState(inner));
+        return copy;
     }
 
     // [licence] TextBox.PlaceholderText: grey cue text shown while the box is empty and unfocused,
@@ -200,5 +212,52 @@ internal static class Net48CompatDropFlipCore
     extension(System.Security.Cryptography.IncrementalHash hash)
     {
         public void AppendData(ReadOnlySpan<byte> data) => hash.AppendData(data.ToArray());
+    }
+}
+
+// [dropflip-ui]: members DropFlip's editor calls.
+internal static class Net48CompatDropFlipUi
+{
+    extension(FolderBrowserDialog dialog)
+    {
+        /// <summary>
+        /// net48's folder dialog selects its SelectedPath when it opens, which is where it starts.
+        /// </summary>
+        public string? InitialDirectory { get => dialog.SelectedPath; set => dialog.SelectedPath = value ?? ""; }
+
+        /// <summary>
+        /// net48's folder dialog has no title of its own to put the description in; it shows the
+        /// description above the folder tree either way.
+        /// </summary>
+        public bool UseDescriptionForTitle { get => false; set { } }
+    }
+
+    extension(Control control)
+    {
+        /// <summary>
+        /// Control.DeviceDpi, which Mono's WinForms lacks (a call to it binds to the net48 member and
+        /// fails there at run time, so callers name this one). In the SystemAware mode the programs
+        /// set, a control's DPI is the screen's.
+        /// </summary>
+        public int ScreenDpi { get { using var graphics = Graphics.FromHwnd(IntPtr.Zero); return (int)graphics.DpiX; } }
+    }
+}
+
+// [spatial]: Array.Clear(array), which clears every element.
+internal static class Net48CompatSpatial
+{
+    extension(Array)
+    {
+        public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
+    }
+}
+
+// [start]: members the start-up path and its self-tests call.
+internal static class Net48CompatStart
+{
+    // Control.Invoke<T>(Func<T>): runs the function on the control's thread and returns its result.
+    extension(Control control)
+    {
+        public T Invoke<T>(Func<T> method) => (T)control.Invoke(method);
     }
 }
