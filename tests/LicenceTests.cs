@@ -158,4 +158,39 @@ public class LicenceTests
         }
         finally { if (before != null) File.WriteAllText(LicenseStore.Path, before); }
     }
+
+    [Fact]
+    public void StagedUpdateIsRunOnlyWhileItsZipMatchesTheStagedHash()
+    {
+        var real = UpdatePrefs.Folder;
+        UpdatePrefs.Folder = Path.Combine(Path.GetTempPath(), "calvato-staged-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var src = Path.Combine(UpdatePrefs.Folder, "src", "files");
+            Directory.CreateDirectory(src);
+            File.WriteAllText(Path.Combine(src, "install.ps1"), "# never run");
+            Directory.CreateDirectory(UpdateService.Dir);
+            var zip = Path.Combine(UpdateService.Dir, "CalvaTo-99.0.zip");
+            System.IO.Compression.ZipFile.CreateFromDirectory(Path.GetDirectoryName(src)!, zip);
+            var staged = Path.Combine(UpdateService.Dir, "staged.json");
+            void Stage(string sha) => File.WriteAllText(staged, System.Text.Json.JsonSerializer.Serialize(new { Version = "99.0", File = zip, Sha256 = sha, Attempts = 0 }));
+
+            Stage(UpdateService.Sha256(zip));
+            Assert.True(UpdateService.TryApplyStaged("8.6.2", false, out var installer));
+            Assert.EndsWith("install.ps1", installer);
+
+            var sha = UpdateService.Sha256(zip);
+            File.AppendAllText(zip, " ");   // changed on disk after staging
+            Stage(sha);
+            Assert.False(UpdateService.TryApplyStaged("8.6.2", false, out installer));
+            Assert.Equal("", installer);
+            Assert.False(File.Exists(staged));
+            Assert.False(File.Exists(zip));
+        }
+        finally
+        {
+            try { Directory.Delete(UpdatePrefs.Folder, true); } catch { }
+            UpdatePrefs.Folder = real;
+        }
+    }
 }
