@@ -119,15 +119,29 @@ public class LicenceTests
     }
 
     [Fact]
-    public void TermsRecordLetsTheNextStartSkipTheDialogUntilTheVersionChanges()
+    public void AgreeingToTheTermsOnceSkipsTheDialogUntilTheVersionChanges()
     {
         var before = File.Exists(TermsGate.RecordPath) ? File.ReadAllText(TermsGate.RecordPath) : null;
         try
         {
             if (before != null) File.Delete(TermsGate.RecordPath);
-            Assert.False(TermsGate.AgreedForThisVersion());
-            TermsGate.Record("app");
-            Assert.True(TermsGate.Ensure());   // agreed: returns without showing the dialog
+            int shown = 0;
+            using var agree = new System.Windows.Forms.Timer { Interval = 200 };
+            agree.Tick += (_, _) =>
+            {
+                foreach (var f in Application.OpenForms.OfType<TermsForm>().ToList())
+                {
+                    shown++;
+                    f.TestTick();
+                    Program.Descendants(f).OfType<Button>().Single(b => b.Text == "Agree and continue").PerformClick();
+                }
+            };
+            agree.Start();
+            Assert.True(TermsGate.Ensure());   // first start: the dialog, ticked and agreed
+            Assert.Equal(1, shown);
+            Assert.True(TermsGate.AgreedForThisVersion());
+            Assert.True(TermsGate.Ensure());   // second start: no dialog
+            Assert.Equal(1, shown);
             File.WriteAllText(TermsGate.RecordPath, File.ReadAllText(TermsGate.RecordPath).Replace("8.6.2", "8.6.1"));
             Assert.False(TermsGate.AgreedForThisVersion());
         }
