@@ -207,4 +207,24 @@ public class LicenceTests
             UpdatePrefs.Folder = real;
         }
     }
+
+    [Fact]
+    public async Task UpdateCheckWithNoNetworkEndsQuietlyInItsLog()
+    {
+        var real = UpdatePrefs.Folder;
+        UpdatePrefs.Folder = Path.Combine(Path.GetTempPath(), "calvato-check-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var service = new UpdateService("8.6.2") { GetText = (_, _) => throw new HttpRequestException("no network") };
+            await service.CheckAsync();
+            Assert.Equal("none", service.State);
+            Assert.Null(service.Offer);
+            Assert.Contains("check: no update notice (HttpRequestException)", File.ReadAllText(Path.Combine(UpdateService.Dir, "update-log.txt")));
+        }
+        finally
+        {
+            try { Directory.Delete(UpdatePrefs.Folder, true); } catch { }
+            UpdatePrefs.Folder = real;
+        }
+    }
 }
