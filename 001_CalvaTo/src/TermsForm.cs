@@ -34,9 +34,7 @@ internal sealed class TermsForm : Form
 
         // Scales logical 96-DPI pixels to the form's DPI. For example, at 144 DPI k is 1.5, so
         // Px(544) gives 816 and Px(28) gives 42.
-        // DeviceDpi is missing from Mono's WinForms; before the handle exists it is the screen's DPI,
-        // which the screen DC gives.
-        float k; using (var screen = Graphics.FromHwnd(IntPtr.Zero)) k = screen.DpiX / 96f;
+        float k = this.ScreenDpi / 96f;
         int Px(int logical) => (int)Math.Round(logical * k);
 
         int content = Px(544);
