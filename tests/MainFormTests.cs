@@ -241,6 +241,7 @@ public class MainFormTests : IDisposable
     [InlineData("CoreRegression")]
     [InlineData("LocationRegression")]
     [InlineData("FifthOutputRegression")]
+    [InlineData("V851Test")]
     [InlineData("V861SoloMuteTest")]
     [InlineData("V861SoloRunTest")]
     [InlineData("V862SoloMuteTest")]
@@ -257,8 +258,6 @@ public class MainFormTests : IDisposable
     [InlineData("V81EngineTest", "FAIL first run (no settings file): the screen starts", "FAIL saved settings: levels exactly as saved", "FAIL ...and the screen says CALIBRATION SAVED")]
     // No foreground-window hook without user32: the recorder does not start; the classifier checks pass.
     [InlineData("V8FocusTest", "FAIL recorder starts", "FAIL log has the start header", "FAIL log lists the playback devices", "FAIL log has CalvaTo's own notes", "FAIL log has the close line")]
-    // The Source Delay tap capture delivers no frames here (see the mainform note).
-    [InlineData("V851Test", "FAIL ...and audio written after it is delivered", "FAIL plain: frames written right after start arrive", "FAIL relock: frames written right after start arrive")]
     // The V7 page (V7/v7.js) is not in the first commit; the test reads it first.
     [InlineData("V860ShakerRowTest", "FAIL test ran to the end (Could not find a part of the path")]
     public void FirstCommitRegressionFailsOnlyWhereItCannotRunHere(string name, params string[] expected)

@@ -385,7 +385,7 @@ internal sealed class SourceDelayTapCapture : NAudio.Wave.IWaveIn
         // A zero handle means no timer was created (none at all without kernel32); Wait then
         // sleeps 1 ms instead.
         nint timer;
-        try { timer = CreateWaitableTimerExW(IntPtr.Zero, null, 2, 0x001F0003); } catch (DllNotFoundException) { timer = 0; }
+        try { timer = CreateWaitableTimerExW(IntPtr.Zero, null, 2, 0x001F0003); } catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { timer = 0; }
         try
         {
             var gate = StartGateForTest;
