@@ -239,3 +239,13 @@ internal static class Net48CompatSpatial
         public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
     }
 }
+
+// [start]: members the start-up path and its self-tests call.
+internal static class Net48CompatStart
+{
+    // Control.Invoke<T>(Func<T>): runs the function on the control's thread and returns its result.
+    extension(Control control)
+    {
+        public T Invoke<T>(Func<T> method) => (T)control.Invoke(method);
+    }
+}
