@@ -12,7 +12,7 @@ internal sealed partial class MainForm : Form
         var box = new BrandComboBox
         {
             DropDownStyle = ComboBoxStyle.DropDownList, DrawMode = DrawMode.OwnerDrawFixed, FlatStyle = FlatStyle.Flat,
-            Width = 330, BackColor = Field, ForeColor = TextMain, Font = UiFont(20f), Margin = new Padding(0, 8, 10, 0)
+            Width = 300, BackColor = Field, ForeColor = TextMain, Font = UiFont(20f), Margin = new Padding(0, 8, 10, 0)
         };
         StyleCombo(box);
         return box;
@@ -58,7 +58,7 @@ internal sealed partial class MainForm : Form
     private static ComboBox NewLocationBox()
     {
         var box = NewComboBox();
-        box.Width = 240;
+        box.Width = 230;
         box.Items.AddRange(SpeakerLocations.All.Select(SpeakerLocations.Label).Cast<object>().ToArray());
         box.SelectedIndex = 0;
         return box;
