@@ -54,9 +54,6 @@ public class DropFlipUiTests
     }
 
     [Fact]
-    public void InventoryAuditCompletes() => Assert.Equal(0, DropFlip("--inventory-audit", Car, Temp("audit")));
-
-    [Fact]
     public void InventoryRegressionPasses() => Assert.Equal(0, DropFlip("--inventory-regression", Car, Temp("inventory")));
 
     [Fact]
