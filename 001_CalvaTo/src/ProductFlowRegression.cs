@@ -71,7 +71,7 @@ internal static class ProductFlowRegression {
 					foreach (Form f in Application.OpenForms.Cast<Form>().ToArray()) {
 						if (!f.Text.Contains("Dev Mode")) continue;
 						using var bmp = new Bitmap(f.Width, f.Height);
-						f.DrawToBitmap(bmp, new Rectangle(Point.Empty, bmp.Size));
+						f.DrawToBitmapWithChildren(bmp, new Rectangle(Point.Empty, bmp.Size));
 						bmp.Save(Path.Combine(output, "dev-mode.png"));
 						devSeen = true;
 						closer.Stop();
@@ -89,7 +89,7 @@ internal static class ProductFlowRegression {
 					runningWorkspace.LoadedProfile.Events.Select(e => e.Id).SequenceEqual(ids),
 					"Dev Mode resumes the same FMOD inventory without another ingestion");
 				using (var bmp = new Bitmap(runningWorkspace.Width, runningWorkspace.Height)) {
-					runningWorkspace.DrawToBitmap(bmp, new Rectangle(Point.Empty, bmp.Size));
+					runningWorkspace.DrawToBitmapWithChildren(bmp, new Rectangle(Point.Empty, bmp.Size));
 					bmp.Save(Path.Combine(output, "spatial-workspace.png"));
 				}
 
@@ -254,7 +254,7 @@ internal static class ProductFlowRegression {
 				runningWorkspace.Size = runningWorkspace.MinimumSize;
 				runningWorkspace.PerformLayout();
 				using var minBmp = new Bitmap(runningWorkspace.Width, runningWorkspace.Height);
-				runningWorkspace.DrawToBitmap(minBmp, new Rectangle(Point.Empty, minBmp.Size));
+				runningWorkspace.DrawToBitmapWithChildren(minBmp, new Rectangle(Point.Empty, minBmp.Size));
 				minBmp.Save(Path.Combine(output, "spatial-minimum.png"));
 			} catch (Exception ex) {
 				checks.Add("FAIL: " + ex);

@@ -142,7 +142,7 @@ static class Program
                 void Snap()
                 {
                     using var bmp = new Bitmap(f.ClientSize.Width, f.ClientSize.Height);
-                    f.DrawToBitmap(bmp, new Rectangle(Point.Empty, bmp.Size));
+                    f.DrawToBitmapWithChildren(bmp, new Rectangle(Point.Empty, bmp.Size));
                     Directory.CreateDirectory(Path.GetDirectoryName(img)!); bmp.Save(img);
                 }
             }));
@@ -166,7 +166,7 @@ static class Program
             {
                 if (args.Length > 2 && args[2] == "ticked") f.TestTick();
                 using var bmp = new Bitmap(f.Width, f.Height);
-                f.DrawToBitmap(bmp, new Rectangle(Point.Empty, bmp.Size));
+                f.DrawToBitmapWithChildren(bmp, new Rectangle(Point.Empty, bmp.Size));
                 Directory.CreateDirectory(Path.GetDirectoryName(img)!); bmp.Save(img); f.Close();
             }));
             Application.Run(f);
@@ -269,7 +269,7 @@ static class Program
             {
                 timer.Stop();
                 using var bmp = new Bitmap(form.ClientSize.Width, form.ClientSize.Height);
-                form.DrawToBitmap(bmp, new Rectangle(Point.Empty, bmp.Size));
+                form.DrawToBitmapWithChildren(bmp, new Rectangle(Point.Empty, bmp.Size));
                 bmp.Save(Path.GetFullPath(args[eqSmoke + 1]));
                 form.Close();
             };
@@ -320,7 +320,7 @@ static class Program
             form.Shown += (_, _) => form.BeginInvoke(() =>
             {
                 using var bitmap = new Bitmap(form.Width, form.Height);
-                form.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
+                form.DrawToBitmapWithChildren(bitmap, new Rectangle(Point.Empty, bitmap.Size));
                 Directory.CreateDirectory(Path.GetDirectoryName(imagePath)!);
                 bitmap.Save(imagePath);
                 form.Close();
@@ -338,7 +338,7 @@ static class Program
             form.Shown += (_, _) => form.BeginInvoke(() =>
             {
                 using var bitmap = new Bitmap(form.Width, form.Height);
-                form.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
+                form.DrawToBitmapWithChildren(bitmap, new Rectangle(Point.Empty, bitmap.Size));
                 Directory.CreateDirectory(Path.GetDirectoryName(imagePath)!);
                 bitmap.Save(imagePath);
                 form.Close();
@@ -370,7 +370,7 @@ static class Program
                     ownership.Item3 == "SPATIAL AUDIO ACTIVE" &&
                     ownership.Item4.Contains("SPATIAL AUDIO ACTIVE");
                 using var bitmap = new Bitmap(form.ClientSize.Width, form.ClientSize.Height);
-                form.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
+                form.DrawToBitmapWithChildren(bitmap, new Rectangle(Point.Empty, bitmap.Size));
                 Directory.CreateDirectory(Path.GetDirectoryName(imagePath)!);
                 bitmap.Save(imagePath);
                 form.Close();

@@ -403,7 +403,7 @@ internal sealed class SpatialWorkspaceForm : Form
         Directory.CreateDirectory(directory);
         PerformLayout();
         using var bmp = new Bitmap(Width, Height);
-        DrawToBitmap(bmp, new Rectangle(Point.Empty, bmp.Size));
+        this.DrawToBitmapWithChildren(bmp, new Rectangle(Point.Empty, bmp.Size));
         bmp.Save(Path.Combine(directory, PresentationPage.ToLowerInvariant() + ".png"));
     }
 

@@ -261,3 +261,28 @@ internal static class Net48CompatStart
         public T Invoke<T>(Func<T> method) => (T)control.Invoke(method);
     }
 }
+
+// Mono's WinForms paints a control alone in Control.DrawToBitmap, not the controls on it; this
+// paints each visible child over it, as Windows does. On .NET Framework the base call already did.
+internal static class DrawToBitmapCompat
+{
+    static readonly bool Mono = Type.GetType("Mono.Runtime") != null;
+
+    extension(Control control)
+    {
+        public void DrawToBitmapWithChildren(Bitmap bitmap, Rectangle targetBounds)
+        {
+            control.DrawToBitmap(bitmap, targetBounds);
+            if (!Mono) return;
+            using var graphics = Graphics.FromImage(bitmap);
+            for (int i = control.Controls.Count - 1; i >= 0; i--)
+            {
+                var child = control.Controls[i];
+                if (!child.Visible || child.Width <= 0 || child.Height <= 0) continue;
+                using var part = new Bitmap(child.Width, child.Height);
+                child.DrawToBitmapWithChildren(part, new Rectangle(Point.Empty, part.Size));
+                graphics.DrawImage(part, targetBounds.X + child.Left, targetBounds.Y + child.Top);
+            }
+        }
+    }
+}
