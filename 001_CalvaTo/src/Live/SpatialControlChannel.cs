@@ -24,7 +24,17 @@ internal sealed class SpatialControlChannel
         }
     }
 
-    public bool TryPublish(SpatialControlSnapshot snapshot)
+    public bool TryPublish(SpatialControlSnapshot snapshot) =>
+        UnderWriterMutex(view => Write(view, snapshot.Normalize()));
+
+    /// <summary>
+    /// Publishes a state notice at offset 36, under the same writer mutex as TryPublish. With no
+    /// owner there is nobody to tell, and nothing is written.
+    /// </summary>
+    public void Write(SpatialControlState state) =>
+        UnderWriterMutex(view => { view.Write(ClosedOffset, state.Closed ? 1 : 0); view.Flush(); });
+
+    private bool UnderWriterMutex(Action<MemoryMappedViewAccessor> write)
     {
         var hasMutex = false;
         Mutex? mutex = null;
@@ -40,40 +50,11 @@ internal sealed class SpatialControlChannel
             using var view = file.CreateViewAccessor(0, Capacity, MemoryMappedFileAccess.ReadWrite);
             // Publishes only into a mapping that an owner stamped with the magic number.
             if (view.ReadInt32(0) != Magic) return false;
-            Write(view, snapshot.Normalize());
+            write(view);
             return true;
         }
         catch (FileNotFoundException) { return false; }
         catch (IOException) { return false; }
-        finally
-        {
-            if (hasMutex) { try { mutex?.ReleaseMutex(); } catch { } }
-            mutex?.Dispose();
-        }
-    }
-
-    /// <summary>
-    /// Publishes a state notice at offset 36, under the same writer mutex as TryPublish. With no
-    /// owner there is nobody to tell, and nothing is written.
-    /// </summary>
-    public void Write(SpatialControlState state)
-    {
-        var hasMutex = false;
-        Mutex? mutex = null;
-        try
-        {
-            mutex = new Mutex(false, name + ".Writer");
-            try { hasMutex = mutex.WaitOne(100); }
-            catch (AbandonedMutexException) { hasMutex = true; }
-            if (!hasMutex) return;
-            using var file = MemoryMappedFile.OpenExisting(name, MemoryMappedFileRights.ReadWrite);
-            using var view = file.CreateViewAccessor(0, Capacity, MemoryMappedFileAccess.ReadWrite);
-            if (view.ReadInt32(0) != Magic) return;
-            view.Write(ClosedOffset, state.Closed ? 1 : 0);
-            view.Flush();
-        }
-        catch (FileNotFoundException) { }
-        catch (IOException) { }
         finally
         {
             if (hasMutex) { try { mutex?.ReleaseMutex(); } catch { } }
