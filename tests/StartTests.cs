@@ -65,4 +65,7 @@ public class StartTests
 
     [Fact]
     public void MasterReopenSelfTestPasses() => Assert.Equal(0, V861MasterReopenTest.Run(Temp("master-reopen")));
+
+    [Fact]
+    public void SourceDelayClickRulesSelfTestPasses() => Assert.Equal(0, SdClickAcceptanceSelfTest.Run(Temp("sd-click")));
 }

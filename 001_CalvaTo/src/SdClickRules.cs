@@ -86,9 +86,9 @@ internal static class SdClickRules
     {
         var sourceMs = v.Streams.FirstOrDefault(s => s.Id == sourceId)?.MedianOffsetMs;
         if (sourceMs is not { } s) return null;
-        // Outputs with no median are left out, so later runs will not compare them against a
-        // baseline.
-        var outputs = v.Streams.Where(s => s.Id != sourceId && s.MedianOffsetMs is not null)
+        // The tap's own reference row and outputs with no median are left out, so later runs
+        // will not compare them against a baseline.
+        var outputs = v.Streams.Where(s => s.Id != "tap" && s.Id != sourceId && s.MedianOffsetMs is not null)
             .ToDictionary(s => s.Id, s => s.MedianOffsetMs!.Value);
         return new Baseline(delayMs, s, outputs);
     }
