@@ -172,6 +172,16 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void FirstSaveOnAFreshProfileReadsSaved()
+    {
+        var file = Path.Combine(dir, "fresh.calvato.json");
+        using var form = Open();
+        Call(form, "WriteCalibration", file);
+        Assert.Equal("CALIBRATION SAVED", F<Label>(form, "calibrationStateLabel").Text);
+        Assert.Contains("\"Fifth\": {", File.ReadAllText(file));
+    }
+
+    [Fact]
     public void SettingsSurviveARestart()
     {
         using (var form = Open())
@@ -255,7 +265,7 @@ public class MainFormTests : IDisposable
     // Regressions with checks that cannot pass here (see the mainform note); every other check passes.
     [Theory]
     // The fifth level opens capped at 50 (V8.6's rule), where this V8.1 test still expects 75 and 90.
-    [InlineData("V81EngineTest", "FAIL first run (no settings file): the screen starts", "FAIL saved settings: levels exactly as saved", "FAIL ...and the screen says CALIBRATION SAVED")]
+    [InlineData("V81EngineTest", "FAIL first run (no settings file): the screen starts", "FAIL saved settings: levels exactly as saved")]
     // No foreground-window hook without user32: the recorder does not start; the classifier checks pass.
     [InlineData("V8FocusTest", "FAIL recorder starts", "FAIL log has the start header", "FAIL log lists the playback devices", "FAIL log has CalvaTo's own notes", "FAIL log has the close line")]
     // The V7 page (V7/v7.js) is not in the first commit; the test reads it first.

@@ -75,6 +75,9 @@ sealed partial class MainForm : Form
 
     void WriteCalibration(string path)
     {
+        // The fifth slot is brought up to date first, so the snapshot holds what SavePreferences
+        // and the screen will see.
+        SyncAdditionalOutput();
         var profile = CurrentCalibration();
         // The file is written before any state changes, so a failed write leaves the saved
         // snapshot as it was.
