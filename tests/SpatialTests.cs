@@ -31,9 +31,21 @@ public class SpatialTests
         // makes it from the fixture car.
         var starting = Path.Combine(AppContext.BaseDirectory, "Assets", "dodge-starting-profile.json");
         if (!File.Exists(starting)) Profiles.Save(new Scanner().Scan(Car), starting);
+        // Its awaits resume through Mono's WinForms context, which posts to the process's first
+        // WinForms thread, so it runs in CalvaTo.exe as its command-line switch does.
         var output = Output("product-flow");
-        int result = ProductFlowRegression.Run(Car, output);
+        int result = RunCalvaTo($"--product-flow-test \"{Car}\" \"{output}\"");
         Assert.True(result == 0, File.ReadAllText(Path.Combine(output, "product-flow-results.txt")));
+    }
+
+    static int RunCalvaTo(string arguments)
+    {
+        var start = new ProcessStartInfo("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "CalvaTo.exe")}\" {arguments}")
+            { UseShellExecute = false, WorkingDirectory = AppContext.BaseDirectory };
+        start.EnvironmentVariables["MONO_IOMAP"] = "all";
+        using var process = Process.Start(start)!;
+        Assert.True(process.WaitForExit(120_000));
+        return process.ExitCode;
     }
 
     [Fact]
@@ -42,13 +54,9 @@ public class SpatialTests
         // The test ends its process with Environment.Exit, so it runs in CalvaTo.exe as its
         // command-line switch does.
         var output = Output("location");
-        var start = new ProcessStartInfo("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "CalvaTo.exe")}\" --spatial-audition-location-test \"{Car}\" \"{output}\"")
-            { UseShellExecute = false, WorkingDirectory = AppContext.BaseDirectory };
-        start.EnvironmentVariables["MONO_IOMAP"] = "all";
-        using var process = Process.Start(start)!;
-        Assert.True(process.WaitForExit(120_000));
+        int result = RunCalvaTo($"--spatial-audition-location-test \"{Car}\" \"{output}\"");
         var lines = File.ReadAllLines(Path.Combine(output, "spatial-audition-location-results.txt"));
-        Assert.True(process.ExitCode == 0, string.Join("\n", lines));
+        Assert.True(result == 0, string.Join("\n", lines));
         Assert.Equal(4, lines.Count(l => l.StartsWith("engine_ext at ")));
         Assert.All(lines.Where(l => l.StartsWith("engine_ext at ")), l => Assert.Equal(5, l.Split(new[] { "dBFS" }, StringSplitOptions.None).Length - 1));
     }
