@@ -182,6 +182,36 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void TheOutputsDialogSetsTheFifthOutputWhileRouting()
+    {
+        using var form = Open();
+        var source = (AudioEndpoint)F<ComboBox>(form, "sourceBox").SelectedItem!;
+        var others = Endpoints(form).Where(e => e.Device.ID != source.Device.ID).ToList();
+        Pick(form, "leftBox", others[0]);
+        F<Button>(form, "startButton").PerformClick();
+        Pump(300);
+        // The dialog gives the fifth output its own endpoint, 30 %, 70 ms and mute, and is saved as a user would.
+        using var edit = new System.Windows.Forms.Timer { Interval = 200 };
+        edit.Tick += (_, _) =>
+        {
+            foreach (var dialog in Application.OpenForms.OfType<OutputLayoutForm>().ToList())
+            {
+                edit.Stop();
+                var cells = F<DataGridView>(dialog, "grid").Rows[0].Cells;
+                (cells[0].Value, cells[3].Value, cells[5].Value, cells[6].Value, cells[7].Value) = (true, others[1].Device.ID, 30, 70, true);
+                dialog.Controls[0].Controls[0].Controls.OfType<Button>().First(b => b.Text == "SAVE LAYOUT").PerformClick();
+            }
+        };
+        edit.Start();
+        Call(form, "ManageOutputs");
+        var fifth = F<List<PhysicalOutputSetting>>(form, "additionalOutputs")[0];
+        Assert.Equal((others[1].Device.ID, 30, 70, true), (fifth.EndpointId, fifth.GainPercent, fifth.DelayMs, fifth.Muted));
+        Assert.Equal(30, F<TrackBar>(form, "fifthLevelSlider").Value);
+        Assert.True(F<CheckBox>(form, "fifthMute").Checked);
+        F<Button>(form, "startButton").PerformClick();
+    }
+
+    [Fact]
     public void SettingsSurviveARestart()
     {
         using (var form = Open())

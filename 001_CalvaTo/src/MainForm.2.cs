@@ -96,7 +96,14 @@ sealed partial class MainForm : Form
     {
         using var dialog = new OpenFileDialog { Title = "Load CalvaTo calibration", Filter = "CalvaTo calibration (*.calvato.json)|*.calvato.json" };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        LoadCalibrationFile(dialog.FileName);
+        try
+        {
+            LoadCalibrationFile(dialog.FileName);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, ex.Message, "Calibration could not be loaded", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
     }
 
     /// <summary>
@@ -422,15 +429,21 @@ sealed partial class MainForm : Form
         using var dialog = new OutputLayoutForm(additionalOutputs.Take(1), activeEndpoints, (int)latencyBox.Value, false);
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         // The dialog is given only the first output, so exactly one result comes back.
-        var output = dialog.Result.Single().Copy();
+        var chosen = dialog.Result.Single();
+        var output = chosen.Copy();
         additionalOutputs[0] = output;
         ShakerRule.PinFifthId(additionalOutputs);
         additionalEnabledOverride = output.Enabled;
         // Suppression keeps the control changes below from refreshing the calibration state before
         // CalibrationChanged runs once at the end.
         suppressCalibrationTracking = true;
-        SelectRetainingMissing(additionalBox, output.EndpointId);
-        additionalDelay.Value = Math.Clamp(output.DelayMs, 0, 500);
+        // Each control change can sync the live output from the controls not yet set, so the
+        // values are read from the dialog's own copy.
+        SelectRetainingMissing(additionalBox, chosen.EndpointId);
+        additionalDelay.Value = Math.Clamp(chosen.DelayMs, 0, 500);
+        fifthLevelSlider.Value = Math.Clamp(chosen.GainPercent, 0, 100);
+        fifthLevelValue.Text = $"{fifthLevelSlider.Value}%";
+        fifthMute.Checked = chosen.Muted;
         suppressCalibrationTracking = false;
         manageOutputsButton.Text = additionalOutputs.Count == 0 ? "+ ADD OUTPUT" : $"OUTPUTS +{additionalOutputs.Count}";
         SavePreferences();
