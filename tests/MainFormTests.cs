@@ -212,6 +212,17 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void ClickCalibrationMeasuresEachRearLeftDelayFromTheSavedOne()
+    {
+        var ids = new MMDeviceEnumerator().EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active).Select(d => d.ID).ToList();
+        // The saved Rear Left delay stays at its default of 50 ms, so the baseline click run carries it.
+        SettingsStore.Save(new UserSettings { SourceDeviceId = ids[0], LeftDeviceId = ids[1], RightDeviceId = ids[2], UnderseatDeviceId = ids[3] });
+        var run = typeof(MainForm).Assembly.GetType("CalvaTo.CoexistenceAcceptance")!.GetMethod("ClickCalibration", BindingFlags.Static | BindingFlags.NonPublic)!;
+        var output = Path.Combine(dir, "click-cal");
+        Assert.True((int)run.Invoke(null, [output])! == 0, File.ReadAllText(Path.Combine(output, "click-calibration-results.txt")));
+    }
+
+    [Fact]
     public void SettingsSurviveARestart()
     {
         using (var form = Open())

@@ -1149,9 +1149,10 @@ static class CoexistenceAcceptance
             {
                 state = Step($"rear-left-delay:{delay}");
                 var moved = Measure($"Rear Left delay {delay} ms", 4000);
-                // Shift of Rear Left relative to Lower, minus the same difference in the no-delay
-                // baseline. Example: baseline 40 - 30 = 10, now 95 - 35 = 60, so added 50 ms.
-                var left = moved.lag[0] - moved.lag[2] - (all.lag[0] - all.lag[2]);
+                // Shift of Rear Left relative to Lower, minus the same difference in the baseline
+                // taken at the saved Rear Left delay, plus that saved delay. Example: saved 0,
+                // baseline 40 - 30 = 10, now 95 - 35 = 60, so added 50 ms.
+                var left = moved.lag[0] - moved.lag[2] - (all.lag[0] - all.lag[2]) + settings.LeftDelay;
                 var right = moved.lag[1] - moved.lag[2] - (all.lag[1] - all.lag[2]);
                 Check($"Rear Left delay {delay} ms moves only Rear Left by {delay} ms (±3, relative to Lower), no duplicates",
                     Math.Abs(left - delay) <= 3 && Math.Abs(right) <= 3 && moved.extra.All(e => e == 0) && state.Item2,
