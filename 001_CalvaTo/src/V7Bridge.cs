@@ -314,6 +314,9 @@ internal sealed partial class V7Bridge
     private async Task BeginDragShot()
     {
         dragStartSize = form.ClientSize;
+        // The image from the previous drag is still on screen, so it is kept for this drag.
+        if (dragShot != null)
+            return;
         shotImage?.Dispose();
         shotImage = null;
         if (MiniOn || Web.CoreWebView2 == null || !pageReady)
