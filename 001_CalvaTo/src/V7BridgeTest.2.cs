@@ -92,10 +92,10 @@ internal sealed partial class V7BridgeTest
         // Moves report "left" only while the button is held (buttons bitmask 1). Press and release
         // always name "left", and wheel events must say "none".
         var button = type == "mouseMoved" ? (buttons == 1 ? "left" : "none") : "left";
-        var wheel = type == "mouseWheel" ? $",\"deltaX\":0,\"deltaY\":{deltaY}" : "";
+        var wheel = type == "mouseWheel" ? FormattableString.Invariant($",\"deltaX\":0,\"deltaY\":{deltaY}") : "";
         if (type == "mouseWheel") button = "none";
         await bridge.Web.CoreWebView2.CallDevToolsProtocolMethodAsync("Input.dispatchMouseEvent",
-            $"{{\"type\":\"{type}\",\"x\":{x:0.##},\"y\":{y:0.##},\"button\":\"{button}\",\"buttons\":{buttons},\"clickCount\":{(type == "mouseMoved" || type == "mouseWheel" ? 0 : 1)}{wheel}}}");
+            FormattableString.Invariant($"{{\"type\":\"{type}\",\"x\":{x:0.##},\"y\":{y:0.##},\"button\":\"{button}\",\"buttons\":{buttons},\"clickCount\":{(type == "mouseMoved" || type == "mouseWheel" ? 0 : 1)}{wheel}}}"));
     }
 
     private async Task<double[]> Rect(string selector) =>
