@@ -70,7 +70,7 @@ public sealed class PreviewPlayer : IDisposable
                 LoadOptional(Path.Combine(AppContext.BaseDirectory, "common.bank"));
                 // Strings banks load before the event bank, in sorted order, so the load sequence
                 // is the same on every run.
-                foreach (var strings in Directory.EnumerateFiles(Path.GetDirectoryName(sound.Bank)!, "*.strings.bank").Order()) LoadOptional(strings);
+                foreach (var strings in Directory.EnumerateFiles(Path.GetDirectoryName(sound.Bank)!, "*.strings.bank").Order().Where(p => !Path.GetFullPath(p).Equals(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "common.strings.bank")), StringComparison.OrdinalIgnoreCase))) LoadOptional(strings);
                 Check(studio.loadBankFile(Path.GetFullPath(sound.Bank), LOAD_BANK_FLAGS.NORMAL, out var masterBank), "Load event bank");
                 banks.Add(masterBank);
                 // Skips the event bank itself (compared by full path, ignoring case) and repeated
