@@ -13,7 +13,7 @@ public static class SpatialBridge{
  var contract=new SpatialContract{
    CarModel=id,BankPath=bank,Geometry=profile.Geometry,
    AutomaticAnchors=profile.Geometry.Anchors(),
-   BankPaths=profile.Events.Select(e=>e.Bank).Distinct(StringComparer.OrdinalIgnoreCase).Concat(profile.Events.Select(e=>Path.GetDirectoryName(e.Bank)!).Distinct(StringComparer.OrdinalIgnoreCase).SelectMany(d=>Directory.GetFiles(d,"*.strings.bank"))).Distinct(StringComparer.OrdinalIgnoreCase).ToArray(),
+   BankPaths=profile.Events.Select(e=>e.Bank).Distinct(StringComparer.OrdinalIgnoreCase).Concat(profile.Events.Select(e=>Path.GetDirectoryName(e.Bank)!).Distinct(StringComparer.OrdinalIgnoreCase).Where(Directory.Exists).SelectMany(d=>Directory.GetFiles(d,"*.strings.bank"))).Distinct(StringComparer.OrdinalIgnoreCase).ToArray(),
    RuntimeContract=runtime,
    AudioParameterMappings=profile.Events.Where(e=>e.AudioParameterMappings.Count>0).ToDictionary(e=>e.Id.ToString("D"),e=>e.AudioParameterMappings),SharedEvents=profile.Events.Where(e=>e.Role==SoundRole.SharedDefault).Select(e=>e.Name).ToArray(),
    EventContracts=profile.Events.Select(e=>(object)new{e.Id,e.Name,e.Path,e.Bank,Role=e.Role.ToString(),Capability=e.Capability.ToString(),Playback=HandoffPlayback(e),Automatic=e.AutomaticStrategy,Params=e.Parameters.Select(p=>new{p.Name,p.Minimum,p.Maximum,p.Default,p.Type})}).ToArray()};
