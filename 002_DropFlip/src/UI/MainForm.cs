@@ -712,7 +712,7 @@ internal sealed class MainForm : Form {
             // Image.FromFile keeps its file locked until disposed, so the picture is copied into a
             // Bitmap and the loaded image released at once. A file that is not a readable image
             // leaves the placeholder.
-            if (p.ImagePath is not null) { try { using var image = Image.FromFile(p.ImagePath); photo = new Bitmap(image); } catch (ArgumentException) { } }
+            if (p.ImagePath is not null) { try { using var image = Image.FromFile(p.ImagePath); photo = new Bitmap(image); } catch (Exception ex) when (ex is ArgumentException or OutOfMemoryException) { } }
             status = deepAnalysis ? "Deep Audio Analysis complete. Inspect parameter evidence in Advanced." : p.Events.Count + " sounds found. Ready to preview or save. Deep Audio Analysis is optional in Advanced.";
             RememberSession();
         } catch (OperationCanceledException ex) { session.Fail(ex); status = "Analysis cancelled. Previous profile retained."; }
@@ -785,7 +785,7 @@ internal sealed class MainForm : Form {
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         // A profile still opens when its source folder is missing. The status tells the user it is
         // working offline.
-        try { var profile = Profiles.Load(dialog.FileName); session.Set(profile, dialog.FileName); SelectEvent(profile.Events.FirstOrDefault()); pathBox.Text = profile.Source; view = "events"; offset = 0; photo?.Dispose(); photo = null; if (profile.ImagePath != null && File.Exists(profile.ImagePath)) { try { using var image = Image.FromFile(profile.ImagePath); photo = new Bitmap(image); } catch (ArgumentException) { } } status = Directory.Exists(profile.Source) ? "Profile loaded. Spatial handoff verification pending." : "Profile loaded offline. Original source folder is unavailable; editing and export remain available."; }
+        try { var profile = Profiles.Load(dialog.FileName); session.Set(profile, dialog.FileName); SelectEvent(profile.Events.FirstOrDefault()); pathBox.Text = profile.Source; view = "events"; offset = 0; photo?.Dispose(); photo = null; if (profile.ImagePath != null && File.Exists(profile.ImagePath)) { try { using var image = Image.FromFile(profile.ImagePath); photo = new Bitmap(image); } catch (Exception ex) when (ex is ArgumentException or OutOfMemoryException) { } } status = Directory.Exists(profile.Source) ? "Profile loaded. Spatial handoff verification pending." : "Profile loaded offline. Original source folder is unavailable; editing and export remain available."; }
         catch (Exception ex) { status = "Profile could not be opened: " + ex.Message; Log.Write("load.error", ex.ToString()); }
         Invalidate();
     }
