@@ -343,7 +343,7 @@ internal sealed partial class MainForm : Form
     // What plays ON the Source: Windows already applies its own volume there once bound.
     private float MasterSourceGain() => systemMaster is { Bound: true } ? 1f : masterVolumeSlider.Value / 100f;
 
-    // ─── Feature switches (Program.3) and their test hooks ───
+    // ─── Feature switches (Program) and their test hooks ───
     private bool safeStartPending;
 
     internal void EnableSystemMaster()

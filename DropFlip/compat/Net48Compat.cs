@@ -27,7 +27,7 @@ internal static class Net48Compat
         public static bool SetHighDpiMode(System.Windows.Forms.HighDpiMode mode) => true;
     }
 
-    // [mainform] IncrementalHash.GetCurrentHash: net48 cannot read the running digest without
+    // IncrementalHash.GetCurrentHash: net48 cannot read the running digest without
     // ending it, so a copy of the running algorithm (its state arrays and inner algorithms copied
     // too) is finished instead, and the running one carries on untouched.
     extension(System.Security.Cryptography.IncrementalHash hash)
@@ -174,7 +174,7 @@ namespace System.Windows.Forms
     }
 }
 
-// [devices] Volatile.Read(in int): net48 has only the ref overload.
+// Volatile.Read(in int): net48 has only the ref overload.
 internal static class Net48CompatDevices
 {
     extension(System.Threading.Volatile)
@@ -188,7 +188,7 @@ internal static class Net48CompatDevices
     }
 }
 
-// [dropflip-core]: members DropFlip's services call.
+// Members DropFlip's services call.
 internal static class Net48CompatDropFlipCore
 {
     extension(Environment)
@@ -215,7 +215,7 @@ internal static class Net48CompatDropFlipCore
     }
 }
 
-// [dropflip-ui]: members DropFlip's editor calls.
+// Members DropFlip's editor calls.
 internal static class Net48CompatDropFlipUi
 {
     extension(FolderBrowserDialog dialog)
@@ -243,7 +243,7 @@ internal static class Net48CompatDropFlipUi
     }
 }
 
-// [spatial]: Array.Clear(array), which clears every element.
+// Array.Clear(array), which clears every element.
 internal static class Net48CompatSpatial
 {
     extension(Array)
@@ -252,7 +252,7 @@ internal static class Net48CompatSpatial
     }
 }
 
-// [start]: members the start-up path and its self-tests call.
+// Members the start-up path and its self-tests call.
 internal static class Net48CompatStart
 {
     // Control.Invoke<T>(Func<T>): runs the function on the control's thread and returns its result.
