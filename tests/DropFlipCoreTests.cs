@@ -69,6 +69,9 @@ public class DropFlipCoreTests
         Assert.Equal(4, root.GetProperty("AutomaticAnchors").GetArrayLength());
         Assert.Equal(11, root.GetProperty("SharedEvents").GetArrayLength());
         Assert.Equal(19, Profiles.Load(handoff.DropFlipProfilePath).Events.Count);
+        // One event's bank folder is gone while the others' bank is there: the handoff is still written.
+        car.Events[0].Bank = Path.Combine(Temp("moved"), "gone", "specimen.bank");
+        Assert.Equal("specimen", SpatialBridge.Prepare(car, Temp("handoff-moved")).CarId);
     }
 
     [Fact]
