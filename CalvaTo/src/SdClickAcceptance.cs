@@ -313,8 +313,8 @@ internal static class SdClickAcceptance
 
             // The baseline at 1 ms measures fixed offsets of the Source and outputs relative to
             // the tap. The test phase judges against these offsets.
-            baselineRun = RunPhase(1, null);
-            var baseline = SdClickRules.ToBaseline(baselineRun, "source", 1);
+            baselineRun = RunPhase(SdClickRules.BaselineDelayMs, null);
+            var baseline = SdClickRules.ToBaseline(baselineRun, "source", SdClickRules.BaselineDelayMs);
             report.Add("Baseline at 1 ms: Source " + SdClickRules.Fmt(baseline?.SourceMs) + " ms after the tap"
                 + (baseline == null || baseline.OutputsMs.Count == 0 ? ""
                     : string.Concat(baseline.OutputsMs.Select(kv => $", {kv.Key} {SdClickRules.Fmt(kv.Value)} ms"))));
