@@ -399,19 +399,19 @@ internal sealed partial class V7BridgeTest
         {
             endpoints = F<ComboBox>("sourceBox").Items.OfType<AudioEndpoint>().ToList(),
             cap = cap, fifth = F<ComboBox>("fifthLocationBox"), added = [], dib = this,
-            original = ModeFields.ToDictionary(n => n, n => apg(n)),
+            original = ModeFields.ToDictionary(n => n, n => ControlValue(n)),
         };
         var levels = new pe { underLevel = F<TrackBar>("verticalVolumeSlider"), diz = scope };
         var reset = new pg { fifthLvl = F<TrackBar>("fifthLevelSlider"), underLvl = levels.underLevel };
         try
         {
-            Check("page offers Standard and Muted Source, Standard selected", await apj(), "");
+            Check("page offers Standard and Muted Source, Standard selected", await ModeChoiceShown(), "");
             await PageClick("input[name=fwmode][value=\"1\"]");
             bool on = await Until(scope.dim, 3000);
             Check("page Muted Source -> V6 capture source = the Source device", on, $"capture {cap.SelectedItem}");
             if (!on) return;
             Check("page: Channel 01 is the muted monitor row (no SOLO, no level display)", await UntilAsync(scope.dif, 3000), "");
-            Check("page: the Bass shaker knob drives V6's Underseat level", await apx(), "");
+            Check("page: the Bass shaker knob drives V6's Underseat level", await ShakerKnobDrivesUnderseat(), "");
             await PageSend("verticalVolumeSlider", 37);
             Check("page Bass shaker 37 -> V6 Underseat level 37", await Until(levels.dja, 3000), $"got {levels.underLevel.Value}");
             levels.rejLock = bridge!.MessagesRejected;

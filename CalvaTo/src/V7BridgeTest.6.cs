@@ -18,21 +18,21 @@ internal sealed partial class V7BridgeTest
     // Helpers
     // ------------------------------------------------------------------
 
-    private async Task<bool> aox() => await DomHas("#tone", "on");           // active
-    private bool aoy() => Diag == null;
-    private bool aoz() => Diag?.Mode == DiagnosticMode.Tone;                  // tone restored
-    private bool apa() => F<TrackBar>("balanceSlider").Value == 50;           // dragged to centre
-    private bool apb() => Diag == null;                                       // stays stopped
-    private async Task<bool> apc() => !await DomHas("#tone", "on");           // genuinely not toned
+    private async Task<bool> ToneLit() => await DomHas("#tone", "on");       // active
+    private bool DiagnosticStopped() => Diag == null;
+    private bool ToneRestored() => Diag?.Mode == DiagnosticMode.Tone;         // tone restored
+    private bool BalanceAt50() => F<TrackBar>("balanceSlider").Value == 50;   // dragged to centre
+    private bool DiagnosticStaysStopped() => Diag == null;                    // stays stopped
+    private async Task<bool> ToneUnlit() => !await DomHas("#tone", "on");     // genuinely not toned
     /// <summary>
     /// The click diagnostic must be active together with the router.
     /// </summary>
-    private bool apd() => Diag?.Mode == DiagnosticMode.Click && Router.IsRunning;
-    private bool ape() => Diag == null && !Router.IsRunning;
+    private bool ClickWithRouter() => Diag?.Mode == DiagnosticMode.Click && Router.IsRunning;
+    private bool DiagnosticAndRouterStopped() => Diag == null && !Router.IsRunning;
     /// <summary>
     /// Other control types snapshot as 0, and diu never compares them.
     /// </summary>
-    private object? apg(string n) => V7Bridge.FieldValue(form, n) switch     // control value snapshot
+    private object? ControlValue(string n) => V7Bridge.FieldValue(form, n) switch // control value snapshot
     {
         ComboBox c => c.SelectedIndex,
         TrackBar t => t.Value,
@@ -40,11 +40,11 @@ internal sealed partial class V7BridgeTest
         CheckBox b => b.Checked,
         _ => 0
     };
-    private ComboBox aph(string n) => F<ComboBox>(n);
+    private ComboBox Combo(string n) => F<ComboBox>(n);
 
     // ---- structural and mode checks ----
 
-    private async Task<bool> api()                      // row count and tags
+    private async Task<bool> StandardRowsShown()        // row count and tags
     {
         // Standard mode shows exactly five rows and no source row.
         bool ok = await JsVal<int>("document.querySelectorAll('#rows .row').length") == 5
@@ -55,7 +55,7 @@ internal sealed partial class V7BridgeTest
         ok = ok && await JsVal<string>("(document.querySelector('#row0 .lab small')||{}).textContent||''") == "Windows output";
         return ok;
     }
-    private async Task<bool> apj()                      // radiogroup wording and default selection
+    private async Task<bool> ModeChoiceShown()          // radiogroup wording and default selection
     {
         // Runs of whitespace are collapsed, so line breaks inside each mode label do not affect
         // the comparison.
@@ -65,43 +65,43 @@ internal sealed partial class V7BridgeTest
         ok = ok && await JsVal<bool>("document.querySelector('input[name=fwmode][value=\"0\"]').checked");
         return ok;
     }
-    private async Task<bool> apk()
+    private async Task<bool> FifthFreeMuteLocked()
     {
         return !await DomDisabled("#fifth") && await DomDisabled("#mute");
     }
-    private bool apl() => Router.IsRunning;
-    private async Task<bool> apm() => await DomDisabled("input[name=fwmode][value=\"0\"]"); // standard locked while running
-    private bool apn() => !Router.IsRunning;
-    private async Task<bool> apo()
+    private bool RouterStarted() => Router.IsRunning;
+    private async Task<bool> StandardLocked() => await DomDisabled("input[name=fwmode][value=\"0\"]"); // standard locked while running
+    private bool RouterIdle() => !Router.IsRunning;
+    private async Task<bool> FiveRowIds()
     {
         string sub = await JsVal<string>(
             "[...document.querySelectorAll('#rows .row')].map(r=>r.id).join()");
         return sub == "row0,row1,row2,row3,row4";
     }
-    private async Task<bool> apq()
+    private async Task<bool> SourceRowHasSelect()
     {
         return await JsVal<bool>("!!document.querySelector('#rowSrc select')");
     }
-    private async Task<bool> apr()                      // a disconnected target offered as UNAVAILABLE
+    private async Task<bool> MissingMonitorUnavailable() // a disconnected target offered as UNAVAILABLE
     {
         // Gives an empty string when there is no source row, so a missing row fails.
         return await JsVal<string>(
             "(()=>{const s=document.querySelector('#rowSrc select');return s?s.options[s.selectedIndex].textContent:''})()")
             == "UNAVAILABLE • {test-missing-monitor}";
     }
-    private async Task<bool> aps() => !await DomDisabled("input[name=fwmode][value=\"0\"]"); // standard freed
-    private async Task<bool> apt() => !await DomDisabled("input[name=fwmode][value=\"1\"]"); // muted source freed
-    private async Task<bool> apu()
+    private async Task<bool> StandardFreed() => !await DomDisabled("input[name=fwmode][value=\"0\"]"); // standard freed
+    private async Task<bool> MutedSourceFreed() => !await DomDisabled("input[name=fwmode][value=\"1\"]"); // muted source freed
+    private async Task<bool> FifthLocationBassShaker()
     {
         // Passes only when the first option is selected and its label is "Bass Shaker". Any other
         // selection gives an empty string.
         return await JsVal<string>("(()=>{const s=document.querySelector('#row4 .dd.loc select');return s&&s.selectedIndex===0?s.options[0].textContent:''})()")
             == "Bass Shaker";
     }
-    private async Task<bool> apv() => !await DomDisabled("input[name=fwmode][value=\"1\"]"); // muted available again
-    private bool apw() => bridge.MutedSourceOn;
+    private async Task<bool> MutedSourceAvailableAgain() => !await DomDisabled("input[name=fwmode][value=\"1\"]"); // muted available again
+    private bool BridgeMutedSourceOn() => bridge.MutedSourceOn;
 
-    private async Task<bool> apx()
+    private async Task<bool> ShakerKnobDrivesUnderseat()
     {
         return await JsVal<string>("RANGES.fifth[0]") == "verticalVolumeSlider";
     }
@@ -355,7 +355,7 @@ internal sealed partial class V7BridgeTest
         }
         public bool diu(string n)
         {
-            // Each cast unboxes the value apg captured and must match its type exactly: int for
+            // Each cast unboxes the value ControlValue captured and must match its type exactly: int for
             // combo boxes and sliders, decimal for numeric fields, bool for check boxes. Otherwise
             // it throws. Other control types always count as unchanged.
             return V7Bridge.FieldValue(dib.form, n) switch
