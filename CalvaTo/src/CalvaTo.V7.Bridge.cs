@@ -395,37 +395,37 @@ internal sealed partial class V7BridgeTest
     {
         Section("Muted Source (V6 capture source = the Source; Channel 01 muted; silent)");
         var cap = F<ComboBox>("captureInputBox");
-        var scope = new pc
+        var scope = new MutedSourceScope
         {
             endpoints = F<ComboBox>("sourceBox").Items.OfType<AudioEndpoint>().ToList(),
-            cap = cap, fifth = F<ComboBox>("fifthLocationBox"), added = [], dib = this,
+            cap = cap, fifth = F<ComboBox>("fifthLocationBox"), added = [], test = this,
             original = ModeFields.ToDictionary(n => n, n => ControlValue(n)),
         };
-        var levels = new pe { underLevel = F<TrackBar>("verticalVolumeSlider"), diz = scope };
-        var reset = new pg { fifthLvl = F<TrackBar>("fifthLevelSlider"), underLvl = levels.underLevel };
+        var levels = new MutedLevels { underLevel = F<TrackBar>("verticalVolumeSlider"), scope = scope };
+        var reset = new ResetSliders { fifthLvl = F<TrackBar>("fifthLevelSlider"), underLvl = levels.underLevel };
         try
         {
             Check("page offers Standard and Muted Source, Standard selected", await ModeChoiceShown(), "");
             await PageClick("input[name=fwmode][value=\"1\"]");
-            bool on = await Until(scope.dim, 3000);
+            bool on = await Until(scope.MutedSourceOn, 3000);
             Check("page Muted Source -> V6 capture source = the Source device", on, $"capture {cap.SelectedItem}");
             if (!on) return;
-            Check("page: Channel 01 is the muted monitor row (no SOLO, no level display)", await UntilAsync(scope.dif, 3000), "");
+            Check("page: Channel 01 is the muted monitor row (no SOLO, no level display)", await UntilAsync(scope.MutedMonitorRowShown, 3000), "");
             Check("page: the Bass shaker knob drives V6's Underseat level", await ShakerKnobDrivesUnderseat(), "");
             await PageSend("verticalVolumeSlider", 37);
-            Check("page Bass shaker 37 -> V6 Underseat level 37", await Until(levels.dja, 3000), $"got {levels.underLevel.Value}");
+            Check("page Bass shaker 37 -> V6 Underseat level 37", await Until(levels.UnderseatAt37, 3000), $"got {levels.underLevel.Value}");
             levels.rejLock = bridge!.MessagesRejected;
             await Js("window.chrome.webview.postMessage({id:'fifthLevelSlider',op:'set',value:20});window.chrome.webview.postMessage({id:'fifthMute',op:'set',value:true})");
-            Check("bridge refuses the fifth level and mute while Muted Source holds them", await Until(levels.djb, 3000), "");
+            Check("bridge refuses the fifth level and mute while Muted Source holds them", await Until(levels.LockedSetsRefused, 3000), "");
             foreach (var (field, level) in ShakerRule.ResetLevels(true)) await PageSend(field, level);
-            Check("Reset in Muted Source: Underseat (the shaker) 50", await Until(reset.djg, 3000), $"got {reset.underLvl.Value}");
+            Check("Reset in Muted Source: Underseat (the shaker) 50", await Until(reset.MutedResetDone, 3000), $"got {reset.underLvl.Value}");
             await PageClick("input[name=fwmode][value=\"0\"]");
-            Check("page Standard -> V6 capture source back to NONE", await Until(scope.dii, 3000), $"capture {cap.SelectedItem}");
+            Check("page Standard -> V6 capture source back to NONE", await Until(scope.CaptureIsNone, 3000), $"capture {cap.SelectedItem}");
             string[] moved = ShakerRule.ResetLevels(true).Select(r => r.Field).ToArray();
-            string[] changed = ModeFields.Where(n => !moved.Contains(n) && !scope.diu(n)).ToArray();
+            string[] changed = ModeFields.Where(n => !moved.Contains(n) && !scope.IsUnchanged(n)).ToArray();
             Check("Standard again: every other V6 control is back where it was", changed.Length == 0, string.Join(",", changed));
             foreach (var (field, level) in ShakerRule.ResetLevels(false)) await PageSend(field, level);
-            Check("Reset in Standard: Bass shaker 50, Underseat 75", await Until(reset.djf, 3000), $"{reset.fifthLvl.Value} / {reset.underLvl.Value}");
+            Check("Reset in Standard: Bass shaker 50, Underseat 75", await Until(reset.StandardResetDone, 3000), $"{reset.fifthLvl.Value} / {reset.underLvl.Value}");
         }
         finally
         {

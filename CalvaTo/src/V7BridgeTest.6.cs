@@ -30,7 +30,7 @@ internal sealed partial class V7BridgeTest
     private bool ClickWithRouter() => Diag?.Mode == DiagnosticMode.Click && Router.IsRunning;
     private bool DiagnosticAndRouterStopped() => Diag == null && !Router.IsRunning;
     /// <summary>
-    /// Other control types snapshot as 0, and diu never compares them.
+    /// Other control types snapshot as 0, and IsUnchanged never compares them.
     /// </summary>
     private object? ControlValue(string n) => V7Bridge.FieldValue(form, n) switch // control value snapshot
     {
@@ -155,54 +155,54 @@ internal sealed partial class V7BridgeTest
         public void Dispose() { PlaybackState = PlaybackState.Stopped; }
     }
 
-    private sealed class op
+    private sealed class LiveScope
     {
         public ComboBox cap = null!;
         public decimal savedDelay;
-        public V7BridgeTest dgq = null!;
+        public V7BridgeTest test = null!;
 
-        public bool dgs(int i)
+        public bool IsNoneItem(int i)
         {
             // The empty choice is a plain "NONE" string rather than an AudioEndpoint.
             return cap.Items[i] is string s && s == "NONE";
         }
-        public bool dgt()
+        public bool RearLeftDelayRestored()
         {
             // The cast truncates the decimal, so a saved 12.7 is compared with 12.
-            return dgq.Router.DelaysForTest().Any(d => d.Item1 == "rear-left" && d.Item2 == (int)savedDelay);
+            return test.Router.DelaysForTest().Any(d => d.Item1 == "rear-left" && d.Item2 == (int)savedDelay);
         }
     }
-    private sealed class oq
+    private sealed class LiveRunScope
     {
         public int target;
         public int tonesBefore;
         public List<string> endpoints = null!;
         public OutputDiagnosticPlayer click = null!;
-        public op dgv = null!;
+        public LiveScope live = null!;
 
-        public bool dgx()
+        public bool RearLeftDelayAtTarget()
         {
-            return dgv.dgq.Router.DelaysForTest().Any(dgy);
+            return live.test.Router.DelaysForTest().Any(IsRearLeftAtTarget);
         }
-        public bool dgy((string, int, int) d)
+        public bool IsRearLeftAtTarget((string, int, int) d)
         {
             return d.Item1 == "rear-left" && d.Item2 == target;
         }
-        public bool dgz()
+        public bool ToneRestarted()
         {
             return OutputDiagnosticPlayer.StartCount > tonesBefore
-                && dgv.dgq.Diag?.Mode == DiagnosticMode.Tone;
+                && live.test.Diag?.Mode == DiagnosticMode.Tone;
         }
-        public bool dha(DiagnosticTarget t)
+        public bool IsSecondEndpoint(DiagnosticTarget t)
         {
             return t.Device.ID == endpoints[1];
         }
-        public bool dhb(DiagnosticTarget t)
+        public bool IsSecondEndpoint2(DiagnosticTarget t)
         {
             return t.Device.ID == endpoints[1];
         }
 
-        public float[] dhc(int frames)
+        public float[] ClickLeftSamples(int frames)
         {
             // Stereo is interleaved, so reading frames samples needs twice as many floats, and the
             // even indices are the left channel. For example, 4 frames read 8 floats and keep
@@ -212,153 +212,153 @@ internal sealed partial class V7BridgeTest
             return audio.Where((_, i) => i % 2 == 0).ToArray();
         }
     }
-    private sealed class ot
+    private sealed class RouterLevelChange
     {
         public string @field = null!;
         public int value;
-        public oq dhf = null!;
+        public LiveRunScope run = null!;
 
-        public bool dhg()
+        public bool SliderAtValue()
         {
-            return dhf.dgv.dgq.F<TrackBar>(@field).Value == value;
+            return run.live.test.F<TrackBar>(@field).Value == value;
         }
     }
-    private sealed class ou
+    private sealed class SampleBuffer
     {
         public byte[] bytes = null!;
 
-        public float dhh(int i)
+        public float LeftSample(int i)
         {
             // Reads the left sample of frame i, which starts at byte i*8. Frame 2 is bytes 16 to
             // 19.
             return BitConverter.ToSingle(bytes, i * 8);
         }
     }
-    private sealed class ov
+    private sealed class ToneLevelChange
     {
         public string @field = null!;
         public int value;
-        public oq dhi = null!;
+        public LiveRunScope run = null!;
 
-        public bool dhj()
+        public bool SliderAtValue()
         {
-            return dhi.dgv.dgq.F<TrackBar>(@field).Value == value;
+            return run.live.test.F<TrackBar>(@field).Value == value;
         }
     }
-    private sealed class ow
+    private sealed class ClickLevelChange
     {
         public string @field = null!;
         public int value;
-        public oq dhk = null!;
+        public LiveRunScope run = null!;
 
-        public bool dhl()
+        public bool SliderAtValue()
         {
-            return dhk.dgv.dgq.F<TrackBar>(@field).Value == value;
+            return run.live.test.F<TrackBar>(@field).Value == value;
         }
     }
-    private sealed class ox
+    private sealed class FastDelaySteps
     {
         public int d0;
-        public oq dhm = null!;
+        public LiveRunScope run = null!;
 
-        public bool dho()
+        public bool RearLeftDelayStepped()
         {
             // Passes once the rear-left delay is 8 above the starting value d0, for example 20
             // when d0 is 12.
-            return dhm.dgv.dgq.Router.DelaysForTest().Any(d => d.Item1 == "rear-left" && d.Item2 == d0 + 8);
+            return run.live.test.Router.DelaysForTest().Any(d => d.Item1 == "rear-left" && d.Item2 == d0 + 8);
         }
     }
 
-    private sealed class pc
+    private sealed class MutedSourceScope
     {
         public List<AudioEndpoint> endpoints = null!;
         public ComboBox cap = null!, fifth = null!;
         public Dictionary<string, object?> original = null!;
         public List<AudioEndpoint> added = null!;
-        public V7BridgeTest dib = null!;
+        public V7BridgeTest test = null!;
 
-        public bool did(AudioEndpoint e)
+        public bool IsThirdEndpoint(AudioEndpoint e)
         {
             return e.Device.ID == endpoints[2].Device.ID;
         }
-        public bool die()
+        public bool CaptureIsFirstEndpoint()
         {
             return cap.SelectedItem is AudioEndpoint e && e.Device.ID == endpoints[0].Device.ID;
         }
-        public async Task<bool> dif()
+        public async Task<bool> MutedMonitorRowShown()
         {
-            bool ok = await dib.JsVal<string>("document.querySelector('#rows').firstElementChild.id") == "rowSrc";
-            ok = ok && await dib.JsVal<int>("document.querySelector('#rowSrc select').selectedIndex") == cap.SelectedIndex;
-            ok = ok && await dib.DomText("#rowSrc .locfix") == "Muted source";
+            bool ok = await test.JsVal<string>("document.querySelector('#rows').firstElementChild.id") == "rowSrc";
+            ok = ok && await test.JsVal<int>("document.querySelector('#rowSrc select').selectedIndex") == cap.SelectedIndex;
+            ok = ok && await test.DomText("#rowSrc .locfix") == "Muted source";
             // Hidden rather than removed, so the display still takes its space in the row.
-            ok = ok && await dib.JsVal<string>("getComputedStyle(document.querySelector('#rowSrc .lcd')).visibility") == "hidden";
-            ok = ok && await dib.JsVal<int>("document.querySelectorAll('#rowSrc .solo').length") == 0;
-            ok = ok && await dib.JsVal<string>("document.querySelector('#rowSrc .lab small').textContent") == "Muted · mute monitor with its buttons";
+            ok = ok && await test.JsVal<string>("getComputedStyle(document.querySelector('#rowSrc .lcd')).visibility") == "hidden";
+            ok = ok && await test.JsVal<int>("document.querySelectorAll('#rowSrc .solo').length") == 0;
+            ok = ok && await test.JsVal<string>("document.querySelector('#rowSrc .lab small').textContent") == "Muted · mute monitor with its buttons";
             return ok;
         }
-        public bool dig(AudioEndpoint e)
+        public bool IsThirdEndpoint2(AudioEndpoint e)
         {
             return e.Device.ID == endpoints[2].Device.ID;
         }
-        public bool dih(PhysicalOutputTarget t)
+        public bool NotOnFirstEndpoint(PhysicalOutputTarget t)
         {
             // Keeps every output target except the one on the first endpoint.
             return t.Device.ID != endpoints[0].Device.ID;
         }
-        public bool dii()
+        public bool CaptureIsNone()
         {
             return cap.SelectedIndex == 0;
         }
-        public bool dij()
+        public bool CaptureIsEndpoint()
         {
             return cap.SelectedItem is AudioEndpoint;
         }
-        public bool dik()
+        public bool CaptureIsNone2()
         {
             return cap.SelectedIndex == 0;
         }
-        public bool dil()
+        public bool CaptureIsNone3()
         {
             return cap.SelectedIndex == 0;
         }
-        public bool dim()
+        public bool MutedSourceOn()
         {
-            return cap.SelectedItem is AudioEndpoint && dib.bridge.MutedSourceOn;
+            return cap.SelectedItem is AudioEndpoint && test.bridge.MutedSourceOn;
         }
-        public bool din()
-        {
-            return cap.SelectedIndex == 0;
-        }
-        public bool dio()
+        public bool CaptureIsNone4()
         {
             return cap.SelectedIndex == 0;
         }
-        public bool dip(AudioEndpoint e)
+        public bool CaptureIsNone5()
+        {
+            return cap.SelectedIndex == 0;
+        }
+        public bool IsThirdEndpoint3(AudioEndpoint e)
         {
             return e.Device.ID == endpoints[2].Device.ID;
         }
-        public bool diq()
+        public bool CaptureSetFifthDefault()
         {
             return cap.SelectedItem is AudioEndpoint && fifth.SelectedIndex == 0;
         }
-        public bool dir()
+        public bool CaptureIsNone6()
         {
             return cap.SelectedIndex == 0;
         }
-        public bool dis()
+        public bool CaptureIsEndpoint2()
         {
             return cap.SelectedItem is AudioEndpoint;
         }
-        public bool dit()
+        public bool CaptureIsNone7()
         {
             return cap.SelectedIndex == 0;
         }
-        public bool diu(string n)
+        public bool IsUnchanged(string n)
         {
             // Each cast unboxes the value ControlValue captured and must match its type exactly: int for
             // combo boxes and sliders, decimal for numeric fields, bool for check boxes. Otherwise
             // it throws. Other control types always count as unchanged.
-            return V7Bridge.FieldValue(dib.form, n) switch
+            return V7Bridge.FieldValue(test.form, n) switch
             {
                 ComboBox c => c.SelectedIndex == (int)original[n]!,
                 TrackBar t => t.Value == (int)original[n]!,
@@ -367,73 +367,73 @@ internal sealed partial class V7BridgeTest
                 _ => true
             };
         }
-        public bool div(ComboBox b)
+        public bool OffersNoAddedEndpoint(ComboBox b)
         {
             // Passes when no endpoint added during the check is still offered in the box.
             return b.Items.OfType<AudioEndpoint>().All(e => !added.Contains(e));
         }
     }
-    private sealed class pd
+    private sealed class DeviceMatch
     {
-        public MMDevice d = null!;
+        public MMDevice device = null!;
 
-        public bool dix(AudioEndpoint e)
+        public bool IsDevice(AudioEndpoint e)
         {
-            return e.Device.ID == d.ID;
+            return e.Device.ID == device.ID;
         }
-        public bool diy(AudioEndpoint e)
+        public bool IsDevice2(AudioEndpoint e)
         {
-            return e.Device.ID == d.ID;
+            return e.Device.ID == device.ID;
         }
     }
 
-    private sealed class pe
+    private sealed class MutedLevels
     {
         public TrackBar underLevel = null!;
         public int rejLock, rejMissing;
-        public pc diz = null!;
+        public MutedSourceScope scope = null!;
 
-        public bool dja()
+        public bool UnderseatAt37()
         {
             return underLevel.Value == 37;
         }
-        public bool djb()
+        public bool LockedSetsRefused()
         {
             // Needs at least two new rejections since rejLock, so both refused messages must be
             // counted.
-            return diz.dib.bridge.MessagesRejected >= rejLock + 2;
+            return scope.test.bridge.MessagesRejected >= rejLock + 2;
         }
-        public bool djc()
+        public bool MissingRefused()
         {
-            return diz.dib.bridge.MessagesRejected > rejMissing;
+            return scope.test.bridge.MessagesRejected > rejMissing;
         }
     }
-    private sealed class pf
+    private sealed class RefusalCheck
     {
         public int rej;
-        public pe djd = null!;
+        public MutedLevels levels = null!;
 
-        public bool dje()
+        public bool Refused()
         {
-            return djd.diz.dib.bridge.MessagesRejected > rej;
+            return levels.scope.test.bridge.MessagesRejected > rej;
         }
     }
-    private sealed class pg
+    private sealed class ResetSliders
     {
         public TrackBar fifthLvl = null!, underLvl = null!;
 
-        public bool djf()
+        public bool StandardResetDone()
         {
             return fifthLvl.Value == 50 && underLvl.Value == 75;
         }
-        public bool djg()
+        public bool MutedResetDone()
         {
             return underLvl.Value == 50;
         }
     }
-    private sealed partial class pm
+    private sealed partial class DelaysScope
     {
-        public V7BridgeTest djt = null!;
+        public V7BridgeTest test = null!;
         public bool off;
     }
 }

@@ -7,19 +7,19 @@ namespace CalvaTo;
 
 internal sealed partial class V7BridgeTest
 {
-    private sealed partial class pm
+    private sealed partial class DelaysScope
     {
         /// <summary>
         /// Passes in either state, as long as "off" is present exactly when off is true.
         /// </summary>
         internal async Task<bool> SpinStateMatchesAsync() =>
-            await djt.DomHas("#row0 .spin", "off") == off;
+            await test.DomHas("#row0 .spin", "off") == off;
     }
 
     private sealed class ChannelRow
     {
         public int r;
-        public pm outer;
+        public DelaysScope outer;
     }
 
     private sealed class DelayField
@@ -31,7 +31,7 @@ internal sealed partial class V7BridgeTest
 
         internal async Task TypeAndCheck(string text, decimal expect)
         {
-            var test = channel.outer.djt;
+            var test = channel.outer.test;
             await test.PageType(id, text);
             // The native value must settle before the page is polled. If the first wait times out,
             // the page wait is skipped.
@@ -49,13 +49,13 @@ internal sealed partial class V7BridgeTest
         internal bool NudIsOne() => nud.Value == 1m;
 
         internal async Task<bool> PageShowsMaximumAsync() =>
-            await channel.outer.djt.DomValue(inp) == nud.Maximum.ToString();
+            await channel.outer.test.DomValue(inp) == nud.Maximum.ToString();
 
         internal async Task<bool> PageShows77Async() =>
-            await channel.outer.djt.DomValue(inp) == "77";
+            await channel.outer.test.DomValue(inp) == "77";
     }
 
-    private sealed partial class pw
+    private sealed partial class RearStereoScope
     {
         public ComboBox dev3;
         public V7BridgeTest test;

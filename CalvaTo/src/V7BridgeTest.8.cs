@@ -2,7 +2,7 @@ namespace CalvaTo;
 
 internal sealed partial class V7BridgeTest
 {
-    private sealed partial class pw
+    private sealed partial class RearStereoScope
     {
         /// <summary>
         /// The checks short-circuit, so the first false one ends the call. The label must match
@@ -60,7 +60,7 @@ internal sealed partial class V7BridgeTest
             await test.DomHas(".advgrp", "open");
     }
 
-    private sealed partial class pz
+    private sealed partial class WiringScope
     {
         public List<string> hits;
         public V7BridgeTest owner;

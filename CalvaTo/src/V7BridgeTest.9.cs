@@ -8,7 +8,7 @@ namespace CalvaTo;
 
 internal sealed partial class V7BridgeTest
 {
-    private sealed partial class pz
+    private sealed partial class WiringScope
     {
         internal async Task<bool> SpatialOffAndCardHidden()
         {
@@ -38,7 +38,7 @@ internal sealed partial class V7BridgeTest
     private sealed class ClickRecorder
     {
         public string name;
-        public pz scope;
+        public WiringScope scope;
 
         /// <summary>
         /// Every click is appended, so repeated clicks show up as duplicate names.
@@ -49,7 +49,7 @@ internal sealed partial class V7BridgeTest
     private sealed class DomToggle
     {
         public string dom;
-        public pz scope;
+        public WiringScope scope;
 
         internal async Task<bool> IsOn()
         {
