@@ -27,8 +27,8 @@ internal sealed partial class V7BridgeTest {
         var savedSliders = sliders.ToDictionary(b => b, b => F<TrackBar>(b).Value);
         var capture = F<ComboBox>("captureInputBox");
         int savedCapture = capture.SelectedIndex;
-        var savedDelay = F<NumericUpDown>("rearLeftDelay");
-        var savedDelayValue = savedDelay.Value;
+        var rearLeftDelay = F<NumericUpDown>("rearLeftDelay");
+        var savedDelayValue = rearLeftDelay.Value;
         var location = F<ComboBox>("rearLeftLocationBox");
         int savedLocation = location.SelectedIndex;
         var fifthMute = F<CheckBox>("fifthMute");
@@ -71,9 +71,9 @@ internal sealed partial class V7BridgeTest {
                 Check("Wired stereo started by the page through V6's own handler (silent stand-ins)", started,
                     $"running {Router.IsRunning}");
 
-                SilentCapture? opened = captures.LastOrDefault();
+                SilentCapture? liveCapture = captures.LastOrDefault();
                 int startCount = Router.StartCount;
-                opened?.Feed(0.5f, 0.25f, 4800);
+                liveCapture?.Feed(0.5f, 0.25f, 4800);
                 string[] routed = Router.GainsForTest().Select(x => x.Id).ToArray();
                 Note("routed outputs: " + string.Join(", ", routed));
 
@@ -87,16 +87,16 @@ internal sealed partial class V7BridgeTest {
                         return g.Count > 0 && (!routed.Contains("center") || g.FirstOrDefault(x => x.Id == "center") is { Item2: var m } && m == value / 100f);
                     }, 3000);
                     bool levels = settled;
-                    opened?.Feed(0.5f, 0.25f, 2400);
+                    liveCapture?.Feed(0.5f, 0.25f, 2400);
                     // The same capture being last, still recording, and no new start together show
                     // the router was not restarted.
-                    Check($"Wired stereo: {field} -> {value} from the page: applied live, router NOT restarted (same capture, still running)", levels && Router.IsRunning && Router.StartCount == startCount && captures.LastOrDefault() == opened && opened?.Recording == true,
+                    Check($"Wired stereo: {field} -> {value} from the page: applied live, router NOT restarted (same capture, still running)", levels && Router.IsRunning && Router.StartCount == startCount && captures.LastOrDefault() == liveCapture && liveCapture?.Recording == true,
                         $"starts {Router.StartCount - startCount}, running {Router.IsRunning}");
                     CheckRouterParity($"after {field} {value}");
                 }
 
                 int rearLeft = Array.IndexOf(routed, "rear-left");
-                if (rearLeft >= 0 && opened is not null) {
+                if (rearLeft >= 0 && liveCapture is not null) {
                     // The output is emptied first, so the read below holds only what is fed after
                     // the level change.
                     Router.ClearOutputForTest(rearLeft);
@@ -104,7 +104,7 @@ internal sealed partial class V7BridgeTest {
                     await PageSend("masterVolumeSlider", 90);
                     await Until(() => Router.GainsForTest()[rearLeft].Item4 != before, 3000);
                     float after = Router.GainsForTest()[rearLeft].Item2;
-                    opened.Feed(0.5f, 0.25f, 2400);
+                    liveCapture.Feed(0.5f, 0.25f, 2400);
                     // 19200 bytes is 2400 frames of 8 bytes, matching the 2400 frames fed below,
                     // and the check requires exactly that many.
                     byte[] buffer = new byte[19200];
@@ -128,23 +128,23 @@ internal sealed partial class V7BridgeTest {
 
                 // The value is clamped to Maximum because NumericUpDown throws when Value is set
                 // outside Minimum..Maximum.
-                int target = (int)Math.Min(savedDelay.Maximum, savedDelayValue + 7);
-                savedDelay.Value = target;
+                int target = (int)Math.Min(rearLeftDelay.Maximum, savedDelayValue + 7);
+                rearLeftDelay.Value = target;
                 bool applied = await Until(() => Router.DelaysForTest().Any(d => d.Id == "rear-left" && d.Milliseconds == target), 3000);
-                Check("Wired stereo: a delay change applies live (rear-left delay stage = new value), router NOT restarted", applied && Router.StartCount == startCount && Router.IsRunning && captures.LastOrDefault() == opened,
+                Check("Wired stereo: a delay change applies live (rear-left delay stage = new value), router NOT restarted", applied && Router.StartCount == startCount && Router.IsRunning && captures.LastOrDefault() == liveCapture,
                     $"starts {Router.StartCount - startCount}, delays {string.Join(",", Router.DelaysForTest().Select(d => $"{d.Id}={d.Milliseconds}"))}");
 
                 // The delay is restored and confirmed while routing still runs, before the page
                 // stops it.
-                savedDelay.Value = savedDelayValue;
+                rearLeftDelay.Value = savedDelayValue;
                 await Until(() => Router.DelaysForTest().Any(d => d.Id == "rear-left" && d.Milliseconds == (int)savedDelayValue), 3000);
                 await PageClick("#start");
                 bool stopped = await Until(() => !Router.IsRunning, 3000) && await UntilAsync(async () => await JsVal<string>("stateBadge.textContent") == "OFF", 3000);
                 Check("Wired stereo stopped by the page", stopped, "");
 
-                int sourceStarts = OutputDiagnosticPlayer.StartCount;
+                int toneStarts = OutputDiagnosticPlayer.StartCount;
                 await PageClick("#tone");
-                bool toned = await Until(() => Diag is not null && Diag.Playing, 3000) && OutputDiagnosticPlayer.StartCount == sourceStarts + 1
+                bool toned = await Until(() => Diag is not null && Diag.Playing, 3000) && OutputDiagnosticPlayer.StartCount == toneStarts + 1
                     && await UntilAsync(async () => await JsVal<string>("toneButton.textContent") == "STOP TONE", 3000);
                 Check("tone started by the page through V6's own handler (silent stand-ins)", toned, "");
 
@@ -159,8 +159,8 @@ internal sealed partial class V7BridgeTest {
                         return g is { Count: > 0 } && g[0] is var c && Math.Abs(c.LeftTarget - F<TrackBar>("masterVolumeSlider").Value / 100f) < 0.0001f;
                     }, 3000);
                     Check($"tone: {field} -> {value}: tone keeps playing, NOT stopped or restarted (same player, no new start)",
-                        settled && Diag == toneBefore && OutputDiagnosticPlayer.StartCount == sourceStarts + 1 && F<Button>("toneButton").Text == "STOP TONE",
-                        $"same player {Diag == toneBefore}, starts {OutputDiagnosticPlayer.StartCount - sourceStarts}");
+                        settled && Diag == toneBefore && OutputDiagnosticPlayer.StartCount == toneStarts + 1 && F<Button>("toneButton").Text == "STOP TONE",
+                        $"same player {Diag == toneBefore}, starts {OutputDiagnosticPlayer.StartCount - toneStarts}");
                     CheckToneParity($"after {field} {value}");
                 }
                 if (toneBefore is not null) {
@@ -175,29 +175,29 @@ internal sealed partial class V7BridgeTest {
                 }
 
                 int tonesBefore = OutputDiagnosticPlayer.StartCount;
-                savedDelay.Value = Math.Min(savedDelay.Maximum, savedDelayValue + 9);
-                bool tonestill = await Until(() => Diag?.Playing == true && OutputDiagnosticPlayer.StartCount > tonesBefore, 3000);
-                Check("a delay change still restarts the tone, as in V6", tonestill, "");
-                savedDelay.Value = savedDelayValue;
+                rearLeftDelay.Value = Math.Min(rearLeftDelay.Maximum, savedDelayValue + 9);
+                bool toneRestarted = await Until(() => Diag?.Playing == true && OutputDiagnosticPlayer.StartCount > tonesBefore, 3000);
+                Check("a delay change still restarts the tone, as in V6", toneRestarted, "");
+                rearLeftDelay.Value = savedDelayValue;
                 await Task.Delay(200);
 
                 // This index is used as the location box index, which relies on the box listing
                 // SpeakerLocations.All in the same order.
-                int right = Array.IndexOf(SpeakerLocations.All, SpeakerLocation.RearStereoPair);
+                int pairLocation = Array.IndexOf(SpeakerLocations.All, SpeakerLocation.RearStereoPair);
                 await PageClick("#tone");
                 await Until(() => Diag?.Playing == true, 3000);
                 F<ComboBox>("rightBox").SelectedIndex = IndexOf(F<ComboBox>("rightBox"), null);
-                location.SelectedIndex = right;
+                location.SelectedIndex = pairLocation;
                 F<TrackBar>("balanceSlider").Value = -40;
                 await PageClick("#tone");
                 await Until(() => Diag?.Targets.Count > 0, 3000);
                 DiagnosticTarget? pair = Diag?.Targets.FirstOrDefault(x => x.Location == SpeakerLocation.RearStereoPair);
-                float volume = F<TrackBar>("masterVolumeSlider").Value / 100f;
-                int vertical = F<TrackBar>("rearVolumeSlider").Value;
+                float master = F<TrackBar>("masterVolumeSlider").Value / 100f;
+                int rear = F<TrackBar>("rearVolumeSlider").Value;
                 // With balance -40 the left side is master x rear level and the right side is 60
                 // %. For example, 0.64 x 0.72 = 0.4608 on the left and 0.2765 on the right.
                 Check("tone on a Rear Stereo Pair follows balance per side (L -40: left side full, right side 60 %)",
-                    pair is not null && Math.Abs(pair.Gain - volume * vertical / 100f) < 0.0001f && pair.RightGain is { } rg && Math.Abs(rg - pair.Gain * 0.6f) < 0.0001f,
+                    pair is not null && Math.Abs(pair.Gain - master * rear / 100f) < 0.0001f && pair.RightGain is { } rg && Math.Abs(rg - pair.Gain * 0.6f) < 0.0001f,
                     pair is null ? "no target" : $"left {pair.Gain:0.000}, right {pair.RightGain:0.000}");
                 await PageSend("balanceSlider", 50);
                 // The result of the wait is not used here, and the check below judges the outcome.
@@ -239,7 +239,7 @@ internal sealed partial class V7BridgeTest {
                 // The click delay fast path: 8 steps of 1 ms from the page must reach the
                 // running Lite path without restarting the click or the Lite path.
                 if (Router.DelaysForTest().Any(d => d.Id == "rear-left")) {
-                    int d0 = (int)savedDelay.Value;
+                    int d0 = (int)rearLeftDelay.Value;
                     var fast = Stopwatch.StartNew();
                     for (int step = 1; step <= 8; step++) {
                         await PageClick("button[data-step=rearLeftDelay][data-d='1']");
@@ -249,13 +249,13 @@ internal sealed partial class V7BridgeTest {
                     }
                     bool all = await Until(() => Router.DelaysForTest().Any(d => d.Id == "rear-left" && d.Milliseconds == d0 + 8), 3000);
                     Check($"click: 8 fast delay steps from the page reach the running Lite path (rear left {d0} -> {d0 + 8} ms in {fast.ElapsedMilliseconds} ms); click and Lite NOT restarted",
-                        all && (int)savedDelay.Value == d0 + 8 && Diag == click && OutputDiagnosticPlayer.StartCount == clickPlayers + 1 && Router.StartCount == clickRouterStarts && Router.IsRunning,
-                        $"V6 {savedDelay.Value}, click starts {OutputDiagnosticPlayer.StartCount - clickPlayers}, Lite starts {Router.StartCount - clickRouterStarts}");
+                        all && (int)rearLeftDelay.Value == d0 + 8 && Diag == click && OutputDiagnosticPlayer.StartCount == clickPlayers + 1 && Router.StartCount == clickRouterStarts && Router.IsRunning,
+                        $"V6 {rearLeftDelay.Value}, click starts {OutputDiagnosticPlayer.StartCount - clickPlayers}, Lite starts {Router.StartCount - clickRouterStarts}");
                     // This gives any queued restart time to arrive before the counts are compared
                     // again.
                     await Task.Delay(400);
                     Check("click: no restart arrives late after the steps (none queued)", Router.StartCount == clickRouterStarts && OutputDiagnosticPlayer.StartCount == clickPlayers + 1, "");
-                    savedDelay.Value = d0;
+                    rearLeftDelay.Value = d0;
                 }
                 else {
                     Check("rear-left output routed for the click delay check", false, "");
@@ -277,7 +277,7 @@ internal sealed partial class V7BridgeTest {
                         // click. For example, firstClick 10000 gives remaining 38000, so 34000
                         // samples are read.
                         liveClick.ReadForTest((24000 - remaining % 48000 + 48000) % 48000);
-                        savedDelay.Value = savedDelay.Value + 1;
+                        rearLeftDelay.Value = rearLeftDelay.Value + 1;
                         // This gives the delay change time to reach the click player before its
                         // samples are read.
                         await Task.Delay(100);
@@ -285,7 +285,7 @@ internal sealed partial class V7BridgeTest {
                         int quick = Array.FindIndex(after, x => x != 0);
                         // 480 samples is 10 ms at 48 kHz.
                         Check($"click: after a delay change the next click plays at once (within 10 ms, was ~500 ms away; found at {quick / 48.0:0.0} ms)", quick >= 0 && quick <= 480, "");
-                        savedDelay.Value = savedDelay.Value - 1;
+                        rearLeftDelay.Value = rearLeftDelay.Value - 1;
                         await Task.Delay(100);
                         // 14400 samples is 300 ms at 48 kHz, and 4800 - quick samples of that
                         // spacing were already read. For example, quick 100 expects the next click
@@ -322,7 +322,7 @@ internal sealed partial class V7BridgeTest {
             // The controls are restored after the factories are cleared. Routing is stopped by
             // then, so these changes should not start anything.
             location.SelectedIndex = savedLocation;
-            savedDelay.Value = savedDelayValue;
+            rearLeftDelay.Value = savedDelayValue;
             fifthMute.Checked = savedFifthMute;
             foreach (var (box, index) in savedRows) {
                 F<ComboBox>(box).SelectedIndex = index;

@@ -21,8 +21,8 @@ internal sealed partial class V7BridgeTest
             var box = F<ComboBox>(DeviceIds[channelIndex]);
             // This takes the first AudioEndpoint entry, or −1 when there is none, which leaves
             // that box unchanged. Channel 0 is never touched by this loop.
-            var soma = Enumerable.Range(0, box.Items.Count).FirstOrDefault(i => box.Items[i] is AudioEndpoint, -1);
-            if (soma >= 0) box.SelectedIndex = soma;
+            var firstDevice = Enumerable.Range(0, box.Items.Count).FirstOrDefault(i => box.Items[i] is AudioEndpoint, -1);
+            if (firstDevice >= 0) box.SelectedIndex = firstDevice;
         }
         // Make sure MUTE is off first.
         var mute = F<CheckBox>("fifthMute");

@@ -27,7 +27,7 @@ sealed partial class V7BridgeTest
 
         await PageClick(".etchmark .mk.sh");
         bool shush = await FounderShown("sh", "blackchrome", true, "torrinor-crest-gold.png");
-        // The paint check runs only if anu passed, so the first failure is the one reported.
+        // The paint check runs only if shush passed, so the first failure is the one reported.
         if (shush) shush = await JsVal<int>("document.querySelectorAll('canvas.pnt').length") > 0;
         Check("The Shush: black chrome, paint on, gold TORRINOR shield, only The Shush lit", shush, "");
         await Task.Delay(600);
@@ -85,12 +85,12 @@ sealed partial class V7BridgeTest
         foreach (var (w, h) in new[] { (1280, 720), (1920, 1080), (2560, 1440) })
         {
             // A 48 px taskbar is assumed, so 1280x720 gives a 1280x672 working area.
-            var sw = new Size(w, h - 48);  // minus taskbar, as the working area
-            var start = V7Bridge.StartClientSize(sw, frame, 1.0);
-            bool fits = start.Width + frame.Width <= sw.Width && start.Height + frame.Height <= sw.Height;
-            double sa = (double)start.Width / start.Height;
+            var screen = new Size(w, h - 48);  // minus taskbar, as the working area
+            var start = V7Bridge.StartClientSize(screen, frame, 1.0);
+            bool fits = start.Width + frame.Width <= screen.Width && start.Height + frame.Height <= screen.Height;
+            double aspect = (double)start.Width / start.Height;
             Check($"{w}x{h}: start size {start.Width}x{start.Height} fits the screen with the design's aspect",
-                fits && Math.Abs(sa - 1.0671936758893281) < 0.01, "");
+                fits && Math.Abs(aspect - 1.0671936758893281) < 0.01, "");
             // Set the window to the start size, but no smaller than MinimumSize allows.
             var target = new Size(Math.Max(start.Width, form.MinimumSize.Width - frame.Width),
                 Math.Max(start.Height, form.MinimumSize.Height - frame.Height));
@@ -119,10 +119,10 @@ sealed partial class V7BridgeTest
         Check("window is resizable", form.FormBorderStyle == FormBorderStyle.Sizable, "");
 
         // This PC's own screen at its display scale: the whole panel is visible, as large as fits.
-        foreach (var wa2 in new[] { Screen.FromControl(form).WorkingArea })
+        foreach (var workArea in new[] { Screen.FromControl(form).WorkingArea })
         {
             // At 144 DPI the factor is 1.5.
-            var big = V7Bridge.StartClientSize(wa2.Size, frame, form.DeviceDpi / 96.0);
+            var big = V7Bridge.StartClientSize(workArea.Size, frame, form.DeviceDpi / 96.0);
             form.ClientSize = big;
             await Task.Delay(600);
             double scale = await JsVal<double>("new DOMMatrix(getComputedStyle(document.getElementById('win')).transform).a");

@@ -137,9 +137,9 @@ internal sealed partial class V7BridgeTest
             long mh0 = bridge.MessagesHandled;
             await Task.Delay(1000);
             long mh1 = bridge.MessagesHandled;
-            string d1 = string.Join(",", bridge.OpCounts.Where(kv => kv.Value != oc0.GetValueOrDefault(kv.Key))
+            string idleOps = string.Join(",", bridge.OpCounts.Where(kv => kv.Value != oc0.GetValueOrDefault(kv.Key))
                                                 .Select(kv => kv.Key + "+" + (kv.Value - oc0.GetValueOrDefault(kv.Key))));
-            string dbgCo = $"idle msgs/s={mh1 - mh0} [{d1}] size={form.ClientSize.Width}x{form.ClientSize.Height} coalesceOn={bridge.CoalesceRunningForTest}";
+            string dbgCo = $"idle msgs/s={mh1 - mh0} [{idleOps}] size={form.ClientSize.Width}x{form.ClientSize.Height} coalesceOn={bridge.CoalesceRunningForTest}";
             // A forced push now (a value that differs from the page):
             bridge.Push(true);
             await Task.Delay(250);
@@ -163,10 +163,10 @@ internal sealed partial class V7BridgeTest
                   form.FormBorderStyle == FormBorderStyle.None);
 
             // Mini opens 4:3 no matter what it was last dragged to.
-            bool rat   = await Layout("m16");
+            bool opened16x9 = await Layout("m16");
             // 1.48 splits 4:3 (1.333) from 16:9 (1.778), so this only rejects a window that opened
             // wide.
-            bool first = !rat && form.ClientSize.Width / (double)form.ClientSize.Height < 1.48;
+            bool first = !opened16x9 && form.ClientSize.Width / (double)form.ClientSize.Height < 1.48;
             Check("8.1 mini: opens 4:3 by default", first, $"{form.ClientSize.Width}x{form.ClientSize.Height}");
 
             // Corner grip dragged far right -> the mini takes YouTube's aspect (16:9), the panel refits,

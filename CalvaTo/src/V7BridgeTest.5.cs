@@ -200,11 +200,11 @@ internal sealed partial class V7BridgeTest
         }
         bool exact = worst < 1e-6f;
         // Allows up to 1% of master. At master 0.9 the tolerance is 0.009.
-        bool wwithin = worst <= master * 0.01f + 1e-6f;
-        string box = "  gain law (" + when + "): every routed output's level = V6's value" + (exact ? "" : " (within V6's own one-percent rounding)");
+        bool within = worst <= master * 0.01f + 1e-6f;
+        string name = "  gain law (" + when + "): every routed output's level = V6's value" + (exact ? "" : " (within V6's own one-percent rounding)");
         // Also fails when the router reports more or fewer outputs than there are routing targets.
-        bool ok1 = missing.Count == 0 && wwithin && targets.Length == reported.Count;
-        Check(box, ok1, $"{reported.Count} outputs, worst {worst:E1}" + (missing.Count > 0 ? ", missing " + string.Join(",", missing) : ""));
+        bool ok = missing.Count == 0 && within && targets.Length == reported.Count;
+        Check(name, ok, $"{reported.Count} outputs, worst {worst:E1}" + (missing.Count > 0 ? ", missing " + string.Join(",", missing) : ""));
     }
 
     private void CheckToneParity(string when)
