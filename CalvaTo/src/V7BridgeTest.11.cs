@@ -86,11 +86,10 @@ internal sealed partial class V7BridgeTest {
                         // Otherwise only the meters appearing is required.
                         return g.Count > 0 && (!routed.Contains("center") || g.FirstOrDefault(x => x.Id == "center") is { Item2: var m } && m == value / 100f);
                     }, 3000);
-                    bool levels = settled;
                     liveCapture?.Feed(0.5f, 0.25f, 2400);
                     // The same capture being last, still recording, and no new start together show
                     // the router was not restarted.
-                    Check($"Wired stereo: {field} -> {value} from the page: applied live, router NOT restarted (same capture, still running)", levels && Router.IsRunning && Router.StartCount == startCount && captures.LastOrDefault() == liveCapture && liveCapture?.Recording == true,
+                    Check($"Wired stereo: {field} -> {value} from the page: applied live, router NOT restarted (same capture, still running)", settled && Router.IsRunning && Router.StartCount == startCount && captures.LastOrDefault() == liveCapture && liveCapture?.Recording == true,
                         $"starts {Router.StartCount - startCount}, running {Router.IsRunning}");
                     CheckRouterParity($"after {field} {value}");
                 }
@@ -261,12 +260,11 @@ internal sealed partial class V7BridgeTest {
                     Check("rear-left output routed for the click delay check", false, "");
                 }
 
-                var liveClick = click;
-                if (liveClick is not null) {
-                    liveClick.ReadForTest(400);
-                    liveClick.ReadForTest(400);
+                if (click is not null) {
+                    click.ReadForTest(400);
+                    click.ReadForTest(400);
                     // The first nonzero sample in one second marks a click.
-                    int firstClick = Array.FindIndex(liveClick.ReadForTest(48000), x => x != 0);
+                    int firstClick = Array.FindIndex(click.ReadForTest(48000), x => x != 0);
                     if (firstClick >= 0) {
                         // Move half a second away from the next click, then step the delay:
                         // the next click must follow within 10 ms.
@@ -276,12 +274,12 @@ internal sealed partial class V7BridgeTest {
                         // count in 0..47999 when more than 24000 samples have passed since the
                         // click. For example, firstClick 10000 gives remaining 38000, so 34000
                         // samples are read.
-                        liveClick.ReadForTest((24000 - remaining % 48000 + 48000) % 48000);
+                        click.ReadForTest((24000 - remaining % 48000 + 48000) % 48000);
                         rearLeftDelay.Value = rearLeftDelay.Value + 1;
                         // This gives the delay change time to reach the click player before its
                         // samples are read.
                         await Task.Delay(100);
-                        float[] after = liveClick.ReadForTest(4800);
+                        float[] after = click.ReadForTest(4800);
                         int quick = Array.FindIndex(after, x => x != 0);
                         // 480 samples is 10 ms at 48 kHz.
                         Check($"click: after a delay change the next click plays at once (within 10 ms, was ~500 ms away; found at {quick / 48.0:0.0} ms)", quick >= 0 && quick <= 480, "");
@@ -291,7 +289,7 @@ internal sealed partial class V7BridgeTest {
                         // spacing were already read. For example, quick 100 expects the next click
                         // 9700 samples into the next read.
                         int expected = 14400 - (4800 - quick);
-                        int second = Array.FindIndex(liveClick.ReadForTest(24000), x => x != 0);
+                        int second = Array.FindIndex(click.ReadForTest(24000), x => x != 0);
                         // The next click must land within one sample of the 300 ms spacing.
                         Check($"click: a change soon after a click keeps 300 ms spacing (next click {second / 48.0:0.0} ms later, expected {expected / 48.0:0.0} ms)", quick >= 0 && Math.Abs(second - expected) <= 1, "");
                     }

@@ -184,8 +184,7 @@ internal sealed partial class V7BridgeTest
         int balance = F<TrackBar>("balanceSlider").Value;
         float master = F<TrackBar>("masterVolumeSlider").Value / 100f;
         float worst = 0f;
-        AudioRouter realRouter = Router;
-        IReadOnlyList<(string Name, float Ch1, float Ch2, float DelayMs, float Nominal)> reported = realRouter.GainsForTest();
+        IReadOnlyList<(string Name, float Ch1, float Ch2, float DelayMs, float Nominal)> reported = Router.GainsForTest();
         var missing = new List<string>();
         foreach (var target in targets)
         {

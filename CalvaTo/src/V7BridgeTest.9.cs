@@ -120,7 +120,7 @@ internal sealed partial class V7BridgeTest
                         // SendMessage clears the box synchronously, so the posted characters that
                         // follow land in an empty field.
                         SendMessage(edit, WM_SETTEXT, default, "");
-                        foreach (var ch in path) PostMessage(edit, WM_CHAR, (nint)ch, default);
+                        foreach (var ch in path) PostMessage(edit, WM_CHAR, ch, default);
                         // Lets the queued WM_CHAR messages be processed before any confirm is
                         // posted.
                         await Task.Delay(400);
