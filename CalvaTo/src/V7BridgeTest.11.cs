@@ -5,7 +5,7 @@ using NAudio.Wave;
 namespace CalvaTo;
 
 /// <summary>
-/// V7 checks (C): the WebView bridge drives the SAME V6 routing and
+/// V7 checks: the WebView bridge drives the SAME V6 routing and
 /// diagnostics code as V6's own buttons. Runs the real #start, #tone and
 /// #click handlers through the embedded JavaScript page. The only seam is
 /// a silent stand-in for the audio hardware: audio device open counters

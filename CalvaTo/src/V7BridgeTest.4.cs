@@ -158,7 +158,7 @@ internal sealed partial class V7BridgeTest
             Check("mini player: MUTE drives V6",
                   muted && await Until(() => !F<CheckBox>("fifthMute").Checked));
 
-            // ---------- 8.1: frameless, 4:3 by default, userdrag, resize to playback aspect ----------
+            // ---------- mini: frameless, 4:3 by default, userdrag, resize to playback aspect ----------
             Check("8.1 mini: frameless (no Windows title bar or border)",
                   form.FormBorderStyle == FormBorderStyle.None);
 
@@ -271,7 +271,7 @@ internal sealed partial class V7BridgeTest
             Check("8.1 full window: frame back and fully opaque",
                   form.FormBorderStyle != FormBorderStyle.None && form.Opacity > 0.99, $"{form.FormBorderStyle}, {form.Opacity:0.00}");
 
-            // ---------- 8.1 dial magnet: only 12 o'clock catches, with a grab range ----------
+            // ---------- dial magnet: only 12 o'clock catches, with a grab range ----------
             // Pointer at 12 o'clock -> landing snaps to 50; sweeping past lets go; grabbing on the pointer
             // is fine adjust.
             string mag = await JsVal<string>(
