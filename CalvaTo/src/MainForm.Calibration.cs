@@ -322,18 +322,18 @@ sealed partial class MainForm : Form
         var rear = rearVolumeSlider.Value;
         // Balance attenuates only one side. With rear 80 and balance 30, rear left gets 80 × 0.7 =
         // 56 and rear right keeps 80. With balance -40, rear right gets 80 × 0.6 = 48.
-        var iso = balanceSlider.Value > 0 ? (100f - balanceSlider.Value) / 100f : 1f;
-        var aso = balanceSlider.Value < 0 ? (100f + balanceSlider.Value) / 100f : 1f;
+        var leftScale = balanceSlider.Value > 0 ? (100f - balanceSlider.Value) / 100f : 1f;
+        var rightScale = balanceSlider.Value < 0 ? (100f + balanceSlider.Value) / 100f : 1f;
         var list = new List<PhysicalOutputSetting>
         {
             new() { Id = "front-stereo", Name = "Front Stereo", Role = "Front", IsSource = CaptureSourceSetting() is null,
                 EndpointId = (sourceBox.SelectedItem as AudioEndpoint)?.Device.ID ?? savedSettings.SourceDeviceId
                              ?? DisabledOutput, DefaultMix = DefaultMixRoute.Stereo, GainPercent = CaptureSourceSetting() is null ? volume : 100 },
             new() { Id = "rear-left", Name = "Rear Left", Role = "Rear Left", EndpointId = SelectedDeviceSetting(leftBox),
-                DefaultMix = DefaultMixRoute.Left, GainPercent = Math.Clamp((int)(rear * iso), 0, 100), DelayMs = (int)rearLeftDelay.Value,
+                DefaultMix = DefaultMixRoute.Left, GainPercent = Math.Clamp((int)(rear * leftScale), 0, 100), DelayMs = (int)rearLeftDelay.Value,
                 Enabled = leftBox.SelectedItem is AudioEndpoint },
             new() { Id = "rear-right", Name = "Rear Right", Role = "Rear Right", EndpointId = SelectedDeviceSetting(rightBox),
-                DefaultMix = DefaultMixRoute.Right, GainPercent = Math.Clamp((int)(rear * aso), 0, 100), DelayMs = (int)rearRightDelay.Value,
+                DefaultMix = DefaultMixRoute.Right, GainPercent = Math.Clamp((int)(rear * rightScale), 0, 100), DelayMs = (int)rearRightDelay.Value,
                 Enabled = rightBox.SelectedItem is AudioEndpoint },
             new() { Id = "under", Name = "Under", Role = "Under", EndpointId = SelectedDeviceSetting(underseatBox),
                 DefaultMix = DefaultMixRoute.Mono, GainPercent = verticalVolumeSlider.Value, DelayMs = (int)verticalDelay.Value,
