@@ -66,11 +66,12 @@ public sealed class PreviewPlayer : IDisposable
                 Check(studio.initialize(32, FMOD.Studio.INITFLAGS.NORMAL, FMOD.INITFLAGS.NORMAL, IntPtr.Zero), "Initialize FMOD preview");
                 Check(lowSystem.getSoftwareFormat(out sampleRate, out _, out _), "Read preview sample rate");
                 Check(DistanceFilterStub.Register(lowSystem, out _), "Register preview compatibility DSP");
-                LoadOptional(Path.Combine(AppContext.BaseDirectory, "common.strings.bank"));
+                var commonStrings = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "common.strings.bank"));
+                LoadOptional(commonStrings);
                 LoadOptional(Path.Combine(AppContext.BaseDirectory, "common.bank"));
                 // Strings banks load before the event bank, in sorted order, so the load sequence
-                // is the same on every run.
-                foreach (var strings in Directory.EnumerateFiles(Path.GetDirectoryName(sound.Bank)!, "*.strings.bank").Order().Where(p => !Path.GetFullPath(p).Equals(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "common.strings.bank")), StringComparison.OrdinalIgnoreCase))) LoadOptional(strings);
+                // is the same on every run. The common strings bank, loaded above, is not loaded again.
+                foreach (var strings in Directory.EnumerateFiles(Path.GetDirectoryName(sound.Bank)!, "*.strings.bank").Order().Where(p => !Path.GetFullPath(p).Equals(commonStrings, StringComparison.OrdinalIgnoreCase))) LoadOptional(strings);
                 Check(studio.loadBankFile(Path.GetFullPath(sound.Bank), LOAD_BANK_FLAGS.NORMAL, out var masterBank), "Load event bank");
                 banks.Add(masterBank);
                 // Skips the event bank itself (compared by full path, ignoring case) and repeated
