@@ -91,6 +91,9 @@ public class MainFormTests : IDisposable
         Assert.All(rows, r => Assert.True(r.Visible && r.FindForm() == form));
         Assert.Equal("Default (Lower)", F<ComboBox>(form, "underLocationBox").Items[0]);
         Assert.Equal("Default (Fifth Output)", F<ComboBox>(form, "fifthLocationBox").Items[0]);
+        // The capture combo sits inside its outlined frame, 12 px in from each side.
+        var capture = F<ComboBox>(form, "captureInputBox");
+        Assert.True(capture.Parent!.Visible && capture.Width == capture.Parent.Width - 24, $"{capture.Bounds} in {capture.Parent.Bounds}");
     }
 
     [Fact]

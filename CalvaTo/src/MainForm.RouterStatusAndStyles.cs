@@ -80,10 +80,12 @@ internal sealed partial class MainForm : Form
     private static void StyleDivetComboBox(ComboBox box)
     {
         box.BackColor = Field;
-        var frame = new Panel { Visible = false, BackColor = Field, Height = Scale(36) };
+        // The frame fills the box's holder and takes the box inside it.
+        var frame = new Panel { Dock = DockStyle.Fill, BackColor = Field };
         box.Parent!.Controls.Add(frame);
         box.Parent.Controls.SetChildIndex(frame, 0);
         frame.BringToFront();
+        frame.Controls.Add(box);
         void Layout()
         {
             // The combo sits 12 px in from each side and 8 px down inside the frame, and is never
