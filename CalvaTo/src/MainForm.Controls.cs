@@ -117,7 +117,6 @@ internal sealed partial class MainForm : Form
             Eyebrow("UNDERSEAT", TextMuted), verticalVolumeSlider, verticalVolumeValue));
         var captureFrame = new System.Windows.Forms.Panel { Width = 354, Height = 52, BackColor = Back, Margin = new Padding(0) };
         captureFrame.Controls.Add(captureInputBox);
-        captureInputBox.SetBounds(12, 8, 330, captureInputBox.Height);
         StyleDivetComboBox(captureInputBox);
         zone.Controls.Add(Row(Eyebrow("CAPTURE SOURCE", TextMuted), captureFrame, Eyebrow("BUFFER MS", TextMuted), latencyBox));
         zone.Controls.Add(Row(startButton, spatialButton, toneButton, clickButton, refreshButton, manageOutputsButton));
